@@ -27,7 +27,7 @@ public partial class HostKeyMismatchDialog : Window
 
         // Only a Mismatch shows the codes and the trust button. Any other kind shows just the body
         // text and offers no way to trust.
-        bool changed = m.Kind == PinCheck.Mismatch;
+        bool changed = m.Kind == PinCheck.HostKeyMismatch;
         ChangedPanel.Visibility = changed ? Visibility.Visible : Visibility.Collapsed;
         TrustButton.Visibility = changed ? Visibility.Visible : Visibility.Collapsed;
         if (changed)

@@ -11,8 +11,13 @@ namespace RemoteDesktop.App;
 /// </summary>
 internal static class LockScreenElevation
 {
+    /// <summary>
+    /// Any failure while listing services is reported as not installed, so the toggle then offers
+    /// installation.
+    /// </summary>
     public static bool IsInstalled()
     {
+        // Hizmet denetleyicisi kurulu olmayan hedefte az bilinen istisnalar fırlatabilir.
         try
         {
             // The service name is compared exactly, so case matters. Any failure while enumerating
@@ -146,6 +151,7 @@ internal static class LockScreenElevation
         }
         catch (System.ComponentModel.Win32Exception)
         {
+            // UAC istemi iptal edildi — sessizce geç (durum değişmedi).
             return null;
         }
     }

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
             _settings = s;
             try { _settingsStore.Save(s); } catch (System.Exception) { }
         }),
-        line => WriteClientDiag(line), RemoteDesktop.Windows.Storage.PackagedApp.IsPackaged, _elevated, maxExpectedBytes: null);
+        line => WriteClientDiag(line), RemoteDesktop.Windows.Storage.PackagedApp.IsPackaged, _elevated);
     /// <summary>
     /// Counts both incoming host sessions and outgoing managed sessions. Only _hostSessions needs
     /// the lock, because Stopped handlers change it from other threads.
@@ -118,7 +118,7 @@ public partial class MainWindow : Window
             {
                 staged = await Updater.DownloadAsync(manifest, ct).ConfigureAwait(false);
                 if (staged == null) return false;
-                var applyNow = _settings.UpdateApplyMode == RemoteDesktop.Core.Update.UpdateApplyMode.AutoApplyLaunchNext;
+                var applyNow = _settings.UpdateApplyMode == RemoteDesktop.Core.Update.UpdateApplyMode.Automatic;
                 if (!applyNow)
                 {
                     applyNow = await Dispatcher.InvokeAsync(() =>
@@ -602,7 +602,7 @@ public partial class MainWindow : Window
                         onDiag: WriteUdpDiag, sessionId: sessionId, udpRelay: _udpRelay),
                     allowLoopbackMachine: allowLoopback))
             { OwnDeviceId = _identity?.Id, MaxConcurrentSessions = _settings.MaxConcurrentSessions, FileTargetDirectory = _elevated ? null : DownloadDirectory,
-                VideoDecoderFactory = new MediaFoundationVideoDecoderFactory(fpsFloor: 30),
+                VideoDecoderFactory = new MediaFoundationVideoDecoderFactory(fps: 30),
                 KnownHosts = _knownHosts,
                 AudioPlayerFactory = new WasapiAudioPlayerFactory(_echoBus),
                 MicSourceFactory = _micSupported ? new WasapiMicrophoneSourceFactory(_echoBus) : null };
@@ -1171,7 +1171,7 @@ public partial class MainWindow : Window
                 approveConnection: () => RequestApprovalAsync(fromDeviceId),
                 downloadDirectory: _elevated ? null : DownloadDirectory,
                 encoderFactory: new BestVideoEncoderFactory(4_000_000, 30),
-                cursorShapeSource: CursorSync.Mode == CursorSyncMode.Always ? new WindowsCursorSource(true) : null,
+                cursorShapeSource: CursorSync.Mode == CursorSyncMode.HostHide ? new WindowsCursorSource(true) : null,
                 keepAwake: () => DisplayKeepAwake.Shared.Acquire(),
                 audioSource: new WasapiOpusAudioSource(),
                 canPlayAudio: () => !_sessionLocked,
@@ -1479,7 +1479,7 @@ public partial class MainWindow : Window
         var restarter = new SystemRestart();
         _restartHandler = new RestartHandler(
             BuildRestartGate,
-            localConnectionOpen: () => _privacyHub.Ownership.Owner != null,
+            privacyOn: () => _privacyHub.Ownership.Owner != null,
             restarter: restarter,
             ui: new GuiCountdownUi(Dispatcher),
             log: line => WriteClientDiag("restart: " + line));
@@ -2104,7 +2104,7 @@ public partial class MainWindow : Window
             || MachineCredentialFingerprint.StampEquals(stored.ProxyStamp, _settings.Proxy?.Stamp))
             return null;
         return "Kilit ekranı servisinin vekili değişecek: " +
-               (_settings.Proxy is { Mode: Core.Net.ProxyMode.Custom } p
+               (_settings.Proxy is { Mode: Core.Net.ProxyMode.Manual } p
                    ? p.Describe()
                    : _settings.Proxy?.Mode.ToString() ?? "Sistem") + ".";
     }

@@ -4,10 +4,12 @@ namespace RemoteDesktop.App;
 
 /// <summary>
 /// Bir cihaza baglanirken sifre ister.
+/// Modal password entry for a connection.
 /// </summary>
 public partial class PasswordPromptDialog : Window
 {
     /// <summary>Kullanicinin girdigi sifre; iptal edilirse bos kalir.</summary>
+    /// <remarks>The password entered, or empty when cancelled.</remarks>
     public string Password { get; private set; } = string.Empty;
 
     public PasswordPromptDialog(string displayName, string deviceId)
@@ -20,6 +22,8 @@ public partial class PasswordPromptDialog : Window
 
     private void Reveal_Changed(object sender, RoutedEventArgs e)
     {
+        // Only one of PasswordBox and PlainBox is visible at a time; the text is copied across on
+        // each toggle so the hidden box never holds a stale value when it is shown again.
         if (RevealBox.IsChecked == true)
         {
             // Copies the text across so toggling never loses what was typed; the caret moves to
@@ -28,6 +32,8 @@ public partial class PasswordPromptDialog : Window
             PasswordBox.Visibility = Visibility.Collapsed;
             PlainBox.Visibility = Visibility.Visible;
             PlainBox.Focus();
+            // Moves the caret to the end so typing continues after the copied text rather than at
+            // the start.
             PlainBox.CaretIndex = PlainBox.Text.Length;
         }
         else
@@ -41,6 +47,8 @@ public partial class PasswordPromptDialog : Window
 
     /// <summary>
     /// Reads the visible box, because the hidden one is only synced when the checkbox toggles.
+    /// Reads whichever box is currently visible, since the other may hold an older value until the
+    /// next toggle.
     /// </summary>
     private string CurrentPassword =>
         RevealBox.IsChecked == true ? PlainBox.Text : PasswordBox.Password;
@@ -50,6 +58,8 @@ public partial class PasswordPromptDialog : Window
     /// </summary>
     private void Connect_Click(object sender, RoutedEventArgs e)
     {
+        // An empty password neither closes the dialog nor sets Password; focus returns to the
+        // visible box so the user can type.
         if (string.IsNullOrEmpty(CurrentPassword))
         {
             if (RevealBox.IsChecked == true)
@@ -61,6 +71,7 @@ public partial class PasswordPromptDialog : Window
 
         Password = CurrentPassword;
         // Setting DialogResult closes the window when it was opened with ShowDialog.
+        // Setting DialogResult closes the modal dialog, and ShowDialog returns true.
         DialogResult = true;
     }
 

@@ -20,7 +20,11 @@ using RemoteDesktop.Windows.Power;
 
 namespace RemoteDesktop.App;
 
-public partial class RemoteView
+/// <summary>
+/// İzlenen bilgisayarı gösteren ekran. Görüntü WriteableBitmap'e canlı yazılır;
+/// klavye ve fare olayları protokole çevrilip gönderilir.
+/// </summary>
+public partial class RemoteView : UserControl
 {
     private readonly ClientSession _session;
     private WriteableBitmap? _bitmap;
@@ -49,7 +53,12 @@ public partial class RemoteView
 
     private Action? _onCancel;
 
-    private readonly byte[][] _frameBuffers = new byte[3][];
+    /// <summary>
+    /// Three buffers are enough because at most two are in use at a time: one being drawn
+    /// (_rendering) and one waiting (_pendingFrame). The third is always free for the next incoming
+    /// frame.
+    /// </summary>
+    private readonly byte[]?[] _frameBuffers = new byte[3][];
     private readonly object _frameLock = new();
     private CapturedFrame? _pendingFrame;
     private bool _renderScheduled;
@@ -140,6 +149,8 @@ public partial class RemoteView
         Loaded += (_, _) =>
         {
             Chat.Bind(_session.Chat);
+            // The remote session's read state matches the panel's visibility, so messages arriving
+            // while the chat is open do not count as unread.
             var open = Chat.Visibility == Visibility.Visible;
             _session.Chat.IsVisible = open;
             if (open) _session.Chat.MarkRead();
@@ -161,18 +172,24 @@ public partial class RemoteView
             // Remembers that chat had focus, so the next Loaded can put focus back into the chat
             // input.
             if (e.NewValue is true) _chatHadFocus = true;
+            // Capture follows focus. It is on only while this view holds focus and the chat does
+            // not.
             SetCapture(IsKeyboardFocusWithin);
         };
+        // This remembers whether focus was inside the chat, so a later Loaded can hand focus back
+        // to the chat input.
         GotKeyboardFocus += (_, _) => _chatHadFocus = Chat.IsKeyboardFocusWithin;
 
-        if (CursorSync.Mode == CursorSyncMode.Shape)
+        // Uzak imlecin şekli uygulanır ya da yerel imleç ekranın üstünde gizlenir
+        if (CursorSync.Mode == CursorSyncMode.HostHide)
             _session.CursorShapeReceived += OnCursorShape;
-        else if (CursorSync.Mode == CursorSyncMode.Gizle)
+        else if (CursorSync.Mode == CursorSyncMode.ClientHide)
             Screen.Cursor = Cursors.None;
 
         RenderOptions.SetBitmapScalingMode(Screen, BitmapScalingMode.HighQuality);
         Loaded += (_, _) =>
         {
+            // Sohbet açıkken odak oradaysa sohbet girdisine geri verilir
             // Focus goes into chat only if chat is open, had focus before, and FocusInput
             // succeeds; otherwise it goes to the view.
             if (!Chat.Visibility.Equals(Visibility.Visible) || !_chatHadFocus || !Chat.FocusInput())
@@ -180,13 +197,19 @@ public partial class RemoteView
             StartKeyboardCapture();
         };
         Unloaded += (_, _) => StopKeyboardCapture();
+        // Sohbette yazarken tıklanan ekran kısımları odağı ekrana döndürür
         MouseDown += (s, e) =>
         {
             // Clicks inside chat do not take focus away from its input.
             if (e.OriginalSource is DependencyObject src && IsScreenSideClick(src))
                 Keyboard.Focus(this);
         };
+        // Kalite göstergesi pencere boyutu değişince güncellenir
         SizeChanged += (_, _) => UpdateQualityLabel(); // Pencere boyutu Değişirse sığdırmada oran da değişir
+        // Hooks can stop receiving keys when focus moves, so the hook is rebuilt each time focus
+        // returns.
+        // Düşük seviyeli kanca odak olaylarını kaçırabiliyor; odak aldığımız
+        // an her şeyi yeniden kuruyoruz
         GotKeyboardFocus += (_, _) => { RefreshKeyboardHook(); SetCapture(true); };
         LostKeyboardFocus += (_, _) => SetCapture(false);
         IsVisibleChanged += (_, _) => SetCapture(IsVisible && IsKeyboardFocusWithin);
@@ -199,6 +222,8 @@ public partial class RemoteView
     /// </summary>
     private void StartKeyboardCapture()
     {
+        // Does nothing if already started. The Loaded handler and RefreshKeyboardHook can both
+        // call this.
         if (_hook is not null) return;
         try
         {
@@ -208,6 +233,7 @@ public partial class RemoteView
         }
         catch (Exception)
         {
+            // Kanca kurulamazsa en azından odaktayken tuşların gitmesi korunur
             if (!_fallbackWired)
             {
                 KeyDown += OnKeyDown;
@@ -224,6 +250,8 @@ public partial class RemoteView
     /// </summary>
     private void RefreshKeyboardHook()
     {
+        // In fallback mode no hook exists to rebuild. The KeyDown, KeyUp and TextInput handlers
+        // stay wired.
         if (_fallbackWired) return;
         StopKeyboardCapture();
         StartKeyboardCapture();
@@ -241,25 +269,32 @@ public partial class RemoteView
         KeyboardCapturePolicy.LocalUiOwnsKeyboard(
             Chat.IsKeyboardFocusWithin, QualityPopup.IsOpen);
 
-    /// <summary>
+    /// <summary>Kancayı sahiplensin mi — sohbet yazarken tuşlar ekrana gitmesin.</summary>
+    /// <remarks>
     /// The hook stays installed and Capture decides, per policy, whether keys are taken. While chat
     /// or the quality popup owns the keyboard, keys stay local.
-    /// </summary>
+    /// </remarks>
     private void SetCapture(bool on)
     {
+        // Even when asked to capture, the hook never takes keys while the chat has keyboard focus,
+        // so typed chat text does not reach the remote machine.
         if (_hook is not null)
             _hook.Capture = KeyboardCapturePolicy.ShouldCapture(
                 on, Chat.IsKeyboardFocusWithin, QualityPopup.IsOpen);
     }
 
+    /// <summary>Kancadan gelen tuşu uzak tarafa yollar.</summary>
     private void OnHookedKey(HookedKey key)
     {
+        // Key state is tracked before the chat check, so the translator's modifier state stays
+        // correct while the user types in the chat.
         // Every key is tracked, even ones consumed locally, so the translator's view of held keys
         // stays current while chat or the popup owns the keyboard.
         _translator.Track(key);
         if (LocalUiOwnsKeyboard) return;
 
         // Tam Ekran Geçiş düğmesi uzak bilgisayara gitmesin, kendimizde uygulansın.
+        // F11 tam ekranı aç/kapat; uzak sisteme gitmez
         if (key.VirtualKey == KeyInterop.VirtualKeyFromKey(Key.F11))
         {
             // Toggles on press only. The release is swallowed too, so the remote never sees F11.
@@ -269,6 +304,7 @@ public partial class RemoteView
             return;
         }
 
+        // Çevirici karakter üretebiliyorsa metin, yoksa sanal tuş kodu gönderilir
         var text = _translator.ToText(key);
         if (text is not null) { Send(new InputEvent { Type = InputEventType.Text, Text = text }); return; }
 
@@ -279,8 +315,10 @@ public partial class RemoteView
     {
         switch (key)
         {
+            // Düzenleme tuşları: karakter üretmedikleri için metin yoluyla gidemezler
             case Key.Back: case Key.Tab: case Key.Enter: case Key.Escape:
             case Key.Insert: case Key.Delete:
+            // Sayfa ve ok tuşları
             case Key.Left: case Key.Up: case Key.Right: case Key.Down:
             case Key.PageUp: case Key.PageDown: case Key.End: case Key.Home:
                 return true;
@@ -295,6 +333,8 @@ public partial class RemoteView
             case Key.LWin: case Key.RWin: case Key.Apps:
                 return true;
 
+            // İşlev ve sistem tuşları — izlenen sistemi etkilemeli (F2 yeniden adlandırma,
+            // Alt+F4 pencereyi kapatmak, Windows tuşu başlat menüsü)
             case >= Key.F1 and <= Key.F24:
                 return true;
         }
@@ -302,16 +342,23 @@ public partial class RemoteView
     }
 
     /// <summary>
+    /// Ctrl veya Windows tuşuyla birlikte basılan tuş bir uzak uygulama
+    /// kısayolu demektir (Ctrl+C, Ctrl+A, Win+E...).
     /// Ctrl+Alt together is not treated as a shortcut, because Windows reports AltGr as Ctrl+Alt.
     /// Those keystrokes are left to TextInput so the composed character goes as text.
     /// </summary>
     private static bool IsShortcut()
     {
         var m = Keyboard.Modifiers;
+        // AltGr (Ctrl+Alt) karakter girme biçimi, kısayol değil
         if (m.HasFlag(ModifierKeys.Control) && m.HasFlag(ModifierKeys.Alt)) return false;
         return m.HasFlag(ModifierKeys.Control) || m.HasFlag(ModifierKeys.Windows);
     }
 
+    /// <summary>
+    /// Kanca kurulamadığında odaktayken tuşları gönderir.
+    /// Sohbet kutusu odaktayken tuşlar sohbete ait — izlenen tarafa kaçmasın.
+    /// </summary>
     private void OnKeyDown(object sender, KeyEventArgs e)
     {
         // Escape closes the popup before the ownership check, so it never reaches the remote while
@@ -328,15 +375,20 @@ public partial class RemoteView
         // While Alt is held, WPF reports Key.System and puts the real key in SystemKey.
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
 
+        // F11 tam ekranı aç/kapat — uzak sisteme gitmez
         if (key == Key.F11)
         {
             FullScreenToggleRequested?.Invoke();
             e.Handled = true;
             return;
         }
+        // Yalnız kontrol tuşları ve kısayollar burada gönderilir; karakterler
+        // OnTextInput üzerinden metin olarak gider
         // Plain character keys stay unhandled so WPF raises TextInput for them. Only control keys
         // and Ctrl or Win combinations go as key codes.
         if (!IsControlKey(key) && !IsShortcut()) return;
+        // Ordinary characters return before this point and are sent by OnTextInput. Sending them
+        // here as well would type them twice on the remote side.
         SendKey(key, pressed: true);
         e.Handled = true;
     }
@@ -347,6 +399,8 @@ public partial class RemoteView
 
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         if (key == Key.F11) { e.Handled = true; return; }
+        // Every key-up is sent, including character keys whose key-down was not, so the remote
+        // side never keeps a key held down.
         SendKey(key, pressed: false);
         e.Handled = true;
     }
@@ -359,12 +413,18 @@ public partial class RemoteView
         Send(new InputEvent { Type = InputEventType.Key, KeyCode = code, IsPressed = pressed });
     }
 
+    /// <summary>
+    /// Yazılan karakterleri metin olarak gönderir (Türkçe karakterler, AltGr);
+    /// denetim karakterleri süzülür. Sohbet odakta değilken çalışır.
+    /// </summary>
     private void OnTextInput(object sender, TextCompositionEventArgs e)
     {
         if (LocalUiOwnsKeyboard) return;
 
         var raw = e.Text;
         if (string.IsNullOrEmpty(raw)) return;
+        // Control characters below space and DEL are removed. Keys such as Enter and Backspace
+        // already go through OnKeyDown as key codes.
         // Drops C0 control characters and DEL. For example, Enter's "\r" is removed because Enter
         // already went as a key code.
         var text = new string(raw.Where(c => c >= 0x20 && c != 0x7f).ToArray());
@@ -394,7 +454,7 @@ public partial class RemoteView
                 "Karşı bilgisayarı yeniden başlat",
                 "Karşı bilgisayar yeniden başlatılsın mı? Kaydedilmemiş işler kaybolabilir.",
                 confirmText: "Yeniden başlat",
-                isDanger: true) && !_session.SendRestartRequest())
+                destructive: true) && !_session.SendRestartRequest())
         {
             ShowAudioNotice("Yeniden başlatma isteği gönderilemedi.");
         }
@@ -722,10 +782,10 @@ public partial class RemoteView
         {
             switch (await Task.Run(_session.StartMicrophone))
             {
-                case MicStartResult.Ok:
+                case MicStartResult.Succeeded:
                     SetMicState(MicUi.On);
                     break;
-                case MicStartResult.WinPermDenied:
+                case MicStartResult.PermissionDenied:
                     SetMicState(MicUi.WinPerm);
                     // A seconds value of 0 keeps this notice up with the settings link until
                     // another notice or hide.
@@ -773,20 +833,26 @@ public partial class RemoteView
         else Keyboard.Focus(this);
     }
 
+    /// <summary>Sohbet düğmesi üzerindeki okunmamış mesaj rozeti.</summary>
     private void UpdateChatBadge()
     {
         var n = _session.Chat.UnreadCount;
         ChatBadge.Visibility = n > 0 ? Visibility.Visible : Visibility.Collapsed;
-        // Counts above 99 show as "99+".
+        // Counts above 99 are shown as "99+", so 150 unread displays as "99+". A count of 0 hides
+        // the badge.
         ChatBadgeText.Text = n > 99 ? "99+" : n.ToString();
     }
 
-    /// <summary>
+    /// <summary>Tıklanan öğe sohbet paneli dışında mı (o zaman ekrana odaklanılır)?</summary>
+    /// <remarks>
     /// Walks up the visual tree, and uses the logical parent for non-Visual nodes. Chat is checked
     /// before this because Chat is a descendant of the view.
-    /// </summary>
+    /// </remarks>
     private bool IsScreenSideClick(DependencyObject src)
     {
+        // Content elements such as text runs are not Visuals, so the walk falls back to the
+        // logical parent for them. Hitting the chat before this control means the click was inside
+        // the chat.
         for (var d = src; d is not null;
              d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
         {
@@ -814,7 +880,10 @@ public partial class RemoteView
             if (!_remoteCursors.TryGetValue(shape.Id, out var cursor))
             {
                 var handle = CursorFactory.Create(shape);
+                // If no cursor can be created from the shape, the current cursor is left
+                // unchanged.
                 if (handle is null) return;
+                // Şekil önbelleği sınırsız büyümesin
                 if (_remoteCursors.Count >= 256) _remoteCursors.Clear();
                 cursor = CursorInteropHelper.Create(handle);
                 _remoteCursors[shape.Id] = cursor;
@@ -825,6 +894,7 @@ public partial class RemoteView
 
     private void PopulateMonitors(MonitorList list)
     {
+        // Child 0 is the "Monitör:" label, so everything after it is removed and rebuilt.
         while (MonitorSwitcher.Children.Count > 1) MonitorSwitcher.Children.RemoveAt(MonitorSwitcher.Children.Count - 1);
         // Every child after the first (the label) was removed above. Tag holds the zero-based
         // index and the text shows it one-based. The switcher shows only with more than one
@@ -847,6 +917,7 @@ public partial class RemoteView
             button.Click += MonitorButton_Click;
             MonitorSwitcher.Children.Add(button);
         }
+        // The switcher is shown only when there is more than one monitor to choose from.
         MonitorSwitcher.Visibility = list.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -854,6 +925,8 @@ public partial class RemoteView
     {
         if (sender is Button { Tag: int index })
         {
+            // Failures from the session are swallowed. Focus still goes back to the screen so
+            // input keeps flowing.
             try { _session.SelectMonitor(index); } catch { }
         }
         Keyboard.Focus(this);
@@ -861,6 +934,7 @@ public partial class RemoteView
 
     private void Scale_Click(object sender, RoutedEventArgs e)
     {
+        // The two modes alternate on each click.
         _scale = _scale == RemoteViewScale.FitWindow ? RemoteViewScale.Actual : RemoteViewScale.FitWindow;
         ApplyScale();
         Keyboard.Focus(this);
@@ -873,6 +947,8 @@ public partial class RemoteView
             Screen.Stretch = Stretch.Uniform;
             // NaN clears any fixed size so Uniform fits the window. Actual mode uses Fill with an
             // explicit size instead.
+            // NaN clears the explicit size set by ApplyActualSize, so the image can stretch to the
+            // available space again.
             Screen.Width = double.NaN; Screen.Height = double.NaN;
             Scroller.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
             Scroller.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
@@ -881,6 +957,8 @@ public partial class RemoteView
         }
         else
         {
+            // Fill is used because the width and height are set explicitly to the image's own
+            // aspect ratio, so nothing is distorted.
             Screen.Stretch = Stretch.Fill;
             ApplyActualSize();
             Scroller.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
@@ -891,18 +969,25 @@ public partial class RemoteView
         UpdateQualityLabel();
     }
 
-    /// <summary>
+    /// <summary>Gerçek boyutta görüntüyü 1:1 piksel olarak boyutlandırır.</summary>
+    /// <remarks>
     /// Sizes the element in DIPs so each remote pixel lands on one physical pixel: 1920 pixels at
     /// 125% scaling gives 1536 DIPs.
-    /// </summary>
+    /// </remarks>
     private void ApplyActualSize()
     {
         if (_bitmap is null) return;
         var dpi = VisualTreeHelper.GetDpi(this);
+        // WPF sizes elements in device-independent units. Dividing by the DPI scale makes one
+        // image pixel fill one screen pixel. Example: 1920 px at 150% becomes 1280 units wide.
         Screen.Width = _bitmap.PixelWidth / dpi.DpiScaleX;
         Screen.Height = _bitmap.PixelHeight / dpi.DpiScaleY;
     }
 
+    /// <summary>
+    /// Görüntünün fiziksel piksel olarak hangi ölçekte gösterildiğini yazar:
+    /// gerçek boyutta %100, sığdırılınca küçültme yüzdesi.
+    /// </summary>
     private void UpdateQualityLabel()
     {
         if (_bitmap is null) { QualityLabel.Text = string.Empty; return; }
@@ -918,12 +1003,18 @@ public partial class RemoteView
         var availW = Scroller.ActualWidth * dpi.DpiScaleX;
         var availH = Scroller.ActualHeight * dpi.DpiScaleY;
         // Before the first layout the area is zero, so only the resolution is shown.
+        // Before the first layout pass ActualWidth and ActualHeight are 0, so only the resolution
+        // is shown.
         if (availW <= 0 || availH <= 0) { QualityLabel.Text = $"{wpix}×{hpix}"; return; }
+        // The fit ratio is capped at 1.0 because Stretch.Uniform is reported as 100% when the
+        // window is larger. Example: 1280×720 physical space for 1920×1080 gives 0.667, shown as
+        // "%67 (küçültülmüş)".
         var scale = Math.Min(1.0, Math.Min(availW / wpix, availH / hpix));
         var pct = (int)Math.Round(scale * 100);
         QualityLabel.Text = pct >= 100 ? $"{wpix}×{hpix} • %100" : $"{wpix}×{hpix} • %{pct} (küçültülmüş)";
     }
 
+    /// <summary>Karşı tarafın sürümünü gösterir; aynı yapım çalışmıyorsa belirgin uyarı.</summary>
     public void SetRemoteVersion(string? remote, string local)
     {
         Dispatcher.Invoke(() =>
@@ -942,8 +1033,11 @@ public partial class RemoteView
         });
     }
 
+    /// <summary>1.0.0+abc.def.ghi → 1.0.0+abc.def</summary>
     private static string Shorten(string version)
     {
+        // Examples: "1.0.0" returns "1.0.0". "1.0.0+abc" has a single hash part, so the full
+        // string is returned unchanged.
         // "1.2.3+a.b.c" becomes "1.2.3+a.b". Without '+', or with a single segment after it, the
         // text is returned as is.
         var parts = version.Split('+');
@@ -952,22 +1046,31 @@ public partial class RemoteView
         return commit.Length < 2 ? version : $"{parts[0]}+{commit[0]}.{commit[1]}";
     }
 
+    /// <summary>Bağlanma katmanındaki İptal düğmesine basılınca tetiklenir.</summary>
     public event Action? CancelRequested;
 
-    public void SetOverlay(string? text, bool busy = true)
+    /// <param name="text">Görüntülenecek metin; boşsa katman kapatılır.</param>
+    /// <param name="hide">Dönen gösterge — bağlanma sırasında açık; ilk kare katmanı kapatır.</param>
+    public void SetOverlay(string? text, bool hide = true)
         => Dispatcher.Invoke(() =>
         {
             // A null or empty text hides the overlay. The title and the cancel button are always
             // reset here. Focus returns to the view only if chat does not hold it.
             var show = !string.IsNullOrEmpty(text);
             OverlayText.Text = text ?? string.Empty;
+            // A plain message hides the title and the Cancel button that ShowConnecting may have
+            // shown earlier.
             OverlayTitle.Visibility = Visibility.Collapsed;
-            Spinner.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
+            Spinner.Visibility = hide ? Visibility.Visible : Visibility.Collapsed;
             OverlayCancel.Visibility = Visibility.Collapsed;
             OverlayLayer.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+            // Katman kapanınca klavye yeniden ekrana verilir
             if (!show && !Chat.IsKeyboardFocusWithin) { Keyboard.Focus(this); SetCapture(IsKeyboardFocusWithin); }
         });
 
+    /// <summary>
+    /// Bağlanma aşamasını gösterir: başlık + dönen gösterge + İptal.
+    /// </summary>
     public void ShowConnecting(string title, string message, Action onCancel)
         => Dispatcher.Invoke(() =>
         {
@@ -983,6 +1086,7 @@ public partial class RemoteView
     private void OverlayCancel_Click(object sender, RoutedEventArgs e)
     {
         // Runs the callback passed to ShowConnecting, then raises the public event.
+        // The per-connection callback runs first, then any listeners on the public event.
         _onCancel?.Invoke();
         CancelRequested?.Invoke();
     }
@@ -998,16 +1102,23 @@ public partial class RemoteView
         bool schedule;
         lock (_frameLock)
         {
+            // Kare ortak üç arabellekten birine kopyalanır; çizim bekliyorsa
+            // yalnız son kare tutulur
             var slot = TakeFreeBuffer(f.Bgra.Length);
             Buffer.BlockCopy(f.Bgra, 0, slot, 0, f.Bgra.Length);
             _pendingFrame = new CapturedFrame(f.Width, f.Height, slot);
-            schedule = !_renderScheduled;
+            // Only one RenderPending is queued at a time. Frames that arrive before it runs
+            // overwrite _pendingFrame, so a slow UI thread skips stale frames instead of piling up
+            // work.
+            schedule = !_renderScheduled; // çizim zaten sırada; son kare onunla alınır
             _renderScheduled = true;
         }
         if (schedule) Dispatcher.BeginInvoke(RenderPending);
     }
 
     /// <summary>
+    /// Ne çizilmekte olan ne de bekleyen karenin kullandığı bir arabellek
+    /// döndürür; boyutu uymuyorsa yeniden ayrılır.
     /// Hands out one of three reusable pixel buffers, never the one being drawn or the one still
     /// waiting to be drawn. If a slot's length differs from the incoming frame, for example after a
     /// resolution change, it is replaced with an array of the new size.
@@ -1018,13 +1129,19 @@ public partial class RemoteView
         for (var i = 0; i < _frameBuffers.Length; i++)
         {
             var buf = _frameBuffers[i];
+            // Skip the buffer being drawn and the one still waiting. Writing into either would
+            // change pixels that are being read or are about to be shown.
             if (!ReferenceEquals(buf, _rendering) && !ReferenceEquals(buf, pendingBuffer))
             {
+                // A size change, such as a different monitor or resolution, reallocates the slot.
+                // Buffers of the old size are replaced one by one as they are reused.
                 if (buf is null || buf.Length != size) buf = _frameBuffers[i] = new byte[size];
                 return buf;
             }
         }
-        return new byte[size];
+        // With three slots and at most two excluded, the loop always returns. This line only
+        // satisfies the compiler.
+        return new byte[size]; // erişilebilmesi gerekmez
     }
 
     /// <summary>
@@ -1040,19 +1157,27 @@ public partial class RemoteView
             frame = _pendingFrame;
             _pendingFrame = null;
             _renderScheduled = false;
+            // _rendering is set under the lock so that a concurrent OnFrame will not choose this
+            // buffer while WritePixels reads it.
             _rendering = frame?.Bgra;
         }
         if (frame is null) return;
         // _rendering is cleared even if drawing throws; otherwise that slot would stay excluded.
+        // Cleared in finally so the buffer goes back to the free set even if RenderFrame
+        // throws.
         try { RenderFrame(frame); }
         finally { lock (_frameLock) _rendering = null; }
     }
 
     private void RenderFrame(CapturedFrame f)
     {
+        // The first frame to arrive closes the connecting overlay. SetOverlay also hands keyboard
+        // focus back to the screen.
         if (OverlayLayer.Visibility == Visibility.Visible) SetOverlay(null);
         // The bitmap is rebuilt only when the size changes. At 96 DPI one bitmap pixel is one DIP,
         // and ApplyActualSize then corrects for the monitor's DPI.
+        // The bitmap is only recreated when the frame size changes. Screen.Source, the 1:1 sizing
+        // and the quality label all depend on the pixel size, so they are refreshed here too.
         if (_bitmap is null || _bitmap.PixelWidth != f.Width || _bitmap.PixelHeight != f.Height)
         {
             _bitmap = new WriteableBitmap(f.Width, f.Height, 96, 96, PixelFormats.Bgra32, null);
@@ -1066,6 +1191,9 @@ public partial class RemoteView
     }
 
     /// <summary>
+    /// Farenin ekran üzerindeki konumunu uzak ekran koordinatına çevirir.
+    /// Sığdırılınca görüntünün kenarlarındaki boşluk çıkarılır; gerçek boyutta
+    /// konum olduğu gibi kullanılır.
     /// Maps the pointer to image coordinates. In fit mode a uniformly scaled image is centred in
     /// the element, so the empty band is subtracted and the drawn size is returned. Example:
     /// element 1000×600 and image 1920×1080 give s = min(0.521, 0.556) = 0.521 and a drawn size of
@@ -1079,6 +1207,7 @@ public partial class RemoteView
         // With no bitmap yet or a zero layout size, the raw point and the element size pass
         // through unchanged.
         if (iw <= 0 || ih <= 0 || vw <= 0 || vh <= 0) return (p.X, p.Y, (int)vw, (int)vh);
+        // 1:1 piksel: görüntü tüm alanı kaplar
         if (_scale == RemoteViewScale.Actual) return (p.X, p.Y, (int)vw, (int)vh);
         var s = Math.Min(vw / iw, vh / ih);
         var dw = iw * s; var dh = ih * s;
@@ -1090,6 +1219,10 @@ public partial class RemoteView
         var (x, y, w, h) = Pos(e);
         Send(CoordinateMapper.MouseMove(x, y, w, h));
     }
+    /// <summary>
+    /// Düğmeye basılırken fareyi yakalar; sürükleme ekran dışında bırakılsa
+    /// da bırakma olayı gönderilir.
+    /// </summary>
     private void Screen_MouseDown(object sender, MouseButtonEventArgs e)
     {
         // Capturing the mouse makes a release outside the image still reach MouseUp, so the remote
@@ -1115,6 +1248,7 @@ public partial class RemoteView
     }
     private void Screen_MouseWheel(object sender, MouseWheelEventArgs e)
     {
+        // Only the wheel delta is sent, with no position. WPF reports 120 per notch.
         Send(new InputEvent { Type = InputEventType.MouseWheel, WheelDelta = e.Delta });
         // Marked handled so the ScrollViewer does not also scroll locally in actual-size mode.
         e.Handled = true;
@@ -1122,6 +1256,8 @@ public partial class RemoteView
 
     private void Send(InputEvent ev)
     {
+        // Errors from sending input are ignored, so a closed session does not throw from the UI
+        // event handlers.
         // Any send exception is swallowed, so one event is lost and the input handlers keep
         // running.
         try { _session.SendInput(ev); } catch { }
@@ -1132,12 +1268,15 @@ public partial class RemoteView
     private void OnDragOver(object sender, DragEventArgs e)
     {
         // A copy is allowed only for a file list while the session has a file channel.
+        // A drop is accepted only when there are files and the session supports file transfer. The
+        // hint follows the same rule.
         var ok = e.Data.GetDataPresent(DataFormats.FileDrop) && _session.Files is not null;
         e.Effects = ok ? DragDropEffects.Copy : DragDropEffects.None;
         DropHint.Visibility = ok ? Visibility.Visible : Visibility.Collapsed;
         e.Handled = true;
     }
 
+    /// <summary>Sürükleme pencereden çıkınca ipucunu kaldırır.</summary>
     protected override void OnDragLeave(DragEventArgs e)
     {
         DropHint.Visibility = Visibility.Collapsed;
@@ -1152,6 +1291,8 @@ public partial class RemoteView
 
         // Directories fail File.Exists and are dropped. If nothing is left, a notice shows for 2.5
         // seconds.
+        // Only existing files are kept, so folders in the drop are left out. If nothing remains,
+        // the folder notice is shown.
         var files = paths.Where(File.Exists).ToArray();
         if (files.Length == 0)
         {
@@ -1163,6 +1304,7 @@ public partial class RemoteView
         await SendFilesAsync(files);
     }
 
+    /// <summary>Sürüklenen dosyaları gönderirken işlem çubuğunu gösterir.</summary>
     public async Task SendFilesAsync(IReadOnlyList<string> files)
     {
         if (_session.Files is null) return;
@@ -1174,6 +1316,8 @@ public partial class RemoteView
             var name = System.IO.Path.GetFileName(files[i]);
             var label = files.Count > 1 ? $"({i + 1}/{files.Count}) {name}" : name;
             void OnProgress(RemoteDesktop.Core.Files.FileProgress p) => ShowTransfer($"Gönderiliyor: {label}", p.Ratio);
+            // A new handler is attached for each file so the progress label shows that file's
+            // number. It is removed in finally so handlers do not stack up across files.
             _session.Files.OutgoingProgress += OnProgress;
             try
             {
@@ -1183,6 +1327,7 @@ public partial class RemoteView
             catch (Exception ex)
             {
                 ShowTransfer($"Gönderilemedi: {name} — {ex.Message}", 0);
+                // The error stays visible for 3 seconds before the next file overwrites it.
                 await Task.Delay(3000);
             }
             finally
@@ -1190,6 +1335,7 @@ public partial class RemoteView
                 _session.Files.OutgoingProgress -= OnProgress;
             }
         }
+        // The bar stays visible for 1.5 s after the last file so the final status can be read.
         await Task.Delay(1500);
         HideTransfer();
     }

@@ -2,11 +2,18 @@ using System.Windows;
 
 namespace RemoteDesktop.App;
 
+/// <summary>Bir cihazın görünen adını düzenleme diyalogu.</summary>
 public partial class RenameDialog : Window
 {
+    /// <summary>
+    /// Trimmed on read, so a name with only surrounding spaces comes back shortened; the text box
+    /// itself is left untouched.
+    /// </summary>
     // Kullanıcının yazdığı ad — MainWindow dialog kapandıktan sonra okur.
     public string NewName => NameBox.Text.Trim();
 
+    /// <param name="currentName">Bugünkü görünen ad.</param>
+    /// <param name="deviceId">Cihaz kodu — başlığın altında bilgi olarak gösterilir.</param>
     public RenameDialog(string currentName, string deviceId)
     {
         InitializeComponent();
@@ -21,6 +28,10 @@ public partial class RenameDialog : Window
         };
     }
 
+    /// <summary>
+    /// Blank or whitespace-only input keeps the dialog open and returns focus to the box instead of
+    /// closing with an empty name.
+    /// </summary>
     private void Save_Click(object sender, RoutedEventArgs e)
     {
         // boş ad kabul edilmez — alanda odaklan

@@ -45,6 +45,8 @@ public partial class SettingsWindow : Window
         _serverBaseUrl = serverBaseUrl;
         _settings = store.LoadOrCreate();
         LoadProxy();
+        // Stored values with no matching radio button fall back to the first option, so the groups
+        // never start empty.
         Select(PasswordLengthGroup, _settings.SessionPasswordLength);
         Select(MaxSessionsGroup, _settings.MaxConcurrentSessions);
         AllowPrivacyCheck.IsChecked = _settings.AllowPrivacyMode;
@@ -142,6 +144,8 @@ public partial class SettingsWindow : Window
         focus?.Focus();
     }
 
+    // ---- Yardımcılar -----------------------------------------------------
+
     /// <summary>
     /// With no matching tag the first button is checked. A stored value outside the offered set,
     /// such as length 7, shows as 6 and is written as 6 on Save.
@@ -160,6 +164,8 @@ public partial class SettingsWindow : Window
 
     /// <summary>
     /// Returns the fallback when no button is checked or the checked tag is not a number.
+    /// Returns the fallback when nothing is checked or the checked Tag is not an integer, keeping
+    /// the stored value.
     /// </summary>
     private static int Read(Panel group, int fallback)
     {
@@ -229,6 +235,8 @@ public partial class SettingsWindow : Window
         AllowRestartError.Visibility = Visibility.Collapsed;
     }
 
+    // ---- Kaydet ----------------------------------------------------------
+
     private void Save_Click(object sender, RoutedEventArgs e)
     {
         // İki izin yeni açılıyorsa Kaydet de fiziksel girdiyi denetler; bayrak uzaktan
@@ -290,6 +298,7 @@ public partial class SettingsWindow : Window
                 : _settings.UpdateApplyMode,
         };
 
+        // Kalıcı şifre boşsa dokunma (mevcut kalır); doluysa doğrula ve sakla.
         // With both boxes empty the current persistent key is kept. Typing in either box puts both
         // through the strength and match checks.
         if (!string.IsNullOrEmpty(newPass) || !string.IsNullOrEmpty(confirm))
@@ -297,11 +306,15 @@ public partial class SettingsWindow : Window
             var strength = PasswordPolicy.Describe(PasswordPolicy.Check(newPass));
             if (strength is not null) { ShowError(strength); GoTo(NavSecurity, NewPasswordBox); return; }
             if (newPass != confirm) { ShowError("Şifreler eşleşmiyor."); GoTo(NavSecurity, ConfirmPasswordBox); return; }
+            // The key is derived with the existing AuthSalt, so the salt must stay unchanged for
+            // old and new keys to verify alike.
             var key = PasswordVerifier.DeriveKey(newPass, _settings.AuthSalt, 100000);
             // Şifre kurtarma modeli yok: kullanıcı yeni şifreyi görüp kaydetmiş sayılır.
             updated = updated with { PersistentPasswordKey = key, PersistentPasswordReviewed = true };
         }
 
+        // The store is written before DialogResult is set; a throwing Save leaves the window open
+        // and Saved unchanged.
         _store.Save(updated);
         Saved = updated;
         // Set before DialogResult closes the window, so OnClosing does not ask about unsaved
@@ -448,11 +461,15 @@ public partial class SettingsWindow : Window
             : "Pano başka bir uygulama tarafından kilitli; yeniden deneyin.";
     }
 
+    /// <summary>
+    /// Removal saves at once, independent of the Save button, and updates Saved so the caller sees
+    /// the change even if the window is then closed.
+    /// </summary>
     private void RemovePersistent_Click(object sender, RoutedEventArgs e)
     {
         if (!AppDialog.Confirm(this, "Kalıcı şifreyi kaldır",
             "Denetimsiz erişim kapatılacak. Bundan sonra bu makineye gelen her bağlantı için sizin onayınız istenecek.",
-            "Kaldır", destructive: true, cancelLabel: "Vazgeç")) return;
+            "Kaldır", destructive: true, cancelText: "Vazgeç")) return;
         // Written at once, apart from Save. Saved is set so the caller sees the removal even if
         // the window is then closed without saving. The form's other edits stay unsaved, and the
         // baseline is not retaken.
@@ -480,7 +497,10 @@ public partial class SettingsWindow : Window
 
     private void LockScreenToggle_Click(object sender, RoutedEventArgs e)
     {
+        // Installation state is re-read from the service list on click rather than trusted from
+        // what the window last displayed.
         bool installing = !LockScreenElevation.IsInstalled();
+        // Kurulum öncesi koşul — kalıcı şifre yoksa kilit ekranında şifre sorulamaz.
         // Reads the stored settings, not the form, so a password typed but not yet saved does not
         // count.
         if (installing && !_store.LoadOrCreate().HasPersistentPassword)
@@ -499,6 +519,8 @@ public partial class SettingsWindow : Window
         }
     }
 
+    // ---- Kapat -----------------------------------------------------------
+
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
 
     private void OnSessionEnding(object? sender, SessionEndingCancelEventArgs e) => _sessionEnding = true;
@@ -511,7 +533,7 @@ public partial class SettingsWindow : Window
         {
             if (!AppDialog.Confirm(this, "Kaydedilmemiş değişiklikler",
                     "Değişiklikler kaydedilmeden kapatılacak.", "Kapat", destructive: false,
-                    cancelLabel: "Geri dön"))
+                    cancelText: "Geri dön"))
             {
                 e.Cancel = true;
                 return;
@@ -540,6 +562,8 @@ public partial class SettingsWindow : Window
     /// alınır.</summary>
     private void Nav_Checked(object sender, RoutedEventArgs e)
     {
+        // Checked fires during InitializeComponent for the IsChecked radio button, before later named
+        // elements exist, hence the null guard.
         // NavGeneral is checked in XAML, so this runs during InitializeComponent before later
         // named elements are created.
         if (CatGeneral is null || CatSecurity is null || CatLock is null || CatPrivacy is null

@@ -7,7 +7,8 @@ namespace RemoteDesktop.Stubs.SignalingServer;
 
 /// <summary>Builds the stand-in server. Settings (appsettings, environment or --Key=value):
 /// <c>Urls</c> (default http://127.0.0.1:5199), <c>DataDir</c> (where registrations are kept,
-/// default ./signaling-data) and <c>LatestVersion</c> (what /api/version/latest reports).</summary>
+/// default ./signaling-data), <c>LatestVersion</c> (what /api/version/latest reports) and
+/// <c>UpdatesDir</c> (update files, default {DataDir}/updates; see <see cref="UpdateFiles"/>).</summary>
 public static class SignalingServerApp
 {
     public const string DefaultUrl = "http://127.0.0.1:5199";
@@ -19,6 +20,8 @@ public static class SignalingServerApp
         var dataDir = builder.Configuration["DataDir"] ?? Path.Combine(Environment.CurrentDirectory, "signaling-data");
         builder.Services.AddSingleton(new DeviceRegistry(dataDir));
         builder.Services.AddSingleton<SessionRouter>();
+        builder.Services.AddSingleton<UdpRelay>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<UdpRelay>());
         builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = 4 * 1024 * 1024)
             .AddMessagePackProtocol(o => o.SerializerOptions = MessagePackSerializerOptions.Standard
                 .WithResolver(ContractlessStandardResolver.Instance)
@@ -33,6 +36,7 @@ public static class SignalingServerApp
         });
         var latest = builder.Configuration["LatestVersion"] ?? "0.0.0";
         app.MapGet("/api/version/latest", () => Results.Ok(new { version = latest, downloadUrl = "" }));
+        app.MapUpdateFiles(builder.Configuration["UpdatesDir"] ?? Path.Combine(dataDir, "updates"));
         return app;
     }
 }

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using RemoteDesktop.Core.Identity;
 using RemoteDesktop.SignalR;
 using RemoteDesktop.Stubs.SignalingServer;
@@ -14,6 +15,10 @@ public sealed class SignalingServerFixture : IAsyncLifetime
 
     public string BaseUrl { get; private set; } = "";
     public string HubUrl => BaseUrl + "/hub/signaling";
+    /// <summary>The stand-in's update folder (its default, {DataDir}/updates); files put under {tag}/ are served.</summary>
+    public string UpdatesDir => Path.Combine(_dataDir, "updates");
+    /// <summary>The stand-in's UDP relay port (a free one, as the HTTP port is).</summary>
+    public int UdpRelayPort => _app!.Services.GetRequiredService<UdpRelay>().Port;
 
     public async Task InitializeAsync()
     {

@@ -14,7 +14,7 @@ public static class MicEchoNotice
     /// null, hides it.
     /// </summary>
     public static Action Decide(EchoCancellationState? state, bool alreadyShownThisSession)
-        => state == EchoCancellationState.NotApplied
+        => state == EchoCancellationState.Unavailable
             ? (alreadyShownThisSession ? Action.None : Action.Show)
             : Action.Hide;
 }

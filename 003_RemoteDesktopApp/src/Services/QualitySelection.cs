@@ -39,7 +39,7 @@ public static class QualitySelection
     public static int MbitToKBps(int mbit) => mbit <= 0 ? 0 : (int)Math.Round(mbit * 1_000_000 / 8.0 / 1024);
 
     /// <summary>Seçim indekslerinden kalite ayarı oluşturur; aralık dışı indeksler ilk seçeneğe düşer.</summary>
-    public static QualityPrefs ToPrefs(int presetIndex, int fpsIndex, int bandwidthIndex, bool lossless) => new(
+    public static QualityPrefs ToPrefs(int presetIndex, int fpsIndex, int bandwidthIndex, bool lossless) => new QualityPrefs(
         Presets[Clamp(presetIndex, Presets.Length)],
         FpsOptions[Clamp(fpsIndex, FpsOptions.Length)],
         MbitToKBps(BandwidthMbit[Clamp(bandwidthIndex, BandwidthMbit.Length)]),

@@ -9,12 +9,18 @@ namespace RemoteDesktop.App.Services;
 /// Bildirim alanı simgesi: pencere küçültülünce gizlenir ve bu simge gösterilir; çift tıklama ya da baloncuğa tıklama
 /// pencereyi geri getirir. Menü: göster, sohbet, mikrofon aç/kapat, uzak sesi kıs/aç, çıkış. İlk küçültmede bir kez
 /// bilgi baloncuğu gösterilir.
+/// Sistem tepsisi simgesi. Pencere simge durumuna küçültülünce gizlenir ve
+/// simge gösterilir; uygulama arka planda çalışmayı sürdürür.
 /// </summary>
 public sealed class TrayIcon : IDisposable
 {
     private readonly NotifyIcon _icon;
     private readonly Window _window;
     private readonly string _appName;
+    /// <summary>
+    /// Ensures the balloon tip appears only the first time the window is sent to the tray in this
+    /// process.
+    /// </summary>
     private bool _informedOnce;
     private readonly ToolStripMenuItem _micItem;
     private readonly ToolStripMenuItem _muteItem;
@@ -87,6 +93,8 @@ public sealed class TrayIcon : IDisposable
         _micSeparator = new ToolStripSeparator();
         _micSeparator.Visible = false;
         menu.Items.Add(_micSeparator);
+        // Exit closes the window instead of ending the process directly, so the window's normal
+        // close handling runs.
         menu.Items.Add("Çıkış", null, (_, _) => _window.Close());
 
         // Hidden at start; it appears only after the window is minimized.
@@ -104,8 +112,12 @@ public sealed class TrayIcon : IDisposable
         _window.StateChanged += OnStateChanged;
     }
 
+    /// <summary>
+    /// Any failure while extracting the icon falls back to the standard system application icon.
+    /// </summary>
     private static Icon ExtractAppIcon()
     {
+        // Simge çalışan .exe dosyasından alınır; ayrı bir kaynak dosyası gerekmez.
         try
         {
             var exe = Environment.ProcessPath;
@@ -116,10 +128,14 @@ public sealed class TrayIcon : IDisposable
             }
         }
         catch (Exception ex) { System.Diagnostics.Debug.WriteLine("TrayIcon.ExtractAppIcon: " + ex.Message); } // varsayılan simge kullanılır.
+        // geçersiz durumda standart uygulama simgesine dön
         // Used when there is no process path, no associated icon, or extraction throws.
         return SystemIcons.Application;
     }
 
+    /// <summary>
+    /// Only minimizing hides the window; restoring or maximizing leaves the tray icon as it is.
+    /// </summary>
     private void OnStateChanged(object? sender, EventArgs e)
     {
         // Only minimizing hides the window. Restore sets Normal, so its own state change passes
@@ -157,6 +173,10 @@ public sealed class TrayIcon : IDisposable
         return Icon.FromHandle(bmp.GetHicon());
     }
 
+    /// <summary>
+    /// Show must come before setting Normal state, because a hidden window stays minimized
+    /// otherwise; Activate brings it to the front.
+    /// </summary>
     private void Restore()
     {
         // The window is shown before leaving the minimized state, and the tray icon is hidden
@@ -167,6 +187,9 @@ public sealed class TrayIcon : IDisposable
         _icon.Visible = false;
     }
 
+    /// <summary>
+    /// Unsubscribing first stops a later state change from using the disposed icon.
+    /// </summary>
     public void Dispose()
     {
         // Unsubscribes first so later state changes cannot touch the disposed icon.

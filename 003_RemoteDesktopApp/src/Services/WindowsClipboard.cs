@@ -6,7 +6,13 @@ namespace RemoteDesktop.App.Services;
 /// <summary>
 /// Panoyu zamanlayıcıyla yoklayarak yerel kopyalamaları bildirir ve uzak taraftan gelen metni panoya yazar. Metnin
 /// iletilip iletilmeyeceğine <see cref="ClipboardSyncGate"/> karar verir; dosya kopyaları ayrıca bildirilir.
+/// Windows panosu ile oturum üzerinden eşitleme arasındaki köprü.
+/// Metin ve kopyalanan dosya listeleri izlenir.
 /// </summary>
+/// <remarks>
+/// Panoda program dışı değişiklik bildiren bir olay yok. Bu yüzden pano varsayılan
+/// olarak 250 ms'de bir okunuyor ve son görülenle karşılaştırılıyor.
+/// </remarks>
 public sealed class WindowsClipboard : IClipboard, IDisposable
 {
     /// <summary>
@@ -23,6 +29,10 @@ public sealed class WindowsClipboard : IClipboard, IDisposable
         get => _gate.LastSeen;
         set => _gate.LastSeen = value;
     }
+    /// <summary>
+    /// Paths joined with '|' form the comparison key; a null value means the last poll had no file
+    /// list.
+    /// </summary>
     private string? _lastSeenFiles;
 
     /// <summary>Panoya bir metin yazıldı ve <see cref="ClipboardSyncGate"/> onu iletmeyi uygun gördü. İzlemeden
@@ -30,6 +40,9 @@ public sealed class WindowsClipboard : IClipboard, IDisposable
     public event Action<string>? TextCopied;
 
     /// <summary>Panoya en az bir dosya kopyalandı. Aynı dosya listesi art arda bildirilmez.</summary>
+    /// <remarks>
+    /// Panodaki dosya listesi (kopyalama niyeti — bkz. IClipboard.FilesCopied).
+    /// </remarks>
     public event Action<IReadOnlyList<string>>? FilesCopied;
 
     /// <summary>
@@ -37,6 +50,8 @@ public sealed class WindowsClipboard : IClipboard, IDisposable
     /// </summary>
     public WindowsClipboard(TimeSpan? pollInterval = null)
     {
+        // Background priority lets the polling wait behind input and rendering work on the
+        // dispatcher.
         _timer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
         {
             Interval = pollInterval ?? TimeSpan.FromMilliseconds(250),
@@ -47,12 +62,17 @@ public sealed class WindowsClipboard : IClipboard, IDisposable
     public void Start()
     {
         // Content already on the clipboard at start is taken as seen and is never forwarded.
+        // Bağlantı kurulurken panoda ne varsa onu eski saymak gerek — aksi halde
+        // karşı taraf bağlanır bağlanmaz bizim panomuz gidiyordu.
         _lastSeen = TryReadText();
         _timer.Start();
     }
 
     private void Poll()
     {
+        // Dosya listesi metinden önce denetlenir — dosya kopyalanınca pano aynı
+        // anda hem dosya listesini hem de karakter hâlini tutar; sırayı ters
+        // çevirmek, dosya kopyalandı olayını metin olarak bildirtecekti.
         var files = TryReadFiles();
         if (files is not null)
         {
@@ -65,7 +85,7 @@ public sealed class WindowsClipboard : IClipboard, IDisposable
                 _lastSeenFiles = key;
                 // Recording the text means any text that comes with the files is not forwarded on
                 // a later poll.
-                _lastSeen = TryReadText();
+                _lastSeen = TryReadText();  // dosya metni (yolu) ayrı yayımlanmasın
                 FilesCopied?.Invoke(files);
             }
             return;
@@ -81,10 +101,16 @@ public sealed class WindowsClipboard : IClipboard, IDisposable
         TextCopied?.Invoke(text);
     }
 
+    /// <summary>
+    /// Panoda dosya listesi varsa tam listesi, yoksa null (bkz. IClipboard.FilesCopied —
+    /// yol listesi metin gibi geçirilemez).
+    /// </summary>
     private static IReadOnlyList<string>? TryReadFiles()
     {
         try
         {
+            // Clipboard access must happen on the STA UI thread; with no running Application the
+            // result is null.
             // With no Application the result is null, which is treated as no files.
             return Application.Current?.Dispatcher.Invoke(() =>
             {
@@ -107,12 +133,16 @@ public sealed class WindowsClipboard : IClipboard, IDisposable
     public void SetText(string text)
     {
         // Empty text and the last seen text are skipped, so echoes do not loop.
+        // Text equal to the last seen value is not written back, which stops echo loops between
+        // the two sides.
         if (string.IsNullOrEmpty(text) || text == _lastSeen) return;
         // Set before writing, so the next poll does not forward it even if the write fails.
+        // Önce bunu yazıyoruz — yoksa Poll bizim yazdığımızı yeni bir kopya sanıp
+        // geri yolluyordu.
         _lastSeen = text;
         Application.Current?.Dispatcher.Invoke(() =>
         {
-            try { Clipboard.SetText(text); } catch (Exception ex) { System.Diagnostics.Debug.WriteLine("WindowsClipboard.SetText: " + ex.Message); }
+            try { Clipboard.SetText(text); } catch (Exception ex) { System.Diagnostics.Debug.WriteLine("WindowsClipboard.SetText: " + ex.Message); } /* pano başka süreç tarafından kilitliydi — sonrakine bırak */
         });
     }
 
@@ -136,6 +166,8 @@ public sealed class WindowsClipboard : IClipboard, IDisposable
 
     private static string? TryReadText()
     {
+        // Pano başka bir süreççe kilitliyken ContainsText/GetText istisna fırlatır
+        // — bunu sessizce yutmak gerekiyor, çökertmesi oturumu da düşürürdü.
         try
         {
             return Application.Current?.Dispatcher.Invoke(() => Clipboard.ContainsText() ? Clipboard.GetText() : null);

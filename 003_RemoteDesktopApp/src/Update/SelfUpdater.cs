@@ -67,7 +67,7 @@ internal sealed class SelfUpdater(
             // An out-of-range channel value in settings is treated as Stable.
             var channel = Enum.IsDefined(s.UpdateChannel) ? s.UpdateChannel : UpdateChannel.Stable;
 
-            bool installer = channel != UpdateChannel.MicrosoftStore;
+            bool installer = channel != UpdateChannel.Off;
             // Short-circuits, so the disk probe runs only for an unpackaged, non-elevated process
             // on an installer channel.
             bool writable = installer && !isPackaged && !isElevated && ExeFolderWritable();

@@ -60,9 +60,9 @@ public sealed class OpusAudioPlayer : IAudioPlayer
         // Overflow beyond 200 ms discards incoming samples instead of throwing, and ReadFully
         // returns silence on underrun so the device keeps playing.
         var provider = new BufferedWaveProvider(
-            new WaveFormat(OpusFrameCodec.SampleRate, 16, OpusFrameCodec.Channels),
-            TimeSpan.FromMilliseconds(200))
+            new WaveFormat(OpusFrameCodec.SampleRate, 16, OpusFrameCodec.Channels))
         {
+            BufferDuration = TimeSpan.FromMilliseconds(200),
             DiscardOnBufferOverflow = true,
             ReadFully = true
         };
@@ -72,9 +72,9 @@ public sealed class OpusAudioPlayer : IAudioPlayer
     internal static BufferedWaveProvider CreateVoiceBuffer()
     {
         var provider = new BufferedWaveProvider(
-            new WaveFormat(OpusFrameCodec.SampleRate, 16, 1),
-            TimeSpan.FromMilliseconds(160))
+            new WaveFormat(OpusFrameCodec.SampleRate, 16, 1))
         {
+            BufferDuration = TimeSpan.FromMilliseconds(160),
             DiscardOnBufferOverflow = true,
             ReadFully = true
         };

@@ -7,10 +7,16 @@ using Vortice.DXGI;
 namespace RemoteDesktop.Windows.Capture;
 
 /// <summary>DXGI Desktop Duplication ile yüksek FPS ekran yakalama (GDI'den çok daha hızlı).</summary>
+/// <remarks>
+/// DXGI Desktop Duplication ile donanım hızlandırmalı, düşük-gecikmeli ekran yakalama.
+/// Her kare bir staging dokusu üzerinden CPU belleğine kopyalanır.
+/// </remarks>
 public sealed class DxgiDuplicationCapturer : IScreenCapturer
 {
     /// <summary>
     /// These are HRESULT codes compared against AcquireNextFrame's result, not exceptions.
+    /// These HRESULTs are above int.MaxValue, so unchecked casts are needed to compare them with
+    /// r.Code.
     /// </summary>
     private const int DXGI_ERROR_WAIT_TIMEOUT = unchecked((int)0x887A0027);
     private const int DXGI_ERROR_ACCESS_LOST = unchecked((int)0x887A0026);
@@ -24,6 +30,10 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
     /// Two slots let the pipeline map one frame while the next copy is pending.
     /// </summary>
     private readonly ID3D11Texture2D?[] _staging = new ID3D11Texture2D?[2];
+    /// <summary>
+    /// Serializes frame capture, monitor switching and disposal, which all replace or use the same
+    /// COM objects.
+    /// </summary>
     private readonly object _gate = new();
 
     private readonly DxgiFramePipeline _pipeline;
@@ -33,6 +43,10 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
     public int ScreenWidth { get; private set; }
     public int ScreenHeight { get; private set; }
 
+    /// <summary>
+    /// Yakalayıcıyı kurar; kurulamazsa nedenini <paramref name="failure"/> ile döndürür
+    /// (ör. uzak oturumlarda Desktop Duplication kurulamayabilir).
+    /// </summary>
     public static DxgiDuplicationCapturer? TryCreate(out string? failure)
     {
         DxgiDuplicationCapturer? capturer = null;
@@ -84,6 +98,10 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
         / global::System.Diagnostics.Stopwatch.Frequency;
 
     /// <summary>Monitör sayısı (en az 1).</summary>
+    /// <remarks>
+    /// The count is never below 1, which matches the single descriptor GetMonitors returns for an
+    /// empty list.
+    /// </remarks>
     public int MonitorCount => Math.Max(1, _monitors.Count);
 
     private IReadOnlyList<MonitorInfo> _monitors;
@@ -106,6 +124,7 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
 
     /// <summary>
     /// Verilen monitörü yakalar (X konumuyla eşleştirilir). Başarısızsa mevcut duplication korunur.
+    /// Hedef monitöre geçer; yeni hat kurulamazsa mevcut yakalama olduğu gibi kalır.
     /// </summary>
     public void SelectMonitor(int index)
     {
@@ -122,6 +141,9 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
             {
                 // The new device and duplication are built before anything is torn down. If
                 // building fails, the current capture stays untouched.
+                // The new pipeline is built before anything is disposed, so a failed build returns
+                // above and leaves the current capture untouched. Reversing this order would leave the
+                // capturer with nothing to capture from.
                 b = BuildForTarget(info.X, info.Y);
             }
             catch { return; }
@@ -130,6 +152,8 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
             // screen, then the frames the pipeline still holds, and only then output, context and
             // device.
             DisposeDuplication();
+            // Nulling the staging texture makes EnsureStaging create a new one at the new
+            // monitor's size on the next frame.
             DisposeStaging();
             _pipeline.Restart(); // bekleyen kareler eski doku boyutundaydı
             _output?.Dispose();
@@ -147,11 +171,16 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
     }
 
     /// <summary>Konuma denk gelen (origin = (x,y)) DXGI çıkışından cihaz+duplication kurar.</summary>
+    /// <remarks>
+    /// Hedef çıkışı bulur; D3D11 adaptöre duplication aktarımı bazı GPU/sürücü/çıkış
+    /// ikilileri için DXGI_ERROR_UNSUPPORTED verir — adaptörler sırayla denenir.
+    /// </remarks>
     private static Built BuildForTarget(int x, int y)
     {
         using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
         // Origin'i eşleşen her çıkış aday olur; ilk çoğaltabilen kullanılır.
         var targets = new List<(IDXGIAdapter1 Adapter, IDXGIOutput Output, string Name)>();
+        // EnumAdapters1 fails once the index passes the last adapter, and that ends the loop.
         for (uint a = 0; factory.EnumAdapters1(a, out var adapter).Success; a++)
         {
             bool keep = false;
@@ -171,6 +200,7 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
                 }
             }
             // An adapter that owns a matching output stays alive until the finally block below.
+            // Eşleşmeyen adaptör hemen bırakılır.
             if (!keep) adapter.Dispose();
         }
         if (targets.Count == 0)
@@ -187,6 +217,8 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
                 IDXGIOutputDuplication? duplication = null;
                 try
                 {
+                    // When an explicit adapter is passed, D3D11CreateDevice requires
+                    // DriverType.Unknown.
                     D3D11.D3D11CreateDevice(
                         adapter,
                         DriverType.Unknown,
@@ -195,10 +227,13 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
                         out device,
                         out context).CheckError();
                     output1 = output.QueryInterface<IDXGIOutput1>();
+                    // Desktop duplication-only attempt: do NOT request FP16 formats.
+                    // Retain DuplicateOutput as the fallback for GPUs/drivers lacking IDXGIOutput5.
                     duplication = Duplicate(output1, device!);
                     var dd = duplication.Description;
                     // Only unrotated modes are accepted, because rows are copied as Width x Height
                     // in desktop orientation.
+                    // Throwing here moves on to the next adapter.
                     if (dd.Rotation is not (ModeRotation.Identity or ModeRotation.Unspecified))
                         throw new NotSupportedException($"döndürülmüş ekran: {dd.Rotation}");
                     return new Built(
@@ -208,6 +243,7 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
                 catch (Exception ex)
                 {
                     // Line breaks are flattened so that the joined error list stays on one line.
+                    // Hatayı satır sonlarından arındırarak biriktir.
                     dupErrors.Add($"[{name}] {ex.GetType().Name}: {ex.Message.Replace('\r', ' ').Replace('\n', ' ').Trim()}");
                     duplication?.Dispose();
                     output1?.Dispose();
@@ -221,6 +257,7 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
         {
             // The enumerated output and adapter references are released even on success. Built
             // holds its own IDXGIOutput1 obtained by QueryInterface.
+            // Aday adaptör ve çıkışları temizle; başarılı yol kendi IDXGIOutput1 referansını tutar.
             foreach (var (adapter, output, _) in targets)
             {
                 output.Dispose();
@@ -228,6 +265,8 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
             }
         }
 
+        // This is reached only when every candidate adapter failed. The message lists each
+        // adapter's error.
         throw new NotSupportedException("DXGI: hiçbir adaptör çoğaltamadı → " + string.Join(" || ", dupErrors));
     }
 
@@ -247,13 +286,14 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
             // Duplication is null only after a fatal capture. Rebuilding can fail again, for
             // example while the desktop is switching, and then the call yields no frame.
             if (_duplication is null && !TryRecreateDuplication())
-                return null;
+                return null; // erişimi kaybetmiş; henüz yeniden kurulmadı
 
             var result = _pipeline.Capture(timeoutMs, out bool fatal);
             // After a fatal result the duplication is dropped, and the next call rebuilds it
             // through TryRecreateDuplication.
             if (fatal) DisposeDuplication();
             if (result is null) return null;
+            // Genişlik/yükseklik her zaman geçerli ekranın tam boyutudur.
             return new CapturedFrame(ScreenWidth, ScreenHeight, result.Bgra, result.Dirty, result.Moves);
         }
     }
@@ -266,6 +306,7 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
         var hr = _duplication!.AcquireNextFrame(timeoutMs, out var info, out IDXGIResource? resource);
         long now = Environment.TickCount64;
         // Pointer diagnostics are logged at most once per second.
+        // Diag: imleç durumunu saniyede en fazla bir kez logla.
         if (now - _cursorDiagLast >= 1000)
         {
             _cursorDiagLast = now;
@@ -273,8 +314,12 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
                 + $"pos=({info.PointerPosition.Position.X},{info.PointerPosition.Position.Y}) "
                 + $"lastMouseUpd={info.LastMouseUpdateTime}");
         }
+        // A timeout acquires no frame, so there is nothing to release here.
+        // Statik ekran: yeni kare yok.
         if (hr.Code == DXGI_ERROR_WAIT_TIMEOUT)
             return new DxgiFramePipeline.Acquired(DxgiFramePipeline.AcquireStatus.Timeout, null, null);
+        // The duplication is dropped after access is lost, and the next TryCaptureFrame call
+        // rebuilds it on the same device and output.
         if (hr.Code == DXGI_ERROR_ACCESS_LOST)
             return new DxgiFramePipeline.Acquired(DxgiFramePipeline.AcquireStatus.AccessLost, null, null);
         if (hr.Failure)
@@ -322,10 +367,15 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
     {
         try { _acquired?.Dispose(); } catch (Exception) { }
         _acquired = null;
+        // ReleaseFrame runs on every path after a successful acquire, including failed
+        // copies. Otherwise the next AcquireNextFrame cannot get a new frame.
         try { _duplication?.ReleaseFrame(); } catch (Exception) { }
     }
 
     /// <summary>Move + dirty alanlarını okur.</summary>
+    /// <remarks>
+    /// Kare başına hasar: DXGI'nın bildirdiği taşıma (move) ve kirli (dirty) dikdörtgenler.
+    /// </remarks>
     private (IReadOnlyList<ScreenMove> Moves, IReadOnlyList<ScreenRect> Dirty) ReadDamage(OutduplFrameInfo info)
     {
         int total = (int)info.TotalMetadataBufferSize;
@@ -335,6 +385,8 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
         // The move buffer has one element more than total divided by the record size, so it is
         // never smaller than the whole metadata buffer. For example, 24-byte records and total 100
         // give 5 elements (120 bytes).
+        // The metadata buffer holds both move and dirty rects, so its total size is an upper bound
+        // for the move rects.
         int rectSize = System.Runtime.InteropServices.Marshal.SizeOf<OutduplMoveRect>();
         var moveRects = new OutduplMoveRect[total / rectSize + 1];
         uint moveBytes;
@@ -343,6 +395,8 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
 
         // Move records take the front of the metadata and dirty records take what is left. If
         // there are no move bytes, all of it is dirty data.
+        // The dirty rects get whatever metadata the move rects did not use. For example, 100 - 24
+        // = 76 bytes gives 76/16+1 = 5 RawRect slots of 16 bytes each.
         int remaining = total - (int)moveBytes;
         // Math.Max keeps the array non-empty even when nothing remains.
         var dirtyRects = new Vortice.RawRect[Math.Max(1, remaining / DirtyRectRecordSize + 1)];
@@ -351,6 +405,7 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
         if (remaining > 0 && _duplication.GetFrameDirtyRects((uint)remaining, dirtyRects, out dirtyBytes).Failure)
             dirtyBytes = 0;
 
+        // The count comes from the bytes actually written, not from the buffer length.
         int moveCount = (int)((uint)moveBytes / (uint)rectSize);
         var moves = new ScreenMove[moveCount];
         for (int i = 0; i < moveCount; i++)
@@ -376,6 +431,8 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
     /// <summary>Haritalanan dokunun satır boşluksuz BGRA kopyası; Map bekleme süresiyle.</summary>
     private unsafe DxgiFramePipeline.Mapped MapSlot(int slot)
     {
+        // Kırpma yok: tam ScreenWidth*ScreenHeight piksellik, hedef monitör-yerel ofsetli (0,0)
+        // görüntüsü alınıyor.
         var staging = _staging[slot]!;
         var sw = global::System.Diagnostics.Stopwatch.StartNew();
         // Map blocks until the GPU copy queued by CopyToSlot has finished, so waitMs measures that
@@ -387,6 +444,9 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
             // The copy is tightly packed, with no row padding. For example, 1920x1080 gives 7680
             // bytes per row and 8,294,400 bytes in all, while the mapped RowPitch may be wider
             // than 7680.
+            // The output rows are tightly packed. The mapped RowPitch can be larger than Width*4,
+            // so rows are copied one at a time. For example, at 1920 wide each row is 7680 bytes,
+            // read from every RowPitch offset.
             var pixels = new byte[ScreenWidth * ScreenHeight * 4];
             byte* src = (byte*)map.DataPointer;
             int rowBytes = ScreenWidth * 4;
@@ -406,6 +466,7 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
     }
 
     /// <summary>Pending slot staging texture (lazily created).</summary>
+    /// <remarks>The staging texture is created once per screen size and reused for every frame.</remarks>
     private ID3D11Texture2D EnsureStaging(int slot)
     {
         var tex = _staging[slot];
@@ -455,12 +516,15 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
             _pipeline.Restart(); // çözünürlük değişmiş olabilir
             return true;
         }
+        // On failure _duplication stays null, so every later capture call tries again.
         catch (Exception) { d?.Dispose(); return false; }
     }
 
     /// <summary>
     /// Önce IDXGIOutput5.DuplicateOutput1 ile açıkça B8G8R8A8 istenir; desteklenmezse
     /// IDXGIOutput1.DuplicateOutput'a düşülür.
+    /// Masaüstü çoğaltma: mümkünse BGRA biçimiyle IDXGIOutput5 yolu,
+    /// olmazsa eski DuplicateOutput yolu.
     /// </summary>
     private static IDXGIOutputDuplication Duplicate(IDXGIOutput1 output, ID3D11Device device)
     {
@@ -469,16 +533,20 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
             using var o5 = output.QueryInterface<IDXGIOutput5>();
             // BGRA is requested explicitly to match the staging format. If IDXGIOutput5 or this
             // call fails, the plain DuplicateOutput path is used.
+            // Only BGRA is requested, which matches the B8G8R8A8 staging texture that CopyResource
+            // copies into.
             return o5.DuplicateOutput1(device, 0u, new[] { Format.B8G8R8A8_UNorm });
         }
         catch
         {
+            // This path is taken when IDXGIOutput5 is not available or DuplicateOutput1 throws.
             return output.DuplicateOutput(device);
         }
     }
 
     private void DisposeDuplication()
     {
+        // Exceptions from Dispose are ignored so that the field is always cleared.
         try { _duplication?.Dispose(); } catch (Exception) { }
         _duplication = null;
     }

@@ -113,6 +113,8 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
             {
                 // The out pointer holds a reference owned here; it is released once the WinRT
                 // wrapper exists.
+                // FromAbi takes its own reference, so the one returned by the native call is
+                // released here whatever happens.
                 Marshal.Release(winrtPtr);
             }
         }
@@ -124,6 +126,8 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
     /// <summary>
     /// Never reports fewer than one monitor, so the running capture is still selectable when
     /// enumeration finds nothing.
+    /// Never less than one, matching GetMonitors, which reports one monitor of the current size
+    /// when enumeration found none.
     /// </summary>
     public int MonitorCount => Math.Max(1, _monitors.Count);
 
@@ -155,6 +159,8 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
         {
             // Re-enumerated on every call so the index refers to the current layout; an
             // out-of-range index or the current one keeps the running session.
+            // The monitor list is read again before the index is checked, so a monitor unplugged
+            // since the last call is rejected rather than used.
             _monitors = MonitorEnumerator.All();
             if (index < 0 || index >= _monitors.Count || index == _current)
                 return;
@@ -170,22 +176,30 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
         var item = CreateItemForMonitor(MonitorHandle(index));
         // Two buffers at the item's size; free-threaded so FrameArrived fires on a worker thread
         // without a dispatcher.
+        // Two buffers in a free-threaded pool: FrameArrived fires on a worker thread and only sets
+        // the event, while frames are pulled under _gate.
         var framePool = WgcWpf.CreateFreeThreaded(_winrtDevice, DxPixelFormat.B8G8R8A8UIntNormalized, 2, item.Size);
         framePool.FrameArrived += (_, _) => _frameArrived.Set();
         var session = framePool.CreateCaptureSession(item);
         // Failure to set the property is ignored so capture still starts, with the cursor
         // included.
+        // Some Windows builds lack this property; on them capture runs with the default cursor
+        // setting.
         try { session.IsCursorCaptureEnabled = false; } catch (Exception) { }
         session.StartCapture();
 
         // Old objects go only after the new session runs; staging textures are rebuilt at the new
         // size and any pending frame from the old monitor is dropped.
+        // The old session, pool and stagings are dropped only after the new session has started,
+        // so if creating it throws, the old capture keeps working.
         _session?.Dispose();
         _framePool?.Dispose();
         _stagingA?.Dispose();
         _stagingA = null;
         _stagingB?.Dispose();
         _stagingB = null;
+        // Stagings are rebuilt at the new monitor size on the next frame, and a pending frame of
+        // the old size is discarded.
         _hasReady = false;
         _item = item;
         _framePool = framePool;
@@ -196,6 +210,10 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
         _current = index >= 0 && index < _monitors.Count ? index : 0;
     }
 
+    /// <summary>
+    /// The handle is resolved from the centre point of the stored rectangle; an index out of range
+    /// falls back to the primary monitor.
+    /// </summary>
     private nint MonitorHandle(int index)
     {
         if (index >= 0 && index < _monitors.Count)
@@ -216,6 +234,8 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
     /// <summary>
     /// Multiplies before dividing to keep sub-millisecond precision: at 10,000,000 ticks per
     /// second, 25,000 ticks give 2,500 µs.
+    /// Converts Stopwatch ticks to microseconds; the multiply comes first so short intervals do not
+    /// round down to zero.
     /// </summary>
     private static long Micros(long from) =>
         ((Stopwatch.GetTimestamp() - from) * 1_000_000) / Stopwatch.Frequency;
@@ -236,6 +256,8 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
             {
                 // Reset before polling, so a signal raised after TryGetNextFrame returns null
                 // still wakes the wait below; resetting afterwards could lose it.
+                // Reset comes before polling the pool, so a frame that lands after the poll still
+                // sets the event and ends the wait at once.
                 _frameArrived.Reset();
                 using (var frame = _framePool.TryGetNextFrame())
                 {
@@ -250,6 +272,8 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
                 // Recomputed each pass so all waits together stay within timeoutMs; a timeout of 0
                 // polls once.
                 int remaining = (int)(deadline - Environment.TickCount64);
+                // When time runs out, the frame still held in the ready staging is handed back
+                // instead of nothing; null only if no frame is pending.
                 if (remaining <= 0)
                     return FlushPending();
 
@@ -277,10 +301,14 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
         // mapped; mapping the texture just written would stall until the GPU copy finished.
         _context.CopyResource(_writeIsA ? _stagingA! : _stagingB!, source);
 
+        // Each call returns the frame copied on the previous call, not this one, so the GPU copy
+        // just issued has a full frame to finish before it is mapped and read.
         CapturedFrame? frameBgra = _hasReady
             ? MapStagingToBgra(_readyIsA ? _stagingA! : _stagingB!, _readyW, _readyH)
             : null;
 
+        // The staging just written becomes the ready one and writes move to the other, so a
+        // staging is never mapped while the next copy is going into it.
         _readyIsA = _writeIsA;
         // Stagings are recreated per session at ScreenWidth × ScreenHeight, so these match the
         // texture just written.
@@ -304,7 +332,7 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
 
     private unsafe CapturedFrame MapStagingToBgra(ID3D11Texture2D staging, int w, int h)
     {
-        var map = _context.Map(staging, 0, MapMode.Read, MapFlags.None);
+        var map = _context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         try
         {
             var dest = new byte[w * h * 4];
@@ -313,6 +341,8 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
             // Single copy only when rows carry no padding; otherwise each row is copied and the
             // pitch padding skipped, e.g. width 1366 gives 5464 bytes per row inside a larger
             // RowPitch.
+            // Rows are copied one by one when the driver pads each row; with 1920 pixels the dense
+            // stride is 7680 bytes, but RowPitch may be larger.
             if ((nuint)map.RowPitch == (nuint)rowBytes)
             {
                 Marshal.Copy((nint)src, dest, 0, dest.Length);

@@ -25,18 +25,20 @@ public sealed class DpapiAppSettingsStore : IAppSettingsStore
         var stored = DpapiFile.Read<AppSettings>(_path, DataProtectionScope.CurrentUser);
         // A null read or an empty salt is treated as no settings, and a fresh set overwrites the
         // file.
+        // A record without a salt is replaced with defaults, dropping whatever else it held.
         if (stored is not null && stored.AuthSalt is { Length: > 0 })
         {
             return stored;
         }
 
+        // İlk kurulumda ya da kayıt okunamazsa yeni ayarlar oluşturulur.
         // The new defaults include a fresh salt. They are saved at once so later loads reuse the
         // same salt.
         var created = new AppSettings(
-            PasswordVerifier.CreateSalt(),
-            null,
-            8,
-            5,
+            AuthSalt: PasswordVerifier.CreateSalt(),
+            PersistentPasswordKey: null,
+            IdleTimeoutMinutes: 8,
+            FailureLimit: 5,
             false,
             false,
             1,
@@ -50,6 +52,7 @@ public sealed class DpapiAppSettingsStore : IAppSettingsStore
             null,
             null,
             false);
+        // Saved at once so the same salt is used on the next start.
         Save(created);
         return created;
     }

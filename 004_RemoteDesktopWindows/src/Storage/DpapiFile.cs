@@ -7,9 +7,13 @@ using System.Text.Json;
 /// <summary>
 /// DPAPI ile korunmuş, küçük bir dosyayı okur ve yazar. Değer JSON olarak serileştirilir, ardından
 /// DPAPI ile şifrelenir ve ham baytlar olarak saklanır.
+/// Değeri JSON olarak DPAPI ile şifreleyip geçici dosya üzerinden yazar ve geri okur.
 /// </summary>
 internal static class DpapiFile
 {
+    /// <summary>
+    /// Read must use the same scope, or decryption fails and Read returns default.
+    /// </summary>
     /// <param name="security">
     /// Dosya oluşturulurken takılacak DACL. <c>null</c> ise klasörden devralınan varsayılan ACL kullanılır.
     /// </param>
@@ -36,6 +40,8 @@ internal static class DpapiFile
 		}
 
 		// Geçici dosya önce ACL'siyle birlikte oluşturulur, ardından hedefin üzerine taşınır.
+		// The file is written beside the target and then swapped in, so a failed write leaves the
+		// previous file whole.
 		string tmp = NewTempPath(path);
 
 		// CreateNew fails on an existing temp path rather than reusing it.
@@ -91,6 +97,7 @@ internal static class DpapiFile
 
 	/// <summary>
 	/// Dosyayı okur; dosya yoksa, şifresi çözülemiyorsa ya da içerik geçerli JSON değilse <c>default</c> döner.
+	/// Returns default for a missing, undecryptable or malformed file. Other IO errors propagate.
 	/// </summary>
 	/// <param name="path">Okunan dosyanın tam yolu.</param>
 	/// <param name="scope">Şifre çözmede kullanılan DPAPI kapsamı.</param>
@@ -108,6 +115,7 @@ internal static class DpapiFile
 			// Bytes protected by another user, another machine or another scope, and damaged
 			// bytes, are all treated as an absent file. I/O errors from ReadAllBytes are not
 			// caught here.
+			// Başka bir hesapta ya da makinede şifrelenmiş dosya çözülemez; kayıt yok sayılır.
 			return default;
 		}
 		catch (JsonException) {

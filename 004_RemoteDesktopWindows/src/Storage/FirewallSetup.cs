@@ -5,7 +5,8 @@ using System.Diagnostics;
 
 /// <summary>
 /// Çalışan uygulamanın gelen bağlantılarına izin veren Windows Güvenlik Duvarı kuralını
-/// (netsh ile, UAC onayıyla) bir kez eklemeye çalışır.
+/// (netsh ile, UAC onayıyla) bir kez eklemeye çalışır. Yönetici izni yalnızca bu tek
+/// iş için istenir ve deneme bir kez yapılır.
 /// </summary>
 public static class FirewallSetup
 {
@@ -20,10 +21,12 @@ public static class FirewallSetup
 		try {
 			string? path = Environment.ProcessPath;
 
+			// Checked before any prompt, so UAC is shown only until an attempt has been recorded.
 			if (string.IsNullOrEmpty(path) || AlreadyAttempted()) {
 				return;
 			}
 
+			// The rule is scoped to this executable and applies on all profiles.
 			string args =
 				$"advfirewall firewall add rule name=\"{RuleName}\" dir=in action=allow " +
 				$"program=\"{path}\" enable=yes profile=any";
@@ -43,10 +46,12 @@ public static class FirewallSetup
 			}
 
 			// netsh için en fazla 20 saniye beklenir.
+			// After 20 seconds it gives up without marking, so the next start tries again.
 			if (!process.WaitForExit(milliseconds: 20_000)) {
 				return;
 			}
 
+			// A non-zero exit code is not marked either, so it is retried on the next start.
 			if (process.ExitCode == 0) {
 				// Only a zero exit code sets the flag. A failed netsh or a timeout leaves it
 				// unset, so the rule is tried again on a later run.
@@ -55,6 +60,8 @@ public static class FirewallSetup
 		}
 		catch (Win32Exception) {
 			// UAC reddedildi; kullanıcıya yeniden sorulmaz.
+			// Start throws this when elevation is declined. Marking it stops the prompt from
+			// returning on each start.
 			MarkAttempted();
 		}
 		catch (Exception) {
@@ -81,6 +88,7 @@ public static class FirewallSetup
 			File.WriteAllText(flag, DateTime.Now.ToString("o"));
 		}
 		catch (Exception) {
+			// İşaret dosyası olmadan her başlangıçta UAC sorulur; bilerek sessiz geçilir.
 		}
 	}
 }

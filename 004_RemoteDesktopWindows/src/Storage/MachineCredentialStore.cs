@@ -10,6 +10,7 @@ using RemoteDesktop.Core.Net;
 /// <summary>
 /// Makine geneli kimlik bilgilerini DPAPI (LocalMachine) ile korunan bir dosyada saklar ve yanına
 /// bir parmak izi dosyası yazar.
+/// Servisin makine kimliğini ProgramData altında, makine kapsamlı DPAPI ile şifreli tutar.
 /// </summary>
 public sealed class MachineCredentialStore
 {
@@ -42,12 +43,16 @@ public sealed class MachineCredentialStore
 	/// </summary>
 	internal FileSecurity? Security => _fileSecurity;
 
-	/// <summary>Varsayılan yol: makine geneli durum klasöründeki kimlik bilgileri dosyası.</summary>
+	/// <summary>Varsayılan yol: makine geneli durum klasöründeki kimlik bilgileri dosyası.
+	/// Kept under ProgramData, so the file sits outside any one user's profile.
+	/// </summary>
 	public static string DefaultPath() =>
 		Path.Combine(LockScreenPaths.DataFolder, LockScreenPaths.CredentialsFile);
 
 	/// <summary>
 	/// Diskten okur; dosya yoksa ya da içerik çözülemiyorsa null döner.
+	/// LocalMachine scope lets any account on this machine decrypt it. A file copied from another
+	/// machine reads as null.
 	/// </summary>
 	public MachineCredentials? Load()
 		=> DpapiFile.Read<MachineCredentials>(_path, DataProtectionScope.LocalMachine);
@@ -67,7 +72,9 @@ public sealed class MachineCredentialStore
 		MachineCredentialFingerprint.From(credentials).Write(FingerprintPath);
 	}
 
-	/// <summary>Kimlik bilgisi ve parmak izi dosyalarını siler.</summary>
+	/// <summary>Kimlik bilgisi ve parmak izi dosyalarını siler.
+	/// A missing file is a no-op.
+	/// </summary>
 	public void Clear()
 	{
 		// A failed delete throws, and the fingerprint file is then left in place.
