@@ -194,7 +194,8 @@ public sealed partial class ClientSession
         var caps = new List<string>();
         if (_owner.VideoDecoderFactory is not null) caps.Add(Wire.H264);
         if (_owner.AudioPlayerFactory is not null) caps.Add(Wire.VoiceOut);
-        await _link.SendSignal(new Ctl("ready") { Caps = [.. caps] }).ConfigureAwait(false);
+        try { await _link.SendSignal(new Ctl("ready") { Caps = [.. caps] }).ConfigureAwait(false); }
+        catch (Exception) { OnPeerClosed(); }
     }
 
     private static bool SignatureValid(byte[] publicKey, byte[]? signature, byte[] data)

@@ -12,7 +12,7 @@ public sealed partial class HostSession
 {
     private readonly object _audioLock = new(), _micLock = new();
     private volatile QualityPrefs _quality = QualityPrefs.Default;
-    private volatile bool _viewerDecodes = true, _fullFrameNeeded = true;
+    private volatile bool _viewerDecodes, _fullFrameNeeded = true;
     private volatile int _selectMonitor = -1;
     private bool _audioOn, _speakerSuppressed, _remoteMicOn, _remoteMuted, _remoteMicReported, _restartPending;
     private int _audioSequence, _voiceSequence;
@@ -113,7 +113,7 @@ public sealed partial class HostSession
             {
                 if (clock.Elapsed >= nextReport)
                 {
-                    nextReport += TimeSpan.FromSeconds(1);
+                    nextReport = clock.Elapsed + TimeSpan.FromSeconds(1);
                     ReportStats();
                 }
                 var wait = nextFrame - clock.Elapsed;
@@ -136,20 +136,20 @@ public sealed partial class HostSession
                 _captureMicros += Micros(clock.Elapsed - started);
                 _waitMicros += _capturer.LastWaitMicros;
                 _copyMicros += _capturer.LastCopyMicros;
+                if (_cursorShapeSource?.PollChanged() is { } shape) SendCursor(shape);
                 if (frame is null)
                 {
                     _empty++;
                     continue;
                 }
                 _captured++;
-                if (_cursorShapeSource?.PollChanged() is { } shape) SendCursor(shape);
 
                 var prefs = _quality;
                 var bytes = SendFrame(frame, prefs, ref encoder, clock);
                 nextFrame = started + TimeSpan.FromSeconds(1.0 / prefs.EffectiveFps);
-                if (prefs.BandwidthKBps > 0)
-                    nextFrame = TimeSpan.FromTicks(Math.Max(nextFrame.Ticks,
-                        (clock.Elapsed + TimeSpan.FromSeconds(bytes / (prefs.BandwidthKBps * 1024.0))).Ticks));
+                // With a bandwidth cap the next frame also waits until this one's bytes are "paid".
+                var paid = clock.Elapsed + TimeSpan.FromSeconds(prefs.BandwidthKBps > 0 ? bytes / (prefs.BandwidthKBps * 1024.0) : 0);
+                if (paid > nextFrame) nextFrame = paid;
             }
         }
         catch (Exception)
@@ -296,7 +296,7 @@ public sealed partial class HostSession
     private static bool StartSource(IAudioSource source)
     {
         try { return source.Start(); }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or System.Runtime.InteropServices.COMException) { return false; }
+        catch (Exception) { return false; }
     }
 
     /// <summary>Stops the sound; <paramref name="tell"/> when the host stopped it, not the viewer.</summary>

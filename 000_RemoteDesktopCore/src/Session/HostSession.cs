@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using RemoteDesktop.Core.Auth;
 using RemoteDesktop.Core.Capture;
 using RemoteDesktop.Core.Codec;
@@ -133,15 +132,16 @@ public sealed partial class HostSession
         {
             // The capture thread disposes the capturer when it ends; without one it is done here.
             if (_loop is null) _capturer.Dispose();
+            _awake?.Dispose();
         }
         StopAudio(tell: false);
+        _audioSource?.Dispose();
         lock (_micLock)
         {
             _voicePlayer?.Dispose();
             _voicePlayer = null;
         }
         _cursorShapeSource?.Dispose();
-        _awake?.Dispose();
         _link.Close();
         Stopped?.Invoke();
     }
@@ -251,8 +251,9 @@ public sealed partial class HostSession
             }).ConfigureAwait(false);
             if (offer is not null) await AnswerAsync(offer).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is CryptographicException or InvalidOperationException or IOException)
+        catch (Exception)
         {
+            // The approval dialog, the key store or the hub failed: no session without a sign-in.
             Stop();
         }
     }
@@ -264,10 +265,11 @@ public sealed partial class HostSession
         {
             if (IsAuthenticated || IsStopping) return;
             _viewerCaps = viewerCaps;
+            _viewerDecodes = viewerCaps.Contains(Wire.H264);
             IsAuthenticated = true;
             _link.Open();
+            _awake = _keepAwake?.Invoke();
         }
-        _awake = _keepAwake?.Invoke();
         FilesReady?.Invoke(_link.Files);
         Authenticated?.Invoke();
         // The Authenticated handler may have stopped a session over the concurrent limit.

@@ -58,7 +58,10 @@ public sealed class SessionManager(ISignalingClient signaling, Func<string, stri
         return managed;
     }
 
-    /// <summary>Stops the session and ends it at the hub.</summary>
+    /// <summary>
+    /// Stops the session and ends it at the hub, after a short pause so the host hears the peer
+    /// close first (the hub drops what comes after the end).
+    /// </summary>
     public void Close(string sessionId)
     {
         ManagedSession? managed;
@@ -69,11 +72,21 @@ public sealed class SessionManager(ISignalingClient signaling, Func<string, stri
         }
         if (managed is null) return;
         managed.Session.Stop();
-        _ = signaling.EndSessionAsync(sessionId).ContinueWith(t => _ = t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+        _ = EndAtHubAsync(sessionId);
     }
 
     public void CloseAll()
     {
         foreach (var managed in Sessions) Close(managed.SessionId);
+    }
+
+    private async Task EndAtHubAsync(string sessionId)
+    {
+        try
+        {
+            await Task.Delay(ReconnectPolicy.HandoffFlushDelay).ConfigureAwait(false);
+            await signaling.EndSessionAsync(sessionId).ConfigureAwait(false);
+        }
+        catch (Exception) { /* offline: the hub drops the session with the connection */ }
     }
 }

@@ -6,10 +6,16 @@ using RemoteDesktop.Core.Input;
 namespace RemoteDesktop.Core.Session;
 
 /// <summary>
-/// One control message of the session protocol, sent as JSON. The handshake (types "hello",
-/// "challenge", "auth", "auth-ok", "auth-fail", "ready", "offer", "answer", "ice", and "busy")
-/// goes through the signalling channel with <see cref="T"/> as the signal type; everything after
-/// sign-in goes as text messages over the peer link. A message sets only the fields it uses.
+/// One control message of the session protocol, sent as JSON; a message sets only the fields it uses.
+/// <para>Handshake, through the signalling channel with <see cref="T"/> as the signal type: viewer
+/// "hello" (resend the challenge), host "challenge" (protocol, salt, challenge, version), viewer
+/// "auth" (proof, its own challenge, version), host "auth-ok" (proof, host key, signature) or
+/// "auth-fail" (result), viewer "ready" (caps); "offer"/"answer"/"ice" set up the peer link after
+/// the proof; "busy" comes from a host that cannot take the session.</para>
+/// <para>After sign-in, text on the peer link. Host: "caps", "monitors", "stats", "audio-state",
+/// "host-mic", "mic-rejected", "privacy-state", "restart-state", "input-blocked", "handoff",
+/// "expired". Viewer: "input", "select", "quality", "codec-off", "audio", "mic", "privacy",
+/// "restart". Both: "chat", "clip". Binary messages start with a kind byte (<see cref="Wire"/>).</para>
 /// </summary>
 internal sealed record Ctl(string T)
 {

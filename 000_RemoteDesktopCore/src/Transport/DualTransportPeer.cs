@@ -1,7 +1,6 @@
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using RemoteDesktop.Core.Capture;
 using RemoteDesktop.Core.Rtc;

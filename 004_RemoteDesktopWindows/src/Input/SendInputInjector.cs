@@ -152,11 +152,15 @@ public sealed class SendInputInjector : IInputInjector
         int px = monitor.X + (int)Math.Round(input.X * Math.Max(0, monitor.Width - 1));
         int py = monitor.Y + (int)Math.Round(input.Y * Math.Max(0, monitor.Height - 1));
         int vx = GetSystemMetrics(SM_XVIRTUALSCREEN), vy = GetSystemMetrics(SM_YVIRTUALSCREEN);
-        int vw = Math.Max(2, GetSystemMetrics(SM_CXVIRTUALSCREEN)), vh = Math.Max(2, GetSystemMetrics(SM_CYVIRTUALSCREEN));
-        int dx = (int)Math.Round((px - vx) * 65535.0 / (vw - 1));
-        int dy = (int)Math.Round((py - vy) * 65535.0 / (vh - 1));
-        return Mouse(dx, dy, MOUSEEVENTF_MOVE | MOUSEEVENTF_ABSOLUTE | MOUSEEVENTF_VIRTUALDESK);
+        int vw = Math.Max(1, GetSystemMetrics(SM_CXVIRTUALSCREEN)), vh = Math.Max(1, GetSystemMetrics(SM_CYVIRTUALSCREEN));
+        return Mouse(Normalize(px - vx, vw), Normalize(py - vy, vh), MOUSEEVENTF_MOVE | MOUSEEVENTF_ABSOLUTE | MOUSEEVENTF_VIRTUALDESK);
     }
+
+    /// <summary>
+    /// Windows maps a normalized n back to pixel n * size / 65536, rounded down; rounding up here makes
+    /// that land exactly on <paramref name="offset"/>. For example, pixel 1919 of 1920 gives 65502.
+    /// </summary>
+    private static int Normalize(int offset, int size) => (int)(((long)offset * 65536 + size - 1) / size);
 
     private static uint ButtonFlags(MouseButton button, bool pressed) => button switch
     {

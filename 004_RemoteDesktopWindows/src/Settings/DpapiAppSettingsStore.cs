@@ -52,7 +52,6 @@ public sealed class DpapiAppSettingsStore : IAppSettingsStore
             null,
             null,
             false);
-        // Saved at once so the same salt is used on the next start.
         Save(created);
         return created;
     }

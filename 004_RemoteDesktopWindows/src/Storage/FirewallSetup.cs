@@ -51,7 +51,6 @@ public static class FirewallSetup
 				return;
 			}
 
-			// A non-zero exit code is not marked either, so it is retried on the next start.
 			if (process.ExitCode == 0) {
 				// Only a zero exit code sets the flag. A failed netsh or a timeout leaves it
 				// unset, so the rule is tried again on a later run.

@@ -18,7 +18,6 @@ public static class PackagedApp
 	private static extern int GetCurrentPackageFullName(ref int packageFullNameLength, StringBuilder? packageFullName);
 
 	/// <summary>Bu süreç paketli mi. Süreç boyunca değişmez.</summary>
-	/// Bir kez ölçülür ve önbelleklenir.
 	public static bool IsPackaged { get; } = DetectPackaged();
 
 	/// <summary><c>GetCurrentPackageFullName</c> APPMODEL_ERROR_NO_PACKAGE dışında bir kod dönerse
@@ -29,13 +28,10 @@ public static class PackagedApp
 			int length = 0;
 			// With zero length and no buffer, a packaged process gets an insufficient-buffer code
 			// instead of a name. Any code other than 15700 counts as packaged.
-			// A packaged process gets a buffer-size error instead, because the length is zero and
-			// the buffer null. Any code other than 15700 therefore means packaged.
 			return GetCurrentPackageFullName(ref length, null) != APPMODEL_ERROR_NO_PACKAGE;
 		}
 		catch (Exception) {
 			// API kullanılamıyorsa paketsiz sayılır.
-			// If the call itself fails, the process counts as unpackaged.
 			return false;
 		}
 	}

@@ -20,8 +20,9 @@ public sealed class UpdateClient(HttpClient http, string serverBaseUrl, string d
             using var manifest = await http.GetAsync(folder + "manifest.json", ct).ConfigureAwait(false);
             // Only a missing manifest means "no channel here"; everything else is an error.
             if (manifest.StatusCode == HttpStatusCode.NotFound) return Fail(ManifestFetchStatus.NotFound);
+            if (!manifest.IsSuccessStatusCode) return Fail(ManifestFetchStatus.Error);
             using var signature = await http.GetAsync(folder + "manifest.sig", ct).ConfigureAwait(false);
-            if (!manifest.IsSuccessStatusCode || !signature.IsSuccessStatusCode) return Fail(ManifestFetchStatus.Error);
+            if (!signature.IsSuccessStatusCode) return Fail(ManifestFetchStatus.Error);
             return new ManifestFetch(ManifestFetchStatus.Ok,
                 await manifest.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false),
                 await signature.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false));

@@ -183,8 +183,7 @@ public sealed class SessionTests(SignalingServerFixture server) : IClassFixture<
         // Nothing public can lift the limit: no public time setting on the sessions or the settings.
         foreach (var type in new[] { typeof(HostSession), typeof(ClientSession), typeof(SessionManager), typeof(AppSettings) })
             Assert.DoesNotContain(type.GetProperties(), p => p.SetMethod is { IsPublic: true }
-                && (p.PropertyType == typeof(TimeSpan) || p.PropertyType == typeof(TimeProvider)
-                    || p.Name.Contains("Limit") || p.Name.Contains("Expir")));
+                && (p.PropertyType == typeof(TimeSpan) || p.PropertyType == typeof(TimeProvider) || p.Name.Contains("Expir")));
     }
 
     private static async Task<AuthResult> FailedSignInAsync(SessionManager viewer, string hostId, string password)

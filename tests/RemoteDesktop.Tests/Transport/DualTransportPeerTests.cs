@@ -45,13 +45,14 @@ public sealed class DualTransportPeerTests(SignalingServerFixture server) : ICla
         await SignalAsync(viewerClient, hostClient, id, viewer, host);
         await connected;
         Assert.Equal("sunucu", firstTransport);
-        for (var i = 0; i < 10; i++) viewer.SendData("s" + i);
+        // A stream that runs across the move keeps its order.
+        var n = 0;
+        for (; !udpUp.IsCompleted; await Task.Delay(1)) viewer.SendData("s" + n++);
         await udpUp;
         Assert.Equal("udp", viewer.ActiveTransport);
         Assert.Equal("udp", host.ActiveTransport);
-        for (var i = 10; i < 20; i++) viewer.SendData("s" + i);
-        // The move keeps the order of what was sent before and after it.
-        for (var i = 0; i < 20; i++) Assert.Equal("s" + i, await atHost.TextAsync());
+        for (var end = n + 10; n < end; n++) viewer.SendData("s" + n);
+        for (var i = 0; i < n; i++) Assert.Equal("s" + i, await atHost.TextAsync());
         await ExchangeAsync(viewer, host, atViewer, atHost, "udp");
 
         var lost = Task.WhenAll(When(a => viewerUdp.Closed += a), When(a => hostUdp.Closed += a));

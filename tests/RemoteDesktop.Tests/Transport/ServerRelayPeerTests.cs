@@ -23,7 +23,7 @@ public sealed class ServerRelayPeerTests(SignalingServerFixture server) : IClass
         await NegotiateAsync(viewer, host);
         await connected;
         // Larger than the stand-in hub's 4 MB message limit.
-        var big = RandomNumberGenerator.GetBytes(5 * 1024 * 1024);
+        var big = RandomNumberGenerator.GetBytes(4 * 1024 * 1024 + 1);
         for (byte i = 0; i < 10; i++)
         {
             viewer.SendData("v" + i);

@@ -130,6 +130,7 @@ public sealed class ReliableUdpPeer : IRtcPeer
 
     private void Start(bool offerer)
     {
+        int port;
         lock (_gate)
         {
             if (_started || _closed) return;
@@ -137,11 +138,12 @@ public sealed class ReliableUdpPeer : IRtcPeer
             _offerer = offerer;
             _socket.ReceiveBufferSize = 1 << 20;
             _socket.Bind(new IPEndPoint(IPAddress.Any, 0));
+            port = ((IPEndPoint)_socket.LocalEndPoint!).Port;
             _startedAt = _lastHeard = Now;
         }
         _ = ReceiveLoopAsync();
         _ = TickLoopAsync();
-        _ = GatherAsync();
+        _ = GatherAsync(port);
     }
 
     private async Task DeriveKeysAsync(string remoteDescription)
@@ -159,9 +161,8 @@ public sealed class ReliableUdpPeer : IRtcPeer
     }
 
     /// <summary>Tells the local addresses, finds the relay and asks the STUN targets for the public address.</summary>
-    private async Task GatherAsync()
+    private async Task GatherAsync(int port)
     {
-        var port = ((IPEndPoint)_socket.LocalEndPoint!).Port;
         foreach (var address in NetworkInterface.GetAllNetworkInterfaces()
                      .Where(n => n.OperationalStatus != OperationalStatus.Down)
                      .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
@@ -177,10 +178,13 @@ public sealed class ReliableUdpPeer : IRtcPeer
         foreach (var (host, p) in _stunTargets)
             if (await ResolveAsync(host, p) is { } ep) stun.Add(ep);
         // Three tries, half a second apart, for the targets that haven't answered.
-        for (var i = 0; i < 3 && !_closed; i++, await Task.Delay(500))
-            foreach (var ep in stun)
-                lock (_gate)
+        for (var i = 0; i < 3 && stun.Count > 0 && !_closed; i++)
+        {
+            lock (_gate)
+                foreach (var ep in stun)
                     if (!_stunAnswered.Contains(ep) && !_closed) SendRaw(StunBinding.Request(), ep);
+            await Task.Delay(500);
+        }
     }
 
     private async Task<IPEndPoint?> ResolveAsync(string host, int port)
@@ -229,15 +233,16 @@ public sealed class ReliableUdpPeer : IRtcPeer
             OnPeerPacket(data, from);
             return;
         }
-        lock (_gate)
+        if (data[0] == RelayRegister && from.Equals(_relay))
         {
-            if (data[0] == RelayRegister && from.Equals(_relay))
-            {
-                if (!_relayAcked) Diag($"role kaydi onaylandi {from}");
-                _relayAcked = true;
-            }
-            else if (StunBinding.MappedAddress(data) is { } mapped && _stunAnswered.Add(from))
-                Tell(mapped, $"stun({from})");
+            if (!_relayAcked) Diag($"role kaydi onaylandi {from}");
+            _relayAcked = true;
+        }
+        else if (StunBinding.MappedAddress(data) is { } mapped)
+        {
+            bool first;
+            lock (_gate) first = _stunAnswered.Add(from);
+            if (first) Tell(mapped, $"stun({from})");
         }
     }
 
