@@ -28,11 +28,13 @@ public partial class App : Application
 
         var legacy = LegacyHostArgs.Parse(e.Args, PackagedApp.IsPackaged);
         LegacyHostId = legacy.Id;
-        if (legacy.Malformed)
-            AppDialog.Warn(null, "Rallazo",
-                LegacyHostArgs.Flag + " 9 haneli bir cihaz kimliği bekler; verilen değer yok sayıldı.");
 
+        // The main window comes first: WPF takes the first window opened as the main one, and the
+        // application ends when that one closes.
         MainWindow = new MainWindow(handoffPassword);
         MainWindow.Show();
+        if (legacy.Malformed)
+            AppDialog.Warn(MainWindow, "Rallazo",
+                LegacyHostArgs.Flag + " 9 haneli bir cihaz kimliği bekler; verilen değer yok sayıldı.");
     }
 }

@@ -28,17 +28,17 @@ public static class AppDialog
     private static bool Show(Window? owner, string title, string message, string okText, string? cancelText,
         bool destructive, bool warning)
     {
+        // A window that was never shown cannot own another, so such an owner is left out.
+        owner = owner is { IsLoaded: true } ? owner : null;
         var dialog = new Window
         {
             Title = title,
             Width = 440,
             SizeToContent = SizeToContent.Height,
             ResizeMode = ResizeMode.NoResize,
-            // A window that was never shown cannot own another, so such an owner is left out.
-            Owner = owner is { IsLoaded: true } ? owner : null,
+            Owner = owner,
             ShowInTaskbar = owner is null,
-            WindowStartupLocation = owner is { IsLoaded: true }
-                ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
+            WindowStartupLocation = owner is null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
         };
         var text = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap };
         var body = new Border { Child = text, Margin = new Thickness(0, 0, 0, 16) };
@@ -51,16 +51,17 @@ public static class AppDialog
 
         var ok = new Button { Content = okText, MinWidth = 90, Padding = new Thickness(10, 2, 10, 2) };
         if (destructive && Application.Current?.TryFindResource("Danger") is Brush danger) ok.Foreground = danger;
-        ok.Click += (_, _) => dialog.DialogResult = true;
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         buttons.Children.Add(ok);
+        UIElement focus = ok;
         if (cancelText is null)
         {
-            // A single button answers both Enter and Escape.
+            // A single button answers both Enter and Escape and just closes the box.
             ok.IsDefault = ok.IsCancel = true;
         }
         else
         {
+            ok.Click += (_, _) => dialog.DialogResult = true;
             // Enter confirms, unless the action is destructive; then Enter cancels like Escape.
             var cancel = new Button
             {
@@ -69,13 +70,14 @@ public static class AppDialog
             };
             ok.IsDefault = !destructive;
             buttons.Children.Add(cancel);
+            if (destructive) focus = cancel;
         }
 
         var panel = new StackPanel { Margin = new Thickness(20) };
         panel.Children.Add(body);
         panel.Children.Add(buttons);
         dialog.Content = panel;
-        dialog.Loaded += (_, _) => (destructive ? (UIElement)buttons.Children[^1] : ok).Focus();
+        dialog.Loaded += (_, _) => focus.Focus();
         return dialog.ShowDialog() == true;
     }
 }

@@ -32,8 +32,6 @@ public partial class PasswordPromptDialog : Window
             PasswordBox.Visibility = Visibility.Collapsed;
             PlainBox.Visibility = Visibility.Visible;
             PlainBox.Focus();
-            // Moves the caret to the end so typing continues after the copied text rather than at
-            // the start.
             PlainBox.CaretIndex = PlainBox.Text.Length;
         }
         else
@@ -47,8 +45,6 @@ public partial class PasswordPromptDialog : Window
 
     /// <summary>
     /// Reads the visible box, because the hidden one is only synced when the checkbox toggles.
-    /// Reads whichever box is currently visible, since the other may hold an older value until the
-    /// next toggle.
     /// </summary>
     private string CurrentPassword =>
         RevealBox.IsChecked == true ? PlainBox.Text : PasswordBox.Password;
@@ -71,7 +67,6 @@ public partial class PasswordPromptDialog : Window
 
         Password = CurrentPassword;
         // Setting DialogResult closes the window when it was opened with ShowDialog.
-        // Setting DialogResult closes the modal dialog, and ShowDialog returns true.
         DialogResult = true;
     }
 

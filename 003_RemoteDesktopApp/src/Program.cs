@@ -21,10 +21,13 @@ internal static class Program
         // Matches the switch in any position and in any letter case.
         if (args.Any(a => string.Equals(a, "--service", StringComparison.OrdinalIgnoreCase)))
         {
-            // Blocks until the service stops, so the WPF client never starts in service mode.
             ServiceBase.Run(new LockScreenService());
             return 0;
         }
+
+        // The lock-screen agent, started by the service on the console session's input desktop.
+        if (LockScreenAgent.IsAgentMode(args))
+            return LockScreenAgent.Run(args);
 
         var cliMode = CliInstallArgs.Parse(args);
         if (cliMode != CliInstallMode.None)

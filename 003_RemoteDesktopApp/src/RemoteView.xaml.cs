@@ -276,8 +276,6 @@ public partial class RemoteView : UserControl
     /// </remarks>
     private void SetCapture(bool on)
     {
-        // Even when asked to capture, the hook never takes keys while the chat has keyboard focus,
-        // so typed chat text does not reach the remote machine.
         if (_hook is not null)
             _hook.Capture = KeyboardCapturePolicy.ShouldCapture(
                 on, Chat.IsKeyboardFocusWithin, QualityPopup.IsOpen);
@@ -286,15 +284,12 @@ public partial class RemoteView : UserControl
     /// <summary>Kancadan gelen tuşu uzak tarafa yollar.</summary>
     private void OnHookedKey(HookedKey key)
     {
-        // Key state is tracked before the chat check, so the translator's modifier state stays
-        // correct while the user types in the chat.
         // Every key is tracked, even ones consumed locally, so the translator's view of held keys
         // stays current while chat or the popup owns the keyboard.
         _translator.Track(key);
         if (LocalUiOwnsKeyboard) return;
 
         // Tam Ekran Geçiş düğmesi uzak bilgisayara gitmesin, kendimizde uygulansın.
-        // F11 tam ekranı aç/kapat; uzak sisteme gitmez
         if (key.VirtualKey == KeyInterop.VirtualKeyFromKey(Key.F11))
         {
             // Toggles on press only. The release is swallowed too, so the remote never sees F11.
@@ -423,8 +418,6 @@ public partial class RemoteView : UserControl
 
         var raw = e.Text;
         if (string.IsNullOrEmpty(raw)) return;
-        // Control characters below space and DEL are removed. Keys such as Enter and Backspace
-        // already go through OnKeyDown as key codes.
         // Drops C0 control characters and DEL. For example, Enter's "\r" is removed because Enter
         // already went as a key code.
         var text = new string(raw.Where(c => c >= 0x20 && c != 0x7f).ToArray());
@@ -850,9 +843,6 @@ public partial class RemoteView : UserControl
     /// </remarks>
     private bool IsScreenSideClick(DependencyObject src)
     {
-        // Content elements such as text runs are not Visuals, so the walk falls back to the
-        // logical parent for them. Hitting the chat before this control means the click was inside
-        // the chat.
         for (var d = src; d is not null;
              d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
         {
@@ -880,8 +870,6 @@ public partial class RemoteView : UserControl
             if (!_remoteCursors.TryGetValue(shape.Id, out var cursor))
             {
                 var handle = CursorFactory.Create(shape);
-                // If no cursor can be created from the shape, the current cursor is left
-                // unchanged.
                 if (handle is null) return;
                 // Şekil önbelleği sınırsız büyümesin
                 if (_remoteCursors.Count >= 256) _remoteCursors.Clear();
@@ -917,7 +905,6 @@ public partial class RemoteView : UserControl
             button.Click += MonitorButton_Click;
             MonitorSwitcher.Children.Add(button);
         }
-        // The switcher is shown only when there is more than one monitor to choose from.
         MonitorSwitcher.Visibility = list.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -947,8 +934,6 @@ public partial class RemoteView : UserControl
             Screen.Stretch = Stretch.Uniform;
             // NaN clears any fixed size so Uniform fits the window. Actual mode uses Fill with an
             // explicit size instead.
-            // NaN clears the explicit size set by ApplyActualSize, so the image can stretch to the
-            // available space again.
             Screen.Width = double.NaN; Screen.Height = double.NaN;
             Scroller.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
             Scroller.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
@@ -978,8 +963,6 @@ public partial class RemoteView : UserControl
     {
         if (_bitmap is null) return;
         var dpi = VisualTreeHelper.GetDpi(this);
-        // WPF sizes elements in device-independent units. Dividing by the DPI scale makes one
-        // image pixel fill one screen pixel. Example: 1920 px at 150% becomes 1280 units wide.
         Screen.Width = _bitmap.PixelWidth / dpi.DpiScaleX;
         Screen.Height = _bitmap.PixelHeight / dpi.DpiScaleY;
     }
@@ -1002,13 +985,9 @@ public partial class RemoteView : UserControl
         var dpi = VisualTreeHelper.GetDpi(this);
         var availW = Scroller.ActualWidth * dpi.DpiScaleX;
         var availH = Scroller.ActualHeight * dpi.DpiScaleY;
-        // Before the first layout the area is zero, so only the resolution is shown.
         // Before the first layout pass ActualWidth and ActualHeight are 0, so only the resolution
         // is shown.
         if (availW <= 0 || availH <= 0) { QualityLabel.Text = $"{wpix}×{hpix}"; return; }
-        // The fit ratio is capped at 1.0 because Stretch.Uniform is reported as 100% when the
-        // window is larger. Example: 1280×720 physical space for 1920×1080 gives 0.667, shown as
-        // "%67 (küçültülmüş)".
         var scale = Math.Min(1.0, Math.Min(availW / wpix, availH / hpix));
         var pct = (int)Math.Round(scale * 100);
         QualityLabel.Text = pct >= 100 ? $"{wpix}×{hpix} • %100" : $"{wpix}×{hpix} • %{pct} (küçültülmüş)";
@@ -1036,8 +1015,6 @@ public partial class RemoteView : UserControl
     /// <summary>1.0.0+abc.def.ghi → 1.0.0+abc.def</summary>
     private static string Shorten(string version)
     {
-        // Examples: "1.0.0" returns "1.0.0". "1.0.0+abc" has a single hash part, so the full
-        // string is returned unchanged.
         // "1.2.3+a.b.c" becomes "1.2.3+a.b". Without '+', or with a single segment after it, the
         // text is returned as is.
         var parts = version.Split('+');
@@ -1058,8 +1035,6 @@ public partial class RemoteView : UserControl
             // reset here. Focus returns to the view only if chat does not hold it.
             var show = !string.IsNullOrEmpty(text);
             OverlayText.Text = text ?? string.Empty;
-            // A plain message hides the title and the Cancel button that ShowConnecting may have
-            // shown earlier.
             OverlayTitle.Visibility = Visibility.Collapsed;
             Spinner.Visibility = hide ? Visibility.Visible : Visibility.Collapsed;
             OverlayCancel.Visibility = Visibility.Collapsed;
@@ -1086,7 +1061,6 @@ public partial class RemoteView : UserControl
     private void OverlayCancel_Click(object sender, RoutedEventArgs e)
     {
         // Runs the callback passed to ShowConnecting, then raises the public event.
-        // The per-connection callback runs first, then any listeners on the public event.
         _onCancel?.Invoke();
         CancelRequested?.Invoke();
     }
@@ -1107,9 +1081,6 @@ public partial class RemoteView : UserControl
             var slot = TakeFreeBuffer(f.Bgra.Length);
             Buffer.BlockCopy(f.Bgra, 0, slot, 0, f.Bgra.Length);
             _pendingFrame = new CapturedFrame(f.Width, f.Height, slot);
-            // Only one RenderPending is queued at a time. Frames that arrive before it runs
-            // overwrite _pendingFrame, so a slow UI thread skips stale frames instead of piling up
-            // work.
             schedule = !_renderScheduled; // çizim zaten sırada; son kare onunla alınır
             _renderScheduled = true;
         }
@@ -1163,8 +1134,6 @@ public partial class RemoteView : UserControl
         }
         if (frame is null) return;
         // _rendering is cleared even if drawing throws; otherwise that slot would stay excluded.
-        // Cleared in finally so the buffer goes back to the free set even if RenderFrame
-        // throws.
         try { RenderFrame(frame); }
         finally { lock (_frameLock) _rendering = null; }
     }
@@ -1267,7 +1236,6 @@ public partial class RemoteView : UserControl
 
     private void OnDragOver(object sender, DragEventArgs e)
     {
-        // A copy is allowed only for a file list while the session has a file channel.
         // A drop is accepted only when there are files and the session supports file transfer. The
         // hint follows the same rule.
         var ok = e.Data.GetDataPresent(DataFormats.FileDrop) && _session.Files is not null;
@@ -1291,8 +1259,6 @@ public partial class RemoteView : UserControl
 
         // Directories fail File.Exists and are dropped. If nothing is left, a notice shows for 2.5
         // seconds.
-        // Only existing files are kept, so folders in the drop are left out. If nothing remains,
-        // the folder notice is shown.
         var files = paths.Where(File.Exists).ToArray();
         if (files.Length == 0)
         {
@@ -1316,8 +1282,6 @@ public partial class RemoteView : UserControl
             var name = System.IO.Path.GetFileName(files[i]);
             var label = files.Count > 1 ? $"({i + 1}/{files.Count}) {name}" : name;
             void OnProgress(RemoteDesktop.Core.Files.FileProgress p) => ShowTransfer($"Gönderiliyor: {label}", p.Ratio);
-            // A new handler is attached for each file so the progress label shows that file's
-            // number. It is removed in finally so handlers do not stack up across files.
             _session.Files.OutgoingProgress += OnProgress;
             try
             {
@@ -1327,7 +1291,6 @@ public partial class RemoteView : UserControl
             catch (Exception ex)
             {
                 ShowTransfer($"Gönderilemedi: {name} — {ex.Message}", 0);
-                // The error stays visible for 3 seconds before the next file overwrites it.
                 await Task.Delay(3000);
             }
             finally

@@ -163,7 +163,6 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>
-    /// Returns the fallback when no button is checked or the checked tag is not a number.
     /// Returns the fallback when nothing is checked or the checked Tag is not an integer, keeping
     /// the stored value.
     /// </summary>

@@ -2,7 +2,8 @@
 namespace RemoteDesktop.Stubs.SignalingServer;
 
 /// <summary>One session: the viewer's connection and the target device; the host connection is
-/// bound to the first connection of the target device that sends anything for it.</summary>
+/// the connection of the target device that last sent anything for it (a desktop that answers
+/// "busy" hands the session on to the lock-screen agent that speaks after it).</summary>
 public sealed class RoutedSession(string id, string viewerConnection, string viewerDevice, string targetDevice)
 {
     public string Id { get; } = id;
@@ -57,8 +58,8 @@ public sealed class SessionRouter
                     ? [host]
                     : _deviceOf.Where(p => p.Value == s.TargetDevice && p.Key != sender).Select(p => p.Key).ToArray();
             if (_deviceOf.GetValueOrDefault(sender) != s.TargetDevice) return [];
-            s.HostConnection ??= sender;
-            return s.HostConnection == sender ? [s.ViewerConnection] : [];
+            s.HostConnection = sender;
+            return [s.ViewerConnection];
         }
     }
 

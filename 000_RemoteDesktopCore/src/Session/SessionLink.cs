@@ -68,7 +68,8 @@ internal sealed class SessionLink
         IsClosed = true;
         IsOpen = false;
         _timer?.Dispose();
-        _channel.MessageReceived -= OnSignal;
+        // No unsubscribing from the channel: a signal handler may hold its lock waiting on this
+        // (UI) thread; disposing the channel below stops its signals.
         Files.Abort();
         _peer.Close();
         _channel.Dispose();

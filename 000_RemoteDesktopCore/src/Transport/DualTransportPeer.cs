@@ -181,6 +181,8 @@ public sealed class DualTransportPeer : IRtcPeer
 
     private void SecondaryLost()
     {
+        // Closing: nothing to move back, and the receive lock may be held by a handler waiting on the closer.
+        if (_closed) return;
         _secondaryLost = true;
         lock (_sendGate) _sendVia = _primary;
         ListenTo(_primary);

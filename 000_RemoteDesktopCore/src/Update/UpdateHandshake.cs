@@ -68,11 +68,11 @@ public sealed class FinishRequest
     /// </summary>
     public void Cleanup(int timeoutMs, bool deleteOld)
     {
-        UpdateLeftovers.TryDelete(UpdateHandshake.MarkerPath(_directory, _exeFileName, Token));
-        if (!deleteOld) return;
         var old = UpdateHandshake.OldPath(_directory, _exeFileName);
         var clock = Stopwatch.StartNew();
-        while (!UpdateLeftovers.TryDelete(old) && clock.ElapsedMilliseconds < timeoutMs)
+        while (deleteOld && !UpdateLeftovers.TryDelete(old) && clock.ElapsedMilliseconds < timeoutMs)
             Thread.Sleep(500);
+        // The marker goes last: the old build polls for it until it exits and frees its exe.
+        UpdateLeftovers.TryDelete(UpdateHandshake.MarkerPath(_directory, _exeFileName, Token));
     }
 }

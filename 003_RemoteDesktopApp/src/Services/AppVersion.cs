@@ -37,7 +37,6 @@ public static class AppVersion
         // Önce bilgilendirici sürüm özniteliği, yoksa derleme sürümü kullanılır.
         var assembly = typeof(AppVersion).Assembly;
         var informational = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
-        // Prefers the informational version, then the assembly version, then a fixed text.
         // Whitespace-only informational versions are skipped, falling back to the assembly version
         // and then to a fixed text.
         if (!string.IsNullOrWhiteSpace(informational)) return informational;

@@ -133,8 +133,6 @@ public sealed class WindowsClipboard : IClipboard, IDisposable
     public void SetText(string text)
     {
         // Empty text and the last seen text are skipped, so echoes do not loop.
-        // Text equal to the last seen value is not written back, which stops echo loops between
-        // the two sides.
         if (string.IsNullOrEmpty(text) || text == _lastSeen) return;
         // Set before writing, so the next poll does not forward it even if the write fails.
         // Önce bunu yazıyoruz — yoksa Poll bizim yazdığımızı yeni bir kopya sanıp

@@ -15,7 +15,7 @@ public static class AgentProcess
     private const uint TOKEN_ASSIGN_PRIMARY = 0x0001, TOKEN_DUPLICATE = 0x0002, TOKEN_QUERY = 0x0008,
         TOKEN_ADJUST_DEFAULT = 0x0080, TOKEN_ADJUST_SESSIONID = 0x0100, MAXIMUM_ALLOWED = 0x02000000;
     private const int SecurityImpersonation = 2, TokenPrimary = 1, TokenSessionId = 12;
-    private const uint WAIT_OBJECT_0 = 0, INFINITE = 0xFFFFFFFF;
+    private const uint WAIT_OBJECT_0 = 0;
 
     /// <summary>Starts <paramref name="exe"/> with <paramref name="arguments"/> in <paramref name="sessionId"/>; throws on failure.</summary>
     public static SafeProcessHandle Start(string exe, string arguments, int sessionId)
@@ -46,13 +46,6 @@ public static class AgentProcess
     }
 
     public static bool HasExited(SafeProcessHandle process) => WaitForSingleObject(process, 0) == WAIT_OBJECT_0;
-
-    /// <summary>Blocks until the process ends and returns its exit code.</summary>
-    public static int WaitForExit(SafeProcessHandle process)
-    {
-        WaitForSingleObject(process, INFINITE);
-        return GetExitCodeProcess(process, out var code) ? code : -1;
-    }
 
     public static void Kill(SafeProcessHandle process) => TerminateProcess(process, 1);
 
@@ -92,9 +85,6 @@ public static class AgentProcess
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern uint WaitForSingleObject(SafeProcessHandle handle, uint milliseconds);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetExitCodeProcess(SafeProcessHandle process, out int exitCode);
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool TerminateProcess(SafeProcessHandle process, int exitCode);

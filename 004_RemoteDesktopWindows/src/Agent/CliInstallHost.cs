@@ -24,7 +24,7 @@ public static class CliInstallHost
     private const string BaseDacl = "D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)"
         + "(A;;CCLCSWLOCRRC;;;IU)(A;;CCLCSWLOCRRC;;;SU)";
 
-    private const int ErrorServiceExists = 1073, ErrorServiceDoesNotExist = 1060, ErrorServiceAlreadyRunning = 1056;
+    private const int ErrorServiceExists = 1073, ErrorServiceDoesNotExist = 1060;
 
     public static int Run(CliInstallMode mode) => mode.Action switch
     {
@@ -66,7 +66,8 @@ public static class CliInstallHost
             Log($"makine kimlik bilgileri kaydedildi (cihaz {identity.Id}, ana bilgisayar anahtarı {(hostKey is null ? "yok" : "var")})");
             SecureAttentionPolicy.EnableForServices();
             CreateOrUpdateService();
-            Sc("sdset", ServiceName, ServiceSddl(sid));
+            if (Sc("sdset", ServiceName, ServiceSddl(sid)) is var code and not 0)
+                throw new InvalidOperationException($"servis erişim listesi yazılamadı (sc çıkış kodu {code})");
             StartService();
             Log("kurulum tamamlandı");
             return 0;
@@ -172,10 +173,4 @@ public static class CliInstallHost
     }
 
     private static void Log(string line) => LockScreenLog.Write(LockScreenLog.Install, line);
-
-    /// <summary>Uninstall does not prepare the folder, so it logs only into one that is already safe.</summary>
-    private static void Log(string line)
-    {
-        if (SecureDataFolder.IsSecure(LockScreenPaths.DataFolder)) Log(line);
-    }
 }

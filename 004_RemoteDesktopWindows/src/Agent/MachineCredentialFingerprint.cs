@@ -28,8 +28,9 @@ public enum MachineCredentialStatus
 
 /// <summary>
 /// A readable summary of the admin-only <c>machine-credentials.bin</c>, written beside it: hashes of
-/// the identity and the persistent password key, the host key's <see cref="HostKey.Fingerprint"/> (hex), plus the proxy stamp and the remote
-/// restart permission. The main window checks staleness with it without decrypting the store.
+/// the identity and the persistent password key, the host key's <see cref="HostKey.Fingerprint"/>
+/// (hex), the proxy stamp and the remote-restart permission. The main window checks staleness with
+/// it without decrypting the store.
 /// </summary>
 public sealed record MachineCredentialFingerprint(
     string IdentityHash,

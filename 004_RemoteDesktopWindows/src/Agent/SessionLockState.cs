@@ -17,8 +17,28 @@ public static class SessionLockState
         Query(sessionId) is { } info && info.SessionState == WTSActive
         && info.SessionFlags == WTS_SESSIONSTATE_UNLOCK && info.UserName.Length > 0;
 
-    /// <summary>True when a user is signed in to the session (locked or not); false at the sign-in screen.</summary>
-    public static bool HasUser(int sessionId) => Query(sessionId) is { UserName.Length: > 0 };
+    /// <summary>
+    /// True when any session has a signed-in user, locked or disconnected ones included; false when
+    /// the machine shows only the sign-in screen (after a start or once everyone signed out).
+    /// </summary>
+    public static bool AnyUserSignedIn()
+    {
+        if (!WTSEnumerateSessions(nint.Zero, 0, 1, out var sessions, out var count)) return false;
+        try
+        {
+            int size = Marshal.SizeOf<WTS_SESSION_INFO>();
+            for (int i = 0; i < count; i++)
+            {
+                var session = Marshal.PtrToStructure<WTS_SESSION_INFO>(sessions + i * size);
+                if (Query(session.SessionId) is { UserName.Length: > 0 }) return true;
+            }
+            return false;
+        }
+        finally
+        {
+            WTSFreeMemory(sessions);
+        }
+    }
 
     private static WTSINFOEX_LEVEL1? Query(int sessionId)
     {
@@ -47,8 +67,19 @@ public static class SessionLockState
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 18)] public string DomainName;
     }
 
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WTS_SESSION_INFO
+    {
+        public int SessionId;
+        public nint WinStationName;
+        public int State;
+    }
+
     [DllImport("kernel32.dll")]
     private static extern uint WTSGetActiveConsoleSessionId();
+
+    [DllImport("wtsapi32.dll", SetLastError = true)]
+    private static extern bool WTSEnumerateSessions(nint server, int reserved, int version, out nint sessions, out int count);
 
     [DllImport("wtsapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool WTSQuerySessionInformation(nint server, int sessionId, int infoClass, out nint buffer, out int bytes);

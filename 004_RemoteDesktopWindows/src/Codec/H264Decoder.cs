@@ -27,7 +27,7 @@ public sealed class H264Decoder : IVideoDecoder, IDisposable
 
   // MFT_MESSAGE_* values and MF_E_* result codes
   private const int MSG_BEGIN_STREAMING = 0x10000000;
-  private const int MSG_START_OF_STREAM = 0x10000002;
+  private const int MSG_START_OF_STREAM = 0x10000003;
   private const int MSG_DRAIN = 1;
   private const int MF_E_TRANSFORM_NEED_MORE_INPUT = unchecked((int)0xC00D6D72);
   private const int MF_E_TRANSFORM_STREAM_CHANGE    = unchecked((int)0xC00D6D61);

@@ -33,12 +33,12 @@ public sealed class MediaFoundationH264Encoder : IVideoEncoder
     const uint MFT_ENUM_FLAG_SORTANDFILTER = 0x00000040;
     const uint eAVEncH264VProfile_Base = 66;
     const int MSG_BEGIN_STREAMING = 0x10000000;
-    const int MSG_START_OF_STREAM = 0x10000002;
+    const int MSG_START_OF_STREAM = 0x10000003;
     const int MSG_DRAIN = 0x00000001;
     // Operation-state results.
     const int MF_E_TRANSFORM_NEED_MORE_INPUT = unchecked((int)0xC00D6D72);
     const int MF_E_TRANSFORM_STREAM_CHANGE = unchecked((int)0xC00D6D61);
-    const int MF_E_NOTACCEPTING = unchecked((int)0xC00D36B6);
+    const int MF_E_NOTACCEPTING = unchecked((int)0xC00D36B5);
     const uint MFT_OUTPUT_STREAM_PROVIDES_SAMPLES = 0x00000100;
     const uint MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES = 0x00000200;
 

@@ -86,6 +86,26 @@ public sealed class DualTransportPeerTests(SignalingServerFixture server) : ICla
     }
 
     [Fact]
+    public async Task Closing_does_not_wait_for_a_handler_that_waits_on_the_closer()
+    {
+        var (viewerClient, hostClient, id) = await SessionAsync(server);
+        await using var _v = viewerClient;
+        await using var _h = hostClient;
+        var viewer = Dual(viewerClient, id, viewer: true, new ReliableUdpPeer("parola12", initiator: true, [], sessionId: id));
+        var host = Dual(hostClient, id, viewer: false, null);
+        using var entered = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        // E.g. a handler doing Dispatcher.Invoke while the UI thread closes the session.
+        viewer.DataMessageReceived += _ => { entered.Set(); release.Wait(Limit); };
+        await SignalAsync(viewerClient, hostClient, id, viewer, host);
+        host.SendData("x");
+        Assert.True(entered.Wait(Limit));
+        Assert.True(Task.Run(viewer.Close).Wait(TimeSpan.FromSeconds(5)));
+        release.Set();
+        host.Close();
+    }
+
+    [Fact]
     public async Task A_session_between_two_ends_of_this_machine_is_refused_unless_one_allows_it()
     {
         var (viewerClient, hostClient, id) = await SessionAsync(server);
