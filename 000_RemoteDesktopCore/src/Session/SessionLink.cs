@@ -68,11 +68,11 @@ internal sealed class SessionLink
         IsClosed = true;
         IsOpen = false;
         _timer?.Dispose();
-        // No unsubscribing from the channel: a signal handler may hold its lock waiting on this
-        // (UI) thread; disposing the channel below stops its signals.
+        // Disposing stops the signals without the channel's lock, which a signal handler may hold
+        // while it waits on this (UI) thread.
+        _channel.Dispose();
         Files.Abort();
         _peer.Close();
-        _channel.Dispose();
     }
 
     /// <summary>Sends a handshake message through the signalling channel.</summary>

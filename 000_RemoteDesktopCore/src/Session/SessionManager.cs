@@ -24,7 +24,8 @@ public sealed class SessionManager(ISignalingClient signaling, Func<string, stri
     private readonly List<ManagedSession> _sessions = [];
 
     public string? OwnDeviceId { get; set; }
-    /// <summary>Sessions that may run at once; stopped sessions kept for reconnecting do not count.</summary>
+    /// <summary>Sessions that may run at once; stopped sessions kept for reconnecting, and a frozen
+    /// session to the device being redialled (the reconnect closes it), do not count.</summary>
     public int MaxConcurrentSessions { get; set; } = 1;
     /// <summary>Where files from hosts are saved; null refuses them.</summary>
     public string? FileTargetDirectory { get; set; }
@@ -45,7 +46,7 @@ public sealed class SessionManager(ISignalingClient signaling, Func<string, stri
     {
         lock (_sessions)
         {
-            if (_sessions.Count(s => !s.Session.IsStopped) >= MaxConcurrentSessions)
+            if (_sessions.Count(s => !s.Session.IsStopped && s.DeviceId != targetDeviceId) >= MaxConcurrentSessions)
                 throw new InvalidOperationException($"Aynı anda en çok {MaxConcurrentSessions} oturum açılabilir. Önce bir oturumu kapatın.");
         }
         var sessionId = await signaling.RequestSessionAsync(targetDeviceId).ConfigureAwait(false);
