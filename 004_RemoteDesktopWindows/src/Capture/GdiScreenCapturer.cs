@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using RemoteDesktop.Core.Capture;
 using RemoteDesktop.Windows.Desktop;
+using RemoteDesktop.Windows.Input;
 
 namespace RemoteDesktop.Windows.Capture;
 
@@ -31,23 +32,7 @@ public sealed class GdiScreenCapturer : IScreenCapturer
     [DllImport("gdi32.dll")]
     private static extern bool BitBlt(nint dest, int x, int y, int width, int height, nint src, int srcX, int srcY, uint rop);
     [DllImport("gdi32.dll")]
-    private static extern nint CreateDIBSection(nint hdc, ref BITMAPINFOHEADER header, uint usage, out nint bits, nint section, uint offset);
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct BITMAPINFOHEADER
-    {
-        public uint biSize;
-        public int biWidth;
-        public int biHeight;
-        public ushort biPlanes;
-        public ushort biBitCount;
-        public uint biCompression;
-        public uint biSizeImage;
-        public int biXPelsPerMeter;
-        public int biYPelsPerMeter;
-        public uint biClrUsed;
-        public uint biClrImportant;
-    }
+    private static extern nint CreateDIBSection(nint hdc, ref CursorFactory.BITMAPINFOHEADER header, uint usage, out nint bits, nint section, uint offset);
 
     private readonly object _gate = new();
     private IReadOnlyList<MonitorInfo> _monitors;
@@ -161,9 +146,9 @@ public sealed class GdiScreenCapturer : IScreenCapturer
 
     private bool CreateBitmap(nint screen, int w, int h)
     {
-        var header = new BITMAPINFOHEADER
+        var header = new CursorFactory.BITMAPINFOHEADER
         {
-            biSize = (uint)Marshal.SizeOf<BITMAPINFOHEADER>(),
+            biSize = (uint)Marshal.SizeOf<CursorFactory.BITMAPINFOHEADER>(),
             biWidth = w,
             biHeight = -h, // negative = top-down rows, as CapturedFrame expects
             biPlanes = 1,
