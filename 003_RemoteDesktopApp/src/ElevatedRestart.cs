@@ -67,14 +67,10 @@ internal static class ElevatedRestart
     }
 
     /// <summary>
-    /// %LOCALAPPDATA%\Rallazo yolunda bir yeniden yönlendirme noktası olup olmadığını söyler.
+    /// Veri klasörünün (devrin yazıldığı <see cref="AppDataFolder"/>) yolunda bir yeniden
+    /// yönlendirme noktası olup olmadığını söyler.
     /// </summary>
-    public static bool DataFolderIsRedirected()
-    {
-        string folder = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Rallazo");
-        return ReparsePoints.AnyInChain(folder);
-    }
+    public static bool DataFolderIsRedirected() => ReparsePoints.AnyInChain(AppDataFolder.Path);
 
     /// <summary>
     /// Gerekirse süreci korumalı bundle klasöründe yeniden başlatır; false dönerse

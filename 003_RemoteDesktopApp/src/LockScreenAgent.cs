@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using Microsoft.Extensions.Configuration;
 using RemoteDesktop.App.Services;
 using RemoteDesktop.Core.Auth;
@@ -57,6 +58,9 @@ internal sealed class LockScreenAgent
     /// <summary>Runs the agent to its end; the exit code is 0, or 1 when it could not work.</summary>
     public static int Run(string[] args)
     {
+        // No WPF runs here to make the process DPI-aware; unaware, GDI capture and the monitor
+        // rectangles would be scaled and cover only part of a scaled screen.
+        SetProcessDPIAware();
         try
         {
             var credentials = new MachineCredentialStore().Load();
@@ -206,4 +210,6 @@ internal sealed class LockScreenAgent
     }
 
     private static void Log(string line) => LockScreenLog.Write(LockScreenLog.Agent, line);
+
+    [DllImport("user32.dll")] private static extern bool SetProcessDPIAware();
 }
