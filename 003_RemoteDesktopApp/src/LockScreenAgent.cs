@@ -30,8 +30,6 @@ internal sealed class LockScreenAgent
 {
     /// <summary>As long as the sign-in lockout, so ending early never clears the failure count sooner.</summary>
     private static readonly TimeSpan IdleLimit = AuthGate.LockoutTime;
-    /// <summary>A viewer that has not signed in by then (it may have given up) frees the slot.</summary>
-    private static readonly TimeSpan SignInLimit = TimeSpan.FromMinutes(1);
 
     private readonly MachineCredentials _credentials;
     /// <summary>One gate for the agent's life, so failed attempts count across sessions.</summary>
@@ -41,7 +39,7 @@ internal sealed class LockScreenAgent
     private readonly int _ownSession = Process.GetCurrentProcess().SessionId;
     private readonly object _lock = new();
     private HostSession? _host;
-    private DateTime _hostStarted, _lastActivity = DateTime.UtcNow;
+    private DateTime _lastActivity = DateTime.UtcNow;
 
     private LockScreenAgent(MachineCredentials credentials)
     {
@@ -124,20 +122,13 @@ internal sealed class LockScreenAgent
         return 0;
     }
 
-    /// <summary>Once a second: drops a session that has not signed in in time; true when the agent should end.</summary>
+    /// <summary>Once a second: true when the agent should end. A session that is not signed in within
+    /// <see cref="HostSession.SignInLimit"/> stops by itself.</summary>
     private bool Tick()
     {
-        HostSession? unsigned = null;
-        bool done;
         lock (_lock)
-        {
-            var now = DateTime.UtcNow;
-            if (_host is { IsAuthenticated: false } host && now - _hostStarted >= SignInLimit) unsigned = host;
-            done = _host is null
-                && (now - _lastActivity >= IdleLimit || SessionLockState.IsUnlockedUserSession(_ownSession));
-        }
-        unsigned?.Stop();
-        return done;
+            return _host is null
+                && (DateTime.UtcNow - _lastActivity >= IdleLimit || SessionLockState.IsUnlockedUserSession(_ownSession));
     }
 
     private async Task HostAsync(string sessionId, string fromDeviceId)
@@ -156,7 +147,7 @@ internal sealed class LockScreenAgent
                 return;
             }
             _host = host = CreateHost(sessionId, fromDeviceId);
-            _hostStarted = _lastActivity = DateTime.UtcNow;
+            _lastActivity = DateTime.UtcNow;
         }
         old?.Stop();
         Log($"oturum {sessionId} ({fromDeviceId}) karşılanıyor");

@@ -1860,6 +1860,7 @@ public partial class MainWindow : Window
         AuthResult.HostKeyChanged => "Karşı bilgisayarın güvenlik kodu değişti. Bu, Rallazo'nın yeniden kurulduğu anlamına gelebilir; ama bağlantıya biri araya giriyor da olabilir. Güvenliğiniz için bağlanılmadı.",
         AuthResult.HostKeyMissing => "Karşı bilgisayar güvenlik kodunu göstermedi. Daha önce gösteriyordu. Karşı bilgisayardaki Rallazo eski bir sürüme dönmüş ya da bağlantıya biri araya giriyor olabilir. Güvenliğiniz için bağlanılmadı.",
         AuthResult.IdentityStoreUnavailable => "Güvenlik kayıtları şu anda okunamıyor; bir süre sonra yeniden deneyin.",
+        AuthResult.SameMachine => "Bu bilgisayarın kendisine bağlanılamaz.",
         _ => "Bağlantı kurulamadı."
     };
 

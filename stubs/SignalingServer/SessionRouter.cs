@@ -1,9 +1,10 @@
 // Part of the stand-in signalling server: which connection is which device, and the sessions.
 namespace RemoteDesktop.Stubs.SignalingServer;
 
-/// <summary>One session: the viewer's connection and the target device; the host connection is
-/// the connection of the target device that last sent anything for it (a desktop that answers
-/// "busy" hands the session on to the lock-screen agent that speaks after it).</summary>
+/// <summary>One session: the viewer's connection and the target device. The viewer's messages go to
+/// every connection of the target device (a desktop that answers "busy" and the lock-screen agent
+/// both hear them; the side without the session ignores them); the host connection, whose leaving
+/// the viewer is told of, is the one that last sent anything for it.</summary>
 public sealed class RoutedSession(string id, string viewerConnection, string viewerDevice, string targetDevice)
 {
     public string Id { get; } = id;
@@ -54,9 +55,7 @@ public sealed class SessionRouter
         {
             if (!_sessions.TryGetValue(sessionId, out var s)) return [];
             if (sender == s.ViewerConnection)
-                return s.HostConnection is { } host
-                    ? [host]
-                    : _deviceOf.Where(p => p.Value == s.TargetDevice && p.Key != sender).Select(p => p.Key).ToArray();
+                return _deviceOf.Where(p => p.Value == s.TargetDevice && p.Key != sender).Select(p => p.Key).ToArray();
             if (_deviceOf.GetValueOrDefault(sender) != s.TargetDevice) return [];
             s.HostConnection = sender;
             return [s.ViewerConnection];

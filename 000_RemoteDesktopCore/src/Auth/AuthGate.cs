@@ -7,6 +7,8 @@ public enum AuthResult
 {
     Ok, BadPassword, Rejected, LockedOut, VersionTooOld, HostProofFailed,
     HostKeyChanged, HostKeyMissing, IdentityStoreUnavailable,
+    /// <summary>The host is this same machine (told by the viewer's side of the peer link).</summary>
+    SameMachine,
 }
 
 /// <summary>Which key a viewer's proof matched.</summary>

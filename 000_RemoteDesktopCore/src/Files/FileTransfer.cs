@@ -33,9 +33,9 @@ public sealed class FileTransfer
         _targetDirectory = targetDirectory;
     }
 
-    /// <summary>Full path of a file received and saved.</summary>
+    /// <summary>Full path of a file received and saved; raised off the receive path, so it may block.</summary>
     public event Action<string>? FileReceived;
-    /// <summary>An incoming file could not be saved (reason text).</summary>
+    /// <summary>An incoming file could not be saved (reason text); raised off the receive path, so it may block.</summary>
     public event Action<string>? Failed;
     public event Action<FileProgress>? IncomingProgress;
     public event Action<FileProgress>? OutgoingProgress;
@@ -125,7 +125,7 @@ public sealed class FileTransfer
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             _send(FilePacket.Build(_kind, Done, id, ex.Message));
-            Failed?.Invoke(ex.Message);
+            Report(Failed, ex.Message);
         }
     }
 
@@ -154,14 +154,20 @@ public sealed class FileTransfer
         }
         _send(FilePacket.Build(_kind, Done, id));
         IncomingProgress?.Invoke(new FileProgress(file.Name, 1));
-        FileReceived?.Invoke(file.Path);
+        Report(FileReceived, file.Path);
     }
 
     private void Fail(int id, Incoming file, string reason)
     {
         Discard(file);
         try { _send(FilePacket.Build(_kind, Done, id, reason)); } catch (InvalidOperationException) { }
-        Failed?.Invoke(reason);
+        Report(Failed, reason);
+    }
+
+    /// <summary>A handler may wait for the user (a dialog); the link's messages keep flowing meanwhile.</summary>
+    private static void Report(Action<string>? handler, string text)
+    {
+        if (handler is not null) _ = Task.Run(() => handler(text));
     }
 
     private static void Discard(Incoming file)

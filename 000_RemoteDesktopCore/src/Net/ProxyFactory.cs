@@ -19,7 +19,8 @@ public static class ProxyFactory
         new SocketsHttpHandler
         {
             UseProxy = proxy?.Mode != ProxyMode.DirectOnly,
-            Proxy = Create(proxy, forService),
+            // Not the process default: ConfigureProcess has set that to the saved settings.
+            Proxy = Create(proxy, forService) ?? SystemProxy,
         };
 
     /// <summary>The proxy to use; null = the process default (the system proxy unless configured).</summary>

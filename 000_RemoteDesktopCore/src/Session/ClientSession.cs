@@ -10,7 +10,8 @@ namespace RemoteDesktop.Core.Session;
 /// <summary>
 /// One outgoing session: the viewer's side. It answers the host's challenge with a proof of the
 /// password, checks the host's proof and host key (pinned per device), then shows the host's
-/// screen and sends input, chat, clipboard, files and microphone. Events are raised off the UI thread.
+/// screen and sends input, chat, clipboard, files and microphone. Events are raised off the UI thread;
+/// those that may wait for the user (failed sign-in, expiry) also off the receive path.
 /// </summary>
 public sealed partial class ClientSession
 {
@@ -82,6 +83,8 @@ public sealed partial class ClientSession
     public event Action<string>? HandoffRequested;
     public event Action? HostBusy;
     public event Action? LegacyHostAccepted;
+    /// <summary>The session ended, by <see cref="Stop"/> or on its own.</summary>
+    internal event Action? Stopped;
     /// <summary>Short diagnostic tags for the client log.</summary>
     public event Action<string>? Diag;
     public event Action<string>? ChatTextReceived { add => _link.ChatTextReceived += value; remove => _link.ChatTextReceived -= value; }
@@ -98,6 +101,7 @@ public sealed partial class ClientSession
         StopMicrophone();
         CloseMedia();
         _link.Close();
+        Stopped?.Invoke();
     }
 
     internal void Start()
@@ -122,7 +126,7 @@ public sealed partial class ClientSession
                 break;
             case "auth-ok": _ = Task.Run(() => CheckHostAsync(m)); break;
             case "auth-fail": Fail(Enum.TryParse<AuthResult>(m.Text, out var result) ? result : AuthResult.Rejected); break;
-            case "answer" when m.Text is { } answer: _ = _peer.ApplyAnswerAsync(answer); break;
+            case "answer" when m.Text is { } answer: _ = ApplyAnswerAsync(answer); break;
             case "ice" when m.Text is { } candidate: _peer.AddIceCandidate(candidate); break;
         }
     }
@@ -198,6 +202,13 @@ public sealed partial class ClientSession
         catch (Exception) { OnPeerClosed(); }
     }
 
+    /// <summary>The peer link refuses a host on this same machine unless this side allows it.</summary>
+    private async Task ApplyAnswerAsync(string answer)
+    {
+        try { await _peer.ApplyAnswerAsync(answer).ConfigureAwait(false); }
+        catch (InvalidOperationException) { Fail(AuthResult.SameMachine); }
+    }
+
     private static bool SignatureValid(byte[] publicKey, byte[]? signature, byte[] data)
     {
         if (signature is null) return false;
@@ -213,8 +224,8 @@ public sealed partial class ClientSession
     private void Fail(AuthResult result)
     {
         Diag?.Invoke("auth-fail " + result);
-        AuthenticationFailed?.Invoke(result);
         Stop();
+        _ = Task.Run(() => AuthenticationFailed?.Invoke(result));
     }
 
     /// <summary>The host's first message after "ready": what it offers. The session is now signed in.</summary>
@@ -245,6 +256,6 @@ public sealed partial class ClientSession
     {
         Diag?.Invoke("expired");
         Stop();
-        SessionExpired?.Invoke();
+        _ = Task.Run(() => SessionExpired?.Invoke());
     }
 }

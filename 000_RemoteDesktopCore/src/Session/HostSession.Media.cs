@@ -261,6 +261,11 @@ public sealed partial class HostSession
     /// <summary>Once a second: sound stops when it may no longer play (the screen locked).</summary>
     private void OnTick()
     {
+        if (!IsAuthenticated && _link.Elapsed >= SignInLimit)
+        {
+            Stop();
+            return;
+        }
         bool mayNotPlay;
         lock (_audioLock) mayNotPlay = _audioOn && !_canPlayAudio();
         if (mayNotPlay) StopAudio(tell: true);

@@ -12,10 +12,14 @@ namespace RemoteDesktop.Core.Session;
 /// checks the viewer's proof through the <see cref="AuthGate"/>, asks the local user when the
 /// session password was used, proves the password back and signs with its host key. Once the
 /// viewer is ready it streams the screen, cursor and sound, injects the viewer's input and serves
-/// chat, clipboard, files, microphone, privacy mode and remote restart. It ends after one hour.
+/// chat, clipboard, files, microphone, privacy mode and remote restart. It ends after one hour,
+/// or after <see cref="SignInLimit"/> when the viewer has not signed in by then.
 /// </summary>
 public sealed partial class HostSession
 {
+    /// <summary>A viewer that has not signed in by then (it may have given up) frees the host.</summary>
+    public static readonly TimeSpan SignInLimit = TimeSpan.FromMinutes(1);
+
     private readonly IRtcPeer _peer;
     private readonly IScreenCapturer _capturer;
     private readonly IInputInjector _injector;

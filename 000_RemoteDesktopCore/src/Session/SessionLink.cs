@@ -38,6 +38,8 @@ internal sealed class SessionLink
     /// <summary>Tests replace it to pass the session limit without waiting; nothing public can.</summary>
     public TimeProvider Clock { get; set; } = TimeProvider.System;
     public bool Congested => _peer.BufferedAmount > _maxQueued();
+    /// <summary>Time since <see cref="Start"/>.</summary>
+    public TimeSpan Elapsed => Clock.GetUtcNow() - _started;
 
     public long BinReceived, BinBytes, DeserializeNull, BinException;
 
@@ -114,7 +116,7 @@ internal sealed class SessionLink
     private void OnTick()
     {
         if (IsClosed) return;
-        if (Clock.GetUtcNow() - _started >= Wire.SessionLimit) Expire();
+        if (Elapsed >= Wire.SessionLimit) Expire();
         else Tick?.Invoke();
     }
 

@@ -16,7 +16,7 @@ public sealed class ManagedSession(string sessionId, string deviceId, ClientSess
 
 /// <summary>
 /// The outgoing sessions of this computer: asks the hub for a session, builds its peer through the
-/// factory and starts the <see cref="ClientSession"/>; ends sessions at the hub when closed.
+/// factory and starts the <see cref="ClientSession"/>; ends sessions at the hub once they stop.
 /// </summary>
 /// <param name="peerFactory">(password, sessionId, allowLoopback) → the session's peer.</param>
 public sealed class SessionManager(ISignalingClient signaling, Func<string, string, bool, IRtcPeer> peerFactory)
@@ -54,6 +54,8 @@ public sealed class SessionManager(ISignalingClient signaling, Func<string, stri
         var peer = peerFactory(password, sessionId, allowLoopback);
         var managed = new ManagedSession(sessionId, targetDeviceId,
             new ClientSession(this, peer, channel, targetDeviceId, password, allowLoopback));
+        // Also a session that ended on its own (limit, refused sign-in): the hub must not bring it back.
+        managed.Session.Stopped += () => _ = EndAtHubAsync(sessionId);
         lock (_sessions) _sessions.Add(managed);
         managed.Session.Start();
         return managed;
@@ -71,9 +73,7 @@ public sealed class SessionManager(ISignalingClient signaling, Func<string, stri
             managed = _sessions.FirstOrDefault(s => s.SessionId == sessionId);
             if (managed is not null) _sessions.Remove(managed);
         }
-        if (managed is null) return;
-        managed.Session.Stop();
-        _ = EndAtHubAsync(sessionId);
+        managed?.Session.Stop();
     }
 
     public void CloseAll()

@@ -16,8 +16,8 @@ namespace RemoteDesktop.Core.Transport;
 /// offer / answer), "c": text}, so the secondary negotiates later over the candidate path.</para>
 /// <para>Order across a move: the sender ends the old transport with a switch marker; the receiver
 /// holds what comes on the new one until the marker (or the loss of the secondary) arrives.</para>
-/// A session whose two ends are this same machine is refused unless one end allows it
-/// (<c>allowLoopbackMachine</c>).
+/// The viewer refuses a host on this same machine, when applying its answer, unless one end allows
+/// it (<c>allowLoopbackMachine</c>).
 /// </summary>
 public sealed class DualTransportPeer : IRtcPeer
 {
@@ -82,7 +82,7 @@ public sealed class DualTransportPeer : IRtcPeer
     }
 
     public async Task<string> CreateAnswerAsync(string remoteOfferSdp) =>
-        Describe(await _primary.CreateAnswerAsync(CheckRemote(remoteOfferSdp)));
+        Describe(await _primary.CreateAnswerAsync((string)JsonNode.Parse(remoteOfferSdp)!["p"]!));
 
     public Task ApplyAnswerAsync(string remoteAnswerSdp) => _primary.ApplyAnswerAsync(CheckRemote(remoteAnswerSdp));
 

@@ -19,6 +19,10 @@ public sealed class SendInputInjector : IInputInjector
     /// <summary>The marker InjectedInputCheck.LastMessageWasInjectedByRallazo looks for.</summary>
     internal const uint ExtraInfoMarker = 0x555A4552;
 
+    /// <summary>In the lock-screen agent (<c>--agent</c>) the input is also stamped for the desktop program.</summary>
+    private static readonly bool InAgent =
+        Environment.GetCommandLineArgs().Contains("--agent", StringComparer.OrdinalIgnoreCase);
+
     private const uint INPUT_MOUSE = 0;
     private const uint INPUT_KEYBOARD = 1;
     private const uint MOUSEEVENTF_MOVE = 0x0001;
@@ -135,7 +139,7 @@ public sealed class SendInputInjector : IInputInjector
                 if (SupportsSecureAttention)
                 {
                     SendSAS(false);
-                    InjectedInputCheck.NoteInjected();
+                    NoteInjected();
                 }
                 break;
         }
@@ -238,7 +242,13 @@ public sealed class SendInputInjector : IInputInjector
     private static void Send(params INPUT[] inputs)
     {
         // Noted before sending: the app's own input hooks may see the event before SendInput returns.
-        InjectedInputCheck.NoteInjected();
+        NoteInjected();
         SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>());
+    }
+
+    private static void NoteInjected()
+    {
+        InjectedInputCheck.NoteInjected();
+        if (InAgent) InjectedInputCheck.NoteInjectedByAgent();
     }
 }

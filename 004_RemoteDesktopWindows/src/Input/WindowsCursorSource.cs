@@ -6,29 +6,36 @@ namespace RemoteDesktop.Windows.Input;
 /// <summary>
 /// The host's cursor for the viewer to draw. Each poll reports the current shape only when it changed;
 /// a hidden cursor is reported once as a hidden shape. With <c>hideHostCursor</c> the host's own
-/// arrow is blanked for as long as the source lives (<see cref="HostCursorSuppressor"/>), while the
-/// viewer still gets the real shapes.
+/// arrow is blanked from the first poll (the session streams) until the source is disposed
+/// (<see cref="HostCursorSuppressor"/>), while the viewer still gets the real shapes.
 /// </summary>
 public sealed class WindowsCursorSource : ICursorShapeSource
 {
     private readonly ICursorApi _api;
-    private readonly HostCursorSuppressor? _suppressor;
+    private readonly bool _hideHostCursor;
+    private readonly object _gate = new();
+    private HostCursorSuppressor? _suppressor;
     private nint _lastHandle;
     /// <summary>Id of the last shape reported: "" after a hidden one, null before the first.</summary>
     private string? _lastId;
-    private int _disposed;
+    private bool _disposed;
 
     public WindowsCursorSource(bool hideHostCursor) : this(new Win32CursorApi(), hideHostCursor) { }
 
     internal WindowsCursorSource(ICursorApi api, bool hideHostCursor)
     {
         _api = api;
-        if (hideHostCursor) _suppressor = new HostCursorSuppressor(api);
+        _hideHostCursor = hideHostCursor;
     }
 
     public CursorShape? PollChanged()
     {
-        if (Volatile.Read(ref _disposed) != 0) return null;
+        lock (_gate)
+        {
+            if (_disposed) return null;
+            // Not while a request waits for approval or sign-in: the local user needs the pointer.
+            if (_hideHostCursor) _suppressor ??= new HostCursorSuppressor(_api);
+        }
         var (visible, handle) = _api.GetCurrent();
         if (!visible || handle == 0)
         {
@@ -52,7 +59,11 @@ public sealed class WindowsCursorSource : ICursorShapeSource
 
     public void Dispose()
     {
-        if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
-        _suppressor?.Dispose();
+        lock (_gate)
+        {
+            if (_disposed) return;
+            _disposed = true;
+            _suppressor?.Dispose();
+        }
     }
 }

@@ -5,6 +5,11 @@ using RemoteDesktop.Core.Net;
 
 namespace RemoteDesktop.Tests.Net;
 
+/// <summary>Alone: one test sets the process-wide default proxy, which other tests' clients use.</summary>
+[CollectionDefinition(nameof(ProxyTests), DisableParallelization = true)]
+public sealed class ProcessProxyCollection;
+
+[Collection(nameof(ProxyTests))]
 public sealed class ProxyTests
 {
     [Fact]
@@ -83,5 +88,33 @@ public sealed class ProxyTests
         using var dead = new HttpClient(ProxyFactory.CreateHandler(settings)) { Timeout = TimeSpan.FromSeconds(10) };
         var ex = await Assert.ThrowsAnyAsync<HttpRequestException>(() => dead.GetStringAsync(target));
         Assert.Contains("vekil", ProxyFactory.DescribeFailure(ex));
+    }
+
+    [Fact]
+    public async Task System_mode_does_not_use_the_saved_proxy_that_the_process_default_carries()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var requestLine = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            using var reader = new StreamReader(stream, Encoding.ASCII);
+            var first = await reader.ReadLineAsync();
+            while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+            await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\nok"u8.ToArray());
+            return first;
+        });
+        var saved = new ProxySettings(ProxyMode.Manual, $"http://127.0.0.1:{port}", null, null, false, null);
+        ProxyFactory.ConfigureProcess(saved);
+        try
+        {
+            using var http = new HttpClient(ProxyFactory.CreateHandler(saved with { Mode = ProxyMode.None }));
+            await http.GetStringAsync($"http://127.0.0.1:{port}/api/version/latest");
+            // Straight to the server; through the saved proxy the line would carry the whole address.
+            Assert.Equal("GET /api/version/latest HTTP/1.1", await requestLine);
+        }
+        finally { ProxyFactory.ConfigureProcess(null); }
     }
 }

@@ -131,7 +131,13 @@ public sealed class SessionTests(SignalingServerFixture server) : IClassFixture<
         try
         {
             var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var host = await StartHostAsync(folder, s => s.FilesReady += f => f.FileReceived += p => received.TrySetResult(p));
+            using var dialogOpen = new ManualResetEventSlim();
+            // The handler waits like an open dialog, longer than the chat line below may take.
+            var host = await StartHostAsync(folder, s => s.FilesReady += f => f.FileReceived += p =>
+            {
+                received.TrySetResult(p);
+                dialogOpen.Wait(Wait * 2);
+            });
             var (viewer, _) = await ViewerAsync();
             var session = (await viewer.ConnectAsync(host.Id, Password)).Session;
             await Signal(h => session.Authenticated += h).WaitAsync(Wait);
@@ -142,6 +148,10 @@ public sealed class SessionTests(SignalingServerFixture server) : IClassFixture<
             Assert.Equal(Path.Combine(folder, "rapor.bin"), saved);
             Assert.Equal(content, await File.ReadAllBytesAsync(saved));
             Assert.Equal(1, lastRatio);
+            var chat = Signal<string>(h => host.Sessions.Single().ChatTextReceived += h);
+            Assert.True(session.SendChatText("sonraki"));
+            Assert.Equal("sonraki", await chat.WaitAsync(Wait));
+            dialogOpen.Set();
             viewer.CloseAll();
 
             var closedHost = await StartHostAsync(downloadDirectory: null);
@@ -186,6 +196,41 @@ public sealed class SessionTests(SignalingServerFixture server) : IClassFixture<
                 && (p.PropertyType == typeof(TimeSpan) || p.PropertyType == typeof(TimeProvider) || p.Name.Contains("Expir")));
     }
 
+    [Fact]
+    public async Task HostSessionThatIsNotSignedInWithinTheLimitStops()
+    {
+        var clock = new ShiftedClock();
+        var host = await StartHostAsync(setup: s => s.Clock = clock);
+        var (client, _) = await server.SignInNewAsync();
+        // A viewer that gives up before it sends its proof.
+        await client.RequestSessionAsync(host.Id);
+        while (host.Sessions.IsEmpty) await Task.Delay(20);
+        var hostSession = host.Sessions.Single();
+        var stopped = Signal(h => hostSession.Stopped += h);
+        await Task.Delay(1500);
+        Assert.False(hostSession.IsStopping);
+
+        clock.Offset = HostSession.SignInLimit;
+        await stopped.WaitAsync(Wait);
+        await client.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task SessionThatEndedOnItsOwnIsEndedAtTheHub()
+    {
+        var host = await StartHostAsync();
+        var (viewer, client) = await ViewerAsync();
+        var managed = await viewer.ConnectAsync(host.Id, "yanlis");
+        await Signal<AuthResult>(h => managed.Session.AuthenticationFailed += h).WaitAsync(Wait);
+        await Task.Delay(ReconnectPolicy.HandoffFlushDelay + TimeSpan.FromSeconds(1));
+
+        // The host goes offline: a session still open at the hub would be redialled from here.
+        var reconnect = Signal<string>(h => client.PeerReconnectNeeded += h);
+        await host.Client.DisposeAsync();
+        await Task.Delay(1000);
+        Assert.False(reconnect.IsCompleted);
+    }
+
     private static async Task<AuthResult> FailedSignInAsync(SessionManager viewer, string hostId, string password)
     {
         var managed = await viewer.ConnectAsync(hostId, password);
@@ -210,7 +255,7 @@ public sealed class SessionTests(SignalingServerFixture server) : IClassFixture<
     {
         var (client, identity) = await server.SignInNewAsync();
         var salt = PasswordVerifier.CreateSalt();
-        var host = new FakeHost(identity.Id, new AuthGate(PasswordVerifier.DeriveKey(Password, salt), salt));
+        var host = new FakeHost(identity.Id, new AuthGate(PasswordVerifier.DeriveKey(Password, salt), salt), client);
         client.IncomingSession += (sessionId, from) =>
         {
             var session = new HostSession(
@@ -239,7 +284,7 @@ public sealed class SessionTests(SignalingServerFixture server) : IClassFixture<
         return tcs.Task;
     }
 
-    private sealed record FakeHost(string Id, AuthGate Gate)
+    private sealed record FakeHost(string Id, AuthGate Gate, SignalRSignalingClient Client)
     {
         public ConcurrentBag<HostSession> Sessions { get; } = [];
         public FakeScreen Capturer { get; } = new();

@@ -106,7 +106,7 @@ public sealed class DualTransportPeerTests(SignalingServerFixture server) : ICla
     }
 
     [Fact]
-    public async Task A_session_between_two_ends_of_this_machine_is_refused_unless_one_allows_it()
+    public async Task The_viewer_refuses_a_host_on_this_same_machine_unless_one_end_allows_it()
     {
         var (viewerClient, hostClient, id) = await SessionAsync(server);
         await using var _v = viewerClient;
@@ -114,6 +114,7 @@ public sealed class DualTransportPeerTests(SignalingServerFixture server) : ICla
         var viewer = new DualTransportPeer(id, new ServerRelayPeer(id, true, new SignalingRelayChannel(viewerClient, id)));
         var host = new DualTransportPeer(id, new ServerRelayPeer(id, false, new SignalingRelayChannel(hostClient, id)));
 
-        await Assert.ThrowsAsync<InvalidOperationException>(async () => await host.CreateAnswerAsync(await viewer.CreateOfferAsync()));
+        var answer = await host.CreateAnswerAsync(await viewer.CreateOfferAsync());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => viewer.ApplyAnswerAsync(answer));
     }
 }
