@@ -69,7 +69,8 @@ public partial class MainWindow : Window
             _settings = s;
             try { _settingsStore.Save(s); } catch (System.Exception) { }
         }),
-        line => WriteClientDiag(line), RemoteDesktop.Windows.Storage.PackagedApp.IsPackaged, _elevated);
+        line => WriteClientDiag(line), RemoteDesktop.Windows.Storage.PackagedApp.IsPackaged, _elevated,
+        trusted: _trustedUpdateKeys);
     /// <summary>
     /// Counts both incoming host sessions and outgoing managed sessions. Only _hostSessions needs
     /// the lock, because Stopped handlers change it from other threads.
@@ -219,6 +220,8 @@ public partial class MainWindow : Window
     private readonly DpapiKnownHostPersistence _knownHostPersistence = new();
 
     private string _serverBaseUrl = "http://localhost:5199";
+    /// <summary>Update:TrustedKeys from the configuration; null leaves the updater its built-in keys.</summary>
+    private IReadOnlyDictionary<int, byte[]>? _trustedUpdateKeys;
     private IReadOnlyList<(string Host, int Port)> _stunTargets = Array.Empty<(string, int)>();
     private long _maxQueuedBytes = 32 * 1024;
     private string _sessionPassword = "";
@@ -526,6 +529,11 @@ public partial class MainWindow : Window
                 _maxQueuedBytes = Math.Clamp(config.GetValue("Transport:MaxQueuedKB", 32), 8, 512) * 1024L;
                 _stunTargets = RemoteDesktop.Core.Transport.Udp.StunTargets.Parse(
                     config.GetSection("IceServers").GetChildren().Select(s => s["Url"]));
+                // The publisher's update keys (key id → base64 SubjectPublicKeyInfo); without any the
+                // updater keeps its built-in set.
+                var updateKeys = config.GetSection("Update:TrustedKeys").GetChildren()
+                    .ToDictionary(k => int.Parse(k.Key), k => Convert.FromBase64String(k.Value ?? ""));
+                if (updateKeys.Count > 0) _trustedUpdateKeys = updateKeys;
             }
         }
         catch (System.Exception) { }

@@ -4,8 +4,8 @@ using System.Text.Json;
 namespace RemoteDesktop.Core.Update;
 
 /// <summary>
-/// Checks a fetched manifest: an ECDSA P-256 / SHA-256 signature over the manifest bytes as served,
-/// made by one of the trusted keys, a key that is not revoked, the channel asked for and a version
+/// Checks a fetched manifest: an ECDSA P-256 / SHA-256 signature over the manifest bytes as served
+/// (DER, as <c>openssl dgst -sha256 -sign</c> writes it), made by one of the trusted keys, a key that is not revoked, the channel asked for and a version
 /// newer than the running one.
 /// </summary>
 public static class UpdateVerifier
@@ -46,7 +46,7 @@ public static class UpdateVerifier
         {
             using var key = ECDsa.Create();
             key.ImportSubjectPublicKeyInfo(publicKey, out _);
-            return key.VerifyData(data, signature, HashAlgorithmName.SHA256);
+            return key.VerifyData(data, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
         }
         catch (CryptographicException) { return false; }
     }

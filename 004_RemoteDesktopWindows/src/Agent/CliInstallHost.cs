@@ -26,6 +26,9 @@ public static class CliInstallHost
 
     private const int ErrorServiceExists = 1073, ErrorServiceDoesNotExist = 1060;
 
+    /// <summary>Settings beside the exe (e.g. <c>Server:BaseUrl</c>), which the service and its agent read.</summary>
+    private static readonly string[] SettingsFiles = ["appsettings.json", "appsettings.Local.json"];
+
     public static int Run(CliInstallMode mode) => mode.Action switch
     {
         CliInstallAction.Install => Install(mode.Sid),
@@ -62,6 +65,7 @@ public static class CliInstallHost
             // The running service holds its exe open, so it stops before the copy is replaced.
             stopped = StopService();
             CopyServiceExe();
+            CopySettingsFiles();
             new MachineCredentialStore().Save(credentials);
             Log($"makine kimlik bilgileri kaydedildi (cihaz {identity.Id}, ana bilgisayar anahtarı {(hostKey is null ? "yok" : "var")})");
             SecureAttentionPolicy.EnableForServices();
@@ -89,7 +93,12 @@ public static class CliInstallHost
             int code = Sc("delete", ServiceName);
             if (code is not (0 or ErrorServiceDoesNotExist)) throw new InvalidOperationException($"sc delete çıkış kodu {code}");
             new MachineCredentialStore().Clear();
-            Log("kaldırıldı: servis silindi, makine kimlik bilgileri temizlendi");
+            foreach (var name in SettingsFiles)
+            {
+                var path = Path.Combine(Path.GetDirectoryName(LockScreenPaths.ServiceExe)!, name);
+                if (File.Exists(path)) File.Delete(path);
+            }
+            Log("kaldırıldı: servis silindi, makine kimlik bilgileri ve ayar dosyaları temizlendi");
             return 0;
         }
         catch (Exception e)
@@ -108,6 +117,22 @@ public static class CliInstallHost
         using var locked = ServiceExeCopy.OpenLocked(source);
         ServiceExeCopy.CopyTo(locked, target);
         Log($"servis dosyası kopyalandı: {source} -> {target}");
+    }
+
+    /// <summary>The settings files present beside the running exe go beside the installed copy.</summary>
+    private static void CopySettingsFiles()
+    {
+        var from = Path.GetDirectoryName(Environment.ProcessPath)!;
+        var to = Path.GetDirectoryName(LockScreenPaths.ServiceExe)!;
+        // A repair started from the installed copy itself has nothing to copy.
+        if (string.Equals(Path.GetFullPath(from), to, StringComparison.OrdinalIgnoreCase)) return;
+        foreach (var name in SettingsFiles)
+        {
+            var source = Path.Combine(from, name);
+            if (!File.Exists(source)) continue;
+            File.Copy(source, Path.Combine(to, name), overwrite: true);
+            Log($"ayar dosyası kopyalandı: {source}");
+        }
     }
 
     private static void CreateOrUpdateService()

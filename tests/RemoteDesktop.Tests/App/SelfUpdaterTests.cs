@@ -29,7 +29,7 @@ public sealed class SelfUpdaterTests(SignalingServerFixture server) : IClassFixt
         });
         var channelDir = Directory.CreateDirectory(Path.Combine(server.UpdatesDir, "stable")).FullName;
         File.WriteAllBytes(Path.Combine(channelDir, "manifest.json"), manifest);
-        File.WriteAllBytes(Path.Combine(channelDir, "manifest.sig"), key.SignData(manifest, HashAlgorithmName.SHA256));
+        File.WriteAllBytes(Path.Combine(channelDir, "manifest.sig"), key.SignData(manifest, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
 
         var offered = await Updater(new Dictionary<int, byte[]> { [7] = key.ExportSubjectPublicKeyInfo() })
             .CheckAsync(CancellationToken.None);

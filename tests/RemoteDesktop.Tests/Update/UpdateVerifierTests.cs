@@ -25,7 +25,7 @@ public sealed class UpdateVerifierTests : IDisposable
 
     private ManifestCheck Verify(byte[] manifest, byte[]? signature, IReadOnlyDictionary<int, byte[]>? trusted,
         int[]? revoked, out WindowsUpdateManifest? m, out int[] observed)
-        => UpdateVerifier.Verify(manifest, signature ?? _key.SignData(manifest, HashAlgorithmName.SHA256), "stable",
+        => UpdateVerifier.Verify(manifest, signature ?? _key.SignData(manifest, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence), "stable",
             Current, new HashSet<int>(revoked ?? []), trusted ?? _trusted, out m, out observed);
 
     [Fact]
@@ -42,11 +42,11 @@ public sealed class UpdateVerifierTests : IDisposable
     public void Tampered_manifest_or_unknown_key_is_refused()
     {
         var manifest = Manifest();
-        var signature = _key.SignData(manifest, HashAlgorithmName.SHA256);
+        var signature = _key.SignData(manifest, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
         var tampered = Manifest(version: "9.9.9");
         Assert.Equal(ManifestCheck.BadSignature, Verify(tampered, signature));
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        Assert.Equal(ManifestCheck.BadSignature, Verify(manifest, other.SignData(manifest, HashAlgorithmName.SHA256)));
+        Assert.Equal(ManifestCheck.BadSignature, Verify(manifest, other.SignData(manifest, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)));
     }
 
     [Fact]
