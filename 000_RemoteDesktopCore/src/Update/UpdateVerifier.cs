@@ -5,8 +5,8 @@ namespace RemoteDesktop.Core.Update;
 
 /// <summary>
 /// Checks a fetched manifest: an ECDSA P-256 / SHA-256 signature over the manifest bytes as served
-/// (DER, as <c>openssl dgst -sha256 -sign</c> writes it), made by one of the trusted keys, a key that is not revoked, the channel asked for and a version
-/// newer than the running one.
+/// (DER, as <c>openssl dgst -sha256 -sign</c> writes it), made by one of the trusted keys, a key
+/// that is not revoked, the channel asked for and a version newer than the running one.
 /// </summary>
 public static class UpdateVerifier
 {
