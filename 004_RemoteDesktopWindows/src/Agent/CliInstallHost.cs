@@ -65,7 +65,6 @@ public static class CliInstallHost
             // The running service holds its exe open, so it stops before the copy is replaced.
             stopped = StopService();
             CopyServiceExe();
-            CopySettingsFiles();
             new MachineCredentialStore().Save(credentials);
             Log($"makine kimlik bilgileri kaydedildi (cihaz {identity.Id}, ana bilgisayar anahtarı {(hostKey is null ? "yok" : "var")})");
             SecureAttentionPolicy.EnableForServices();
@@ -93,11 +92,9 @@ public static class CliInstallHost
             int code = Sc("delete", ServiceName);
             if (code is not (0 or ErrorServiceDoesNotExist)) throw new InvalidOperationException($"sc delete çıkış kodu {code}");
             new MachineCredentialStore().Clear();
-            foreach (var name in SettingsFiles)
-            {
-                var path = Path.Combine(Path.GetDirectoryName(LockScreenPaths.ServiceExe)!, name);
+            var folder = Path.GetDirectoryName(LockScreenPaths.ServiceExe)!;
+            foreach (var path in SettingsFiles.Select(name => Path.Combine(folder, name)))
                 if (File.Exists(path)) File.Delete(path);
-            }
             Log("kaldırıldı: servis silindi, makine kimlik bilgileri ve ayar dosyaları temizlendi");
             return 0;
         }
@@ -117,15 +114,12 @@ public static class CliInstallHost
         using var locked = ServiceExeCopy.OpenLocked(source);
         ServiceExeCopy.CopyTo(locked, target);
         Log($"servis dosyası kopyalandı: {source} -> {target}");
+        CopySettingsFiles(Path.GetDirectoryName(source)!, Path.GetDirectoryName(target)!);
     }
 
     /// <summary>The settings files present beside the running exe go beside the installed copy.</summary>
-    private static void CopySettingsFiles()
+    private static void CopySettingsFiles(string from, string to)
     {
-        var from = Path.GetDirectoryName(Environment.ProcessPath)!;
-        var to = Path.GetDirectoryName(LockScreenPaths.ServiceExe)!;
-        // A repair started from the installed copy itself has nothing to copy.
-        if (string.Equals(Path.GetFullPath(from), to, StringComparison.OrdinalIgnoreCase)) return;
         foreach (var name in SettingsFiles)
         {
             var source = Path.Combine(from, name);
