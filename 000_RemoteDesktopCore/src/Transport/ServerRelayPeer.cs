@@ -79,7 +79,7 @@ public sealed class ServerRelayPeer : IRtcPeer
             _closed = true;
             _pending.Clear();
             Interlocked.Exchange(ref _buffered, 0);
-            if (tellOther && _helloSent) Write([Bye]);
+            if (tellOther) Write([Bye]);
         }
         _relay.Dispose();
         Closed?.Invoke();

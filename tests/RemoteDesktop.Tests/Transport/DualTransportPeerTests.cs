@@ -116,5 +116,9 @@ public sealed class DualTransportPeerTests(SignalingServerFixture server) : ICla
 
         var answer = await host.CreateAnswerAsync(await viewer.CreateOfferAsync());
         await Assert.ThrowsAsync<InvalidOperationException>(() => viewer.ApplyAnswerAsync(answer));
+        // The viewer that refused never said hello; closing it still closes the host.
+        var hostClosed = When(a => host.Closed += a);
+        viewer.Close();
+        await hostClosed;
     }
 }
