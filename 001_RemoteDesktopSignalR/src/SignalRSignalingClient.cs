@@ -19,6 +19,7 @@ public sealed class SignalRSignalingClient : ISignalingClient, IAsyncDisposable
     private readonly HubConnection _connection;
     private bool _disposed;
     private DeviceIdentity? _identity;
+    private int _restarting;
 
     public event Action<string, string>? IncomingSession;
     public event Action<string, byte[]>? HandshakeReceived;
@@ -72,11 +73,14 @@ public sealed class SignalRSignalingClient : ISignalingClient, IAsyncDisposable
         // Baglanti tamamen koptugunda (sunucu restart'i, ag kesintisi) HubConnection
         // State=Disconnected'a dusup kapatilmis kalir. Bu noktada bizim taraf oto-baglanti
         // gorevi baslar: kademeli aralikla (2, 5, 10, 20, 30 sn; sonrasi 30 sn) baglanmaya
-        // calisir, basariya ulasana kadar surdurur.
+        // calisir, basariya ulasana kadar surdurur. A sign-in refused inside the loop stops the
+        // link again; that Closed finds the loop running and starts no second one.
         _connection.Closed += async _ =>
         {
             ConnectionStateChanged?.Invoke(false);
+            if (Interlocked.Exchange(ref _restarting, 1) == 1) return;
             await RestartLoopAsync();
+            Volatile.Write(ref _restarting, 0);
         };
 
         _connection.On<string, string>("IncomingSession", (sessionId, fromDeviceId) =>

@@ -53,8 +53,13 @@ public sealed class SignalingServerTests(SignalingServerFixture server) : IClass
     {
         var identity = await server.RegisterAsync();
         await using var client = new SignalRSignalingClient(server.HubUrl);
+        var drops = 0;
+        client.ConnectionStateChanged += online => { if (!online) Interlocked.Increment(ref drops); };
         await Assert.ThrowsAsync<InvalidOperationException>(
             () => client.ConnectAsync(identity with { Secret = "wrong" }));
+        // One restart loop retries (2 s, then 5 s later); a refusal inside it starts no second loop.
+        await Task.Delay(5500);
+        Assert.Equal(2, Volatile.Read(ref drops));
     }
 
     [Fact]
