@@ -1096,14 +1096,16 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The virtual clipboards are disposed only when the window closes.
+    /// A virtual clipboard is disposed when its session stops (<paramref name="onStopped"/> hooks the
+    /// release to that event); those still open go when the window closes.
     /// </summary>
-    private void AttachVirtualClipboard(ClipboardFileChannel channel)
+    private void AttachVirtualClipboard(ClipboardFileChannel channel, Action<Action> onStopped)
     {
         var virtualClipboard = new VirtualFileClipboard(channel, action => Dispatcher.Invoke(action));
         virtualClipboard.FilesPublished += count => Dispatcher.Invoke(() => SetStatus(ConnectionStatus.Online,
             count == 1 ? "Karşı taraftan 1 dosya kopyalandı — Ctrl+V ile yapıştırabilirsiniz" : $"Karşı taraftan {count} dosya kopyalandı — Ctrl+V ile yapıştırabilirsiniz"));
         _virtualClipboards.Add(virtualClipboard);
+        onStopped(() => Dispatcher.BeginInvoke(() => { if (_virtualClipboards.Remove(virtualClipboard)) virtualClipboard.Dispose(); }));
     }
 
     private async void OnIncomingSession(string sessionId, string fromDeviceId)
@@ -1207,7 +1209,7 @@ public partial class MainWindow : Window
                     SetStatus(ConnectionStatus.Online, "Dosya aktarımı başarısız: " + reason));
             };
             host.ClipboardTextReceived += _clipboard.SetText;
-            AttachVirtualClipboard(host.ClipboardFiles);
+            AttachVirtualClipboard(host.ClipboardFiles, release => host.Stopped += release);
             // A chat message that arrives after the host has left the list is dropped, so a window
             // is never opened for a dead session.
             host.ChatTextReceived += text =>
@@ -1389,7 +1391,7 @@ public partial class MainWindow : Window
             // or CloseFrozenSession drops it.
             var view = AddSessionTab(managed, silent);
             managed.Session.ClipboardTextReceived += _clipboard.SetText;
-            AttachVirtualClipboard(managed.Session.ClipboardFiles);
+            AttachVirtualClipboard(managed.Session.ClipboardFiles, release => managed.Session.Stopped += release);
             if (managed.Session.Files is { } files)
             {
                 files.FileReceived += OnFileReceived;
@@ -2167,7 +2169,8 @@ public partial class MainWindow : Window
     {
         _presenceTimer?.Stop();
         _presenceTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
-        _presenceTimer.Tick += async (_, _) => await RefreshPresenceAsync(client);
+        // A query that fails (the hub is down or reconnecting) waits for the next tick.
+        _presenceTimer.Tick += async (_, _) => { try { await RefreshPresenceAsync(client); } catch (Exception) { } };
         _presenceTimer.Start();
         _ = RefreshPresenceAsync(client);
     }
@@ -2220,7 +2223,7 @@ public partial class MainWindow : Window
             var prompt = new PasswordPromptDialog(row.Entry.DisplayName, FormatId(row.Entry.DeviceId)) { Owner = this };
             if (prompt.ShowDialog() != true) return;
             password = prompt.Password;
-            RemotePasswordBox.Password = password;
+            RemotePassword = password;
         }
         await ConnectToAsync(row.Entry.DeviceId, password);
     }

@@ -1003,7 +1003,7 @@ public partial class RemoteView : UserControl
             var same = remote == local;
             VersionLabel.Text = same
                 ? "sürüm " + Shorten(local)
-                : "SÜRÜM FARKLI — siz " + Shorten(local) + " · karşı " + Shorten(remote);
+                : "SÜRÜM FARKLI — siz " + Shorten(local) + " · karşı " + Shorten(remote ?? "?");
             VersionLabel.Foreground = same ? (Brush)FindResource("TextMuted") : Brushes.Orange;
             VersionLabel.ToolTip = same
                 ? "Her iki tarafta aynı yapım çalışıyor:\n" + local

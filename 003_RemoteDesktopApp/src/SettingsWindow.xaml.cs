@@ -513,8 +513,9 @@ public partial class SettingsWindow : Window
         {
             process.EnableRaisingEvents = true;
             // Exited is raised off the UI thread, so the refresh is sent back through the
-            // dispatcher. If Run returns null, the shown state is not refreshed.
-            process.Exited += (_, _) => Dispatcher.Invoke(RefreshLockScreenState);
+            // dispatcher, and the process handle is released after it. If Run returns null, the
+            // shown state is not refreshed.
+            process.Exited += (_, _) => { using (process) Dispatcher.Invoke(RefreshLockScreenState); };
         }
     }
 

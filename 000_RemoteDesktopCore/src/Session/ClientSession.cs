@@ -84,7 +84,7 @@ public sealed partial class ClientSession
     public event Action? HostBusy;
     public event Action? LegacyHostAccepted;
     /// <summary>The session ended, by <see cref="Stop"/> or on its own.</summary>
-    internal event Action? Stopped;
+    public event Action? Stopped;
     /// <summary>Short diagnostic tags for the client log.</summary>
     public event Action<string>? Diag;
     public event Action<string>? ChatTextReceived { add => _link.ChatTextReceived += value; remove => _link.ChatTextReceived -= value; }

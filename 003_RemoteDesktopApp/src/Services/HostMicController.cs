@@ -281,8 +281,9 @@ public sealed class HostMicController : IDisposable
 
                 bool isNew;
                 // _open is rechecked so a close racing this packet cannot re-add recipients after
-                // they were cleared.
+                // they were cleared, nor leave this sink on after it switched every sink off.
                 lock (_lock) isNew = _open && _recipients.Add(t);
+                if (!_open) { t.SetHostMicSink(false); return; }
 
                 if (isNew) (newlyEligible ??= new()).Add(t);
                 t.SendHostMicPacket(opus);
