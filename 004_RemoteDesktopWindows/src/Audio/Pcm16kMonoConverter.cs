@@ -65,9 +65,10 @@ internal sealed class Pcm16kMonoConverter
     {
         if (_step <= 1.0)
         {
-            // Upsampling repeats each sample round(1/step) times; 8 kHz gives 2 copies.
-            int repeat = Math.Max(1, (int)Math.Round(1.0 / _step));
-            for (int i = 0; i < repeat; i++)
+            // Upsampling repeats each sample 1/step times on average, the fraction carried in _acc:
+            // 8 kHz gives 2 copies, 11.025 kHz 1 or 2 (about 1.45).
+            _acc += 1.0 / _step;
+            for (; _acc >= 1.0; _acc -= 1.0)
                 sink(Clamp(x));
             return;
         }

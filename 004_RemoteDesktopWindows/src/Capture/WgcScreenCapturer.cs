@@ -264,7 +264,9 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
                     if (frame is not null)
                     {
                         var cs = Stopwatch.GetTimestamp();
-                        try { return CopyFrameToBgra(frame); }
+                        // The first frame after a start or a flush has no earlier one to return:
+                        // it stays pending while the wait goes on, as any newest frame does.
+                        try { if (CopyFrameToBgra(frame) is { } copied) return copied; }
                         finally { LastCopyMicros += Micros(cs); }
                     }
                 }
@@ -391,6 +393,7 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
     {
         _session?.Dispose();
         _framePool?.Dispose();
+        _winrtDevice?.Dispose();
         _frameArrived.Dispose();
         _stagingA?.Dispose();
         _stagingB?.Dispose();

@@ -13,6 +13,9 @@ public sealed class VirtualFileClipboard : System.IDisposable
 {
     private readonly ClipboardFileChannel _channel;
     private readonly Dictionary<int, RemoteFileBuffer> _active = new Dictionary<int, RemoteFileBuffer>();
+    /// <summary>Indexes whose earlier transfer is still running: its chunks are dropped and its
+    /// end sends the waiting request, so the two transfers never mix.</summary>
+    private readonly HashSet<int> _superseded = new HashSet<int>();
     private readonly object _gate = new object();
     private IReadOnlyList<ClipboardFileEntry> _lastOffer = System.Array.Empty<ClipboardFileEntry>();
     private RemoteFileDataObject _published;
@@ -82,20 +85,26 @@ public sealed class VirtualFileClipboard : System.IDisposable
     private RemoteFileBuffer OpenContent(int index)
     {
         RemoteFileBuffer buffer;
+        bool inFlight;
         lock (_gate)
         {
             // Ayni dosya yeniden istenirse bekleyen eski arabellek iptal edilir.
-            if (_active.TryGetValue(index, out RemoteFileBuffer previous))
+            if (inFlight = _active.TryGetValue(index, out RemoteFileBuffer previous))
             {
                 previous.Cancel();
+                _superseded.Add(index);
             }
             // Starts from the size given in the offer; an index outside the offer gets 0.
             buffer = new RemoteFileBuffer(SizeOf(index));
             _active[index] = buffer;
         }
         // The buffer is registered before the request goes out, so chunks that come back at once
-        // already have a buffer to land in.
-        _channel.RequestContent(index);
+        // already have a buffer to land in. With an earlier transfer still running, the request
+        // goes out when that one ends.
+        if (!inFlight)
+        {
+            _channel.RequestContent(index);
+        }
         return buffer;
     }
 
@@ -112,21 +121,33 @@ public sealed class VirtualFileClipboard : System.IDisposable
         RemoteFileBuffer buffer;
         lock (_gate)
         {
-            _active.TryGetValue(index, out buffer);
+            if (_superseded.Contains(index) || !_active.TryGetValue(index, out buffer))
+            {
+                buffer = null;
+            }
         }
         // Chunks for an index with no active buffer, for example one already completed or
-        // cancelled, are dropped.
+        // cancelled, or for a superseded transfer, are dropped.
         buffer?.Push(data);
     }
 
     private void OnContentCompleted(int index, string error)
     {
-        RemoteFileBuffer buffer;
+        RemoteFileBuffer buffer = null;
+        bool superseded;
         lock (_gate)
         {
-            _active.TryGetValue(index, out buffer);
-            // Removing the entry ends the transfer, so any later chunk for this index is ignored.
-            _active.Remove(index);
+            // The end of a superseded transfer leaves the waiting buffer in place.
+            if (!(superseded = _superseded.Remove(index)))
+            {
+                _active.TryGetValue(index, out buffer);
+                // Removing the entry ends the transfer, so any later chunk for this index is ignored.
+                _active.Remove(index);
+            }
+        }
+        if (superseded)
+        {
+            _channel.RequestContent(index);
         }
         if (buffer == null)
         {

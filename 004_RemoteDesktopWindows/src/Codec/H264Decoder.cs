@@ -67,14 +67,19 @@ public sealed class H264Decoder : IVideoDecoder, IDisposable
       }
       // The first entry is taken because the enumeration is sorted.
       var act = new IMFActivate(Marshal.ReadIntPtr(arr, 0));
-      IMFTransform mft = act.ActivateObject<IMFTransform>();
-      act.Dispose();
-      // Entry 0 was already released through act.Dispose(), so this loop starts at 1.
-      for (uint i = 1; i < count; i++) Marshal.Release(Marshal.ReadIntPtr(arr, (int)i * nint.Size));
-      Marshal.FreeCoTaskMem(arr);
+      IMFTransform mft;
+      try { mft = act.ActivateObject<IMFTransform>(); }
+      finally
+      {
+        act.Dispose();
+        // Entry 0 was already released through act.Dispose(), so this loop starts at 1.
+        for (uint i = 1; i < count; i++) Marshal.Release(Marshal.ReadIntPtr(arr, (int)i * nint.Size));
+        Marshal.FreeCoTaskMem(arr);
+      }
 
       var d = new H264Decoder(mft, width, height);
-      d.Configure(fps);
+      // A transform that cannot be configured is released here; the caller only sees null.
+      try { d.Configure(fps); } catch { mft.Dispose(); throw; }
       return d;
     }
     catch { return null; }
@@ -88,7 +93,7 @@ public sealed class H264Decoder : IVideoDecoder, IDisposable
 
     // The input type has to be set before the output type can be queried, because the decoder
     // lists output types only once it knows its input.
-    var inType = MediaFactory.MFCreateMediaType();
+    using var inType = MediaFactory.MFCreateMediaType();
     inType.Set(MF_MT_MAJOR_TYPE, MFMediaType_Video);
     inType.Set(MF_MT_SUBTYPE, MFVideoFormat_H264);
     inType.Set(MF_MT_FRAME_SIZE, Pack((uint)_width, (uint)_height));
@@ -110,7 +115,7 @@ public sealed class H264Decoder : IVideoDecoder, IDisposable
   {
     // The output type is the decoder's first offered type, not a requested one. ReadBgra assumes
     // this is NV12.
-    _mft.SetOutputType(0, _mft.GetOutputAvailableType(0, 0), 0);
+    using (var type = _mft.GetOutputAvailableType(0, 0)) _mft.SetOutputType(0, type, 0);
     CaptureStride();
   }
 

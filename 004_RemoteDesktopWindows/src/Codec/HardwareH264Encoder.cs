@@ -56,6 +56,7 @@ public sealed class HardwareH264Encoder : IVideoEncoder, IDisposable
       if (adapter == null) return null;  // no NVIDIA GPU
       var flags = DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport;
       var hr = D3D11.D3D11CreateDevice(adapter, DriverType.Unknown, flags, null, out device);
+      adapter.Dispose();  // the device holds its own reference to the adapter
       hr.CheckError();
 
       if (LibNvEnc.TryInitialize(out var libMessage) != LibNcEncInitializeStatus.Success) { device.Dispose(); return null; }
@@ -63,7 +64,8 @@ public sealed class HardwareH264Encoder : IVideoEncoder, IDisposable
       // encoder.
       var encoder = LibNvEnc.OpenEncoderForDirectX(((SharpGen.Runtime.CppObject)device).NativePointer);
       var enc = new HardwareH264Encoder(device, encoder, width, height);
-      enc.Initialize(targetBitrate, fps);
+      // A failed setup destroys the NVENC session it opened, not only the device.
+      try { enc.Initialize(targetBitrate, fps); } catch { enc.Dispose(); throw; }
       return enc;
     }
     catch { device?.Dispose(); return null; }

@@ -29,7 +29,7 @@ public sealed class MediaFoundationH264Encoder : IVideoEncoder
     const ushort VT_UI4 = 19;
     const int ICODECAPI_SETVALUE_SLOT = 9; // IUnknown 0,1,2 + ICodecAPI IsSupported=3 .. SetValue=9
     const uint MFT_ENUM_FLAG_SYNCMFT = 0x00000001;
-    const uint MFT_ENUM_FLAG_TRANSCODE_ONLY = 0x00000010;
+    const uint MFT_ENUM_FLAG_TRANSCODE_ONLY = 0x00000020;
     const uint MFT_ENUM_FLAG_SORTANDFILTER = 0x00000040;
     const uint eAVEncH264VProfile_Base = 66;
     const int MSG_BEGIN_STREAMING = 0x10000000;
@@ -59,14 +59,17 @@ public sealed class MediaFoundationH264Encoder : IVideoEncoder
     /// </summary>
     bool _forceKeyframe = true;
     readonly bool _mftProvidesSamples;
+    readonly long _frameDuration;
     long _timestamp;
     bool _disposed;
 
     public int Width => _width;
     public int Height => _height;
 
-    MediaFoundationH264Encoder(IMFTransform mft, int width, int height, bool mftProvidesSamples)
+    MediaFoundationH264Encoder(IMFTransform mft, int width, int height, bool mftProvidesSamples, int fps)
     {
+        // One frame in 100 ns units at the configured rate: 30 fps → 333,333.
+        _frameDuration = 10_000_000 / fps;
         _mft = mft;
         _width = width;
         _height = height;
@@ -79,6 +82,7 @@ public sealed class MediaFoundationH264Encoder : IVideoEncoder
     /// <summary>Try to create an H.264 encoder; null if unavailable.</summary>
     public static MediaFoundationH264Encoder? TryCreate(int width, int height, int targetBitrate = 4_000_000, int fps = 30)
     {
+        IMFTransform? mft = null;
         try
         {
             var input = new RegisterTypeInfo { GuidMajorType = MFMediaType_Video, GuidSubtype = MFVideoFormat_NV12 };
@@ -93,16 +97,19 @@ public sealed class MediaFoundationH264Encoder : IVideoEncoder
             // Only the first activate is used; with SORTANDFILTER the enumeration is ordered, so
             // this is the first-ranked match.
             var activate = new IMFActivate(Marshal.ReadIntPtr(actBuf, 0));
-            var mft = activate.ActivateObject<IMFTransform>();
-            activate.Dispose();
+            try { mft = activate.ActivateObject<IMFTransform>(); }
+            finally
+            {
+                activate.Dispose();
 
-            // Release the rest of the activates, free the array.
-            for (uint i = 1; i < count; i++)
-                Marshal.Release(Marshal.ReadIntPtr(actBuf, (int)i * IntPtr.Size));
-            Marshal.FreeCoTaskMem(actBuf);
+                // Release the rest of the activates, free the array.
+                for (uint i = 1; i < count; i++)
+                    Marshal.Release(Marshal.ReadIntPtr(actBuf, (int)i * IntPtr.Size));
+                Marshal.FreeCoTaskMem(actBuf);
+            }
 
             // Configure output type (bitstream after the encoder)
-            var outType = MediaFactory.MFCreateMediaType();
+            using var outType = MediaFactory.MFCreateMediaType();
             outType.Set(MF_MT_MAJOR_TYPE, MFMediaType_Video);
             outType.Set(MF_MT_SUBTYPE, MFVideoFormat_H264);
             outType.Set(MF_MT_AVG_BITRATE, (uint)targetBitrate);
@@ -116,7 +123,7 @@ public sealed class MediaFoundationH264Encoder : IVideoEncoder
             mft.SetOutputType(0, outType, 0);
 
             // Configure input type (uncompressed frames into the encoder)
-            var inType = MediaFactory.MFCreateMediaType();
+            using var inType = MediaFactory.MFCreateMediaType();
             inType.Set(MF_MT_MAJOR_TYPE, MFMediaType_Video);
             inType.Set(MF_MT_SUBTYPE, MFVideoFormat_NV12);
             inType.Set(MF_MT_FRAME_SIZE, Pack((uint)width, (uint)height));
@@ -133,15 +140,16 @@ public sealed class MediaFoundationH264Encoder : IVideoEncoder
             // disposes what it gets back. If the query fails, the caller supplies the samples.
             try { provides = (mft.GetOutputStreamInfo(0).Flags & (MFT_OUTPUT_STREAM_PROVIDES_SAMPLES | MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES)) != 0; } catch { }
 
-            // Streaming starts only after both types are set. Any exception in this method returns
-            // null so the factory can fall through.
+            // Streaming starts only after both types are set. Any exception in this method releases
+            // the transform and returns null so the factory can fall through.
             mft.ProcessMessage((TMessageType)MSG_BEGIN_STREAMING, UIntPtr.Zero);
             mft.ProcessMessage((TMessageType)MSG_START_OF_STREAM, UIntPtr.Zero);
 
-            return new MediaFoundationH264Encoder(mft, width, height, provides);
+            return new MediaFoundationH264Encoder(mft, width, height, provides, fps);
         }
         catch
         {
+            mft?.Dispose();
             return null;
         }
     }
@@ -194,7 +202,9 @@ public sealed class MediaFoundationH264Encoder : IVideoEncoder
         var inSample = MakeSample(_nv12, _forceKeyframe);
         _forceKeyframe = false;
 
-        // Push frame, draining output whenever the encoder asks for room first.
+        // Push frame, draining output whenever the encoder asks for room first; what is drained
+        // then is kept and goes out ahead of what follows.
+        byte[]? drained = null;
         try
         {
             // Bounded so a stalled encoder cannot hang the caller; after 8 refusals the frame is
@@ -204,13 +214,13 @@ public sealed class MediaFoundationH264Encoder : IVideoEncoder
                 int hr = TryProcessInput(inSample);
                 if (hr == 0) break;                      // accepted
                 if (hr != MF_E_NOTACCEPTING) break;      // unexpected; bail out of pushing
-                DrainOutput(ref keyframe);                // free an output slot, retry
+                drained = DrainOutput(ref keyframe, drained); // free an output slot, retry
             }
         }
         finally { inSample.Dispose(); }
 
         // Then pull whatever output is ready (one access unit per call is typical).
-        return DrainOutput(ref keyframe) ?? Array.Empty<byte>();
+        return DrainOutput(ref keyframe, drained) ?? Array.Empty<byte>();
     }
 
     int TryProcessInput(IMFSample sample)
@@ -221,11 +231,10 @@ public sealed class MediaFoundationH264Encoder : IVideoEncoder
         catch (SharpGen.Runtime.SharpGenException ex) { return ex.ResultCode.Code; }
     }
 
-    byte[]? DrainOutput(ref bool keyframe)
+    byte[]? DrainOutput(ref bool keyframe, byte[]? result = null)
     {
-        byte[]? result = null;
-        // Runs until the encoder needs more input or fails; when several samples come out, only
-        // the last non-empty one is returned.
+        // Runs until the encoder needs more input or fails; when several samples come out, they
+        // are appended to result in order.
         while (true)
         {
             IMFSample? preSample = null;
@@ -247,7 +256,9 @@ public sealed class MediaFoundationH264Encoder : IVideoEncoder
             if (hr.Code == MF_E_TRANSFORM_STREAM_CHANGE)
             {
                 preSample?.Dispose();
-                continue; // output type renegotiated — try again
+                // The encoder's new output type is taken, then output is tried again.
+                using (var type = _mft.GetOutputAvailableType(0, 0)) _mft.SetOutputType(0, type, 0);
+                continue;
             }
             if (hr.Failure || outputBuffer.Sample is null)
             {
@@ -271,7 +282,7 @@ public sealed class MediaFoundationH264Encoder : IVideoEncoder
                 outputBuffer.Sample.Dispose();
             preSample?.Dispose();
             if (data.Length > 0)
-                result = data;
+                result = result is null ? data : [.. result, .. data];
         }
     }
 
@@ -301,10 +312,10 @@ public sealed class MediaFoundationH264Encoder : IVideoEncoder
         var sample = MediaFactory.MFCreateSample();
         sample.AddBuffer(buffer);
         sample.SampleTime = _timestamp;
-        // The duration is fixed at 333,333 × 100 ns ≈ 1/30 s, and each frame advances the
-        // timestamp by that amount.
-        sample.SampleDuration = 333333;
-        _timestamp += 333333;
+        // The duration is one frame at the configured rate, and each frame advances the timestamp
+        // by that amount.
+        sample.SampleDuration = _frameDuration;
+        _timestamp += _frameDuration;
         if (forceKey)
         {
             try { sample.Set(MFSampleExtension_CleanPoint, 1u); } catch { }

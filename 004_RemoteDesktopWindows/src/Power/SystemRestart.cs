@@ -22,7 +22,7 @@ public sealed class SystemRestart : ISystemRestarter
     private const string PrivilegeName = "SeShutdownPrivilege";
 
     [DllImport("kernel32.dll")] private static extern IntPtr GetCurrentProcess();
-    [DllImport("kernel32.dll", SetLastError = true)] private static extern bool CloseHandle(IntPtr h);
+    [DllImport("kernel32.dll")] private static extern bool CloseHandle(IntPtr h);
     [DllImport("advapi32.dll", SetLastError = true)]
     private static extern bool OpenProcessToken(IntPtr process, uint access, out IntPtr token);
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
