@@ -41,10 +41,10 @@ public sealed class SignalRSignalingClient : ISignalingClient, IAsyncDisposable
     {
         _connection = new HubConnectionBuilder()
             .WithUrl(hubUrl, options => configureHttp?.Invoke(options))
-            // İkili (MessagePack) romanlama: JSON'a göre daha küçük iletiler ve düşük CPU.
+            // İkili (MessagePack) serileştirme: JSON'a göre daha küçük iletiler ve düşük CPU.
             .AddMessagePackProtocol(options =>
             {
-                // ContractlessStandardResolver, öznitelik gerektirmeden DTO'ları romanlar.
+                // ContractlessStandardResolver, öznitelik gerektirmeden DTO'ları serileştirir.
                 options.SerializerOptions = MessagePackSerializerOptions.Standard
                     .WithResolver(ContractlessStandardResolver.Instance)
                     // UntrustedData: ağdan gelen güvenilmeyen veriye karşı koruma.
