@@ -83,7 +83,7 @@ public sealed class WebRtcPeer : IRtcPeer, IDisposable
                     break;
                 // Disconnected also raises Closed, so listeners may see Closed for a link that
                 // could still recover.
-                case RTCPeerConnectionState.@failed or RTCPeerConnectionState.closed or RTCPeerConnectionState.disconnected:
+                case RTCPeerConnectionState.failed or RTCPeerConnectionState.closed or RTCPeerConnectionState.disconnected:
                     Closed?.Invoke();
                     break;
             }

@@ -68,14 +68,14 @@ public static class SctpThroughputTuner
             var association = peerConnection.sctp?.RTCSctpAssociation;
             if (association is null) return false;
 
-            const BindingFlags publicFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            const BindingFlags anyAccessFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
             // The data sender is a private field; if it is absent the tuner reports failure and
             // changes nothing.
             var dataSender = typeof(SctpAssociation).GetField("_dataSender", flags)?.GetValue(association);
             if (dataSender is null) return false;
 
-            var burstField = dataSender.GetType().GetField("_burstPeriodMilliseconds", publicFlags);
+            var burstField = dataSender.GetType().GetField("_burstPeriodMilliseconds", anyAccessFlags);
             // The burst period is the one required knob: if it is missing nothing else is written
             // and false is returned.
             if (burstField is null || burstField.FieldType != typeof(int)) return false;
