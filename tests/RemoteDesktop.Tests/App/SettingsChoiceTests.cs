@@ -17,7 +17,7 @@ public sealed class SettingsChoiceTests
     /// <summary>Label → tag of each radio button in the group with this x:Name.</summary>
     private static Dictionary<string, int> Radios(string xamlFile, string group, [CallerFilePath] string here = "")
     {
-        var path = Path.Combine(Path.GetDirectoryName(here)!, "../../../003_RemoteDesktopApp/src", xamlFile);
+        var path = Path.Combine(Path.GetDirectoryName(here)!, "../../../RemoteDesktop.App/src", xamlFile);
         var panel = XDocument.Load(path).Descendants().Single(e => (string?)e.Attribute(X + "Name") == group);
         return panel.Elements().Where(e => e.Name.LocalName == "RadioButton")
             .ToDictionary(e => (string)e.Attribute("Content")!, e => int.Parse((string)e.Attribute("Tag")!));
