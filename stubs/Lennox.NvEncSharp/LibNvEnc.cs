@@ -1,5 +1,5 @@
 // Stand-in for the Lennox.NvEncSharp package, which no registry here serves. It declares only what
-// 004's HardwareH264Encoder calls. TryInitialize reports that no NVENC library or device exists, so
+// the Windows layer's HardwareH264Encoder calls. TryInitialize reports that no NVENC library or device exists, so
 // HardwareH264Encoder.TryCreate returns null and the encoder factory falls through.
 namespace Lennox.NvEncSharp;
 

@@ -1,5 +1,5 @@
 // Stand-in for the Vortice.MediaFoundation package, which no registry here serves. It declares only
-// what 004's H264Decoder and MediaFoundationH264Encoder call. MFTEnumEx finds no transform, so both
+// what the Windows layer's H264Decoder and MediaFoundationH264Encoder call. MFTEnumEx finds no transform, so both
 // TryCreate methods return null and sessions take their no-encoder / no-decoder path.
 using SharpGen.Runtime;
 

@@ -1,5 +1,5 @@
 // Stand-in for the Vortice.MediaFoundation package, which no registry here serves: the plain
-// structures and enums 004's codecs pass to a transform.
+// structures and enums the Windows layer's codecs pass to a transform.
 namespace Vortice.MediaFoundation;
 
 /// <summary>Major type and subtype of a transform's input or output (MFT_REGISTER_TYPE_INFO).</summary>

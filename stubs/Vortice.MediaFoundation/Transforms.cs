@@ -1,5 +1,5 @@
 // Stand-in for the Vortice.MediaFoundation package, which no registry here serves: the COM wrappers
-// 004's codecs call. Nothing creates one at run time, since MediaFactory.MFTEnumEx reports no
+// the Windows layer's codecs call. Nothing creates one at run time, since MediaFactory.MFTEnumEx reports no
 // transform; every call that would need Media Foundation throws NotSupportedException.
 using SharpGen.Runtime;
 
