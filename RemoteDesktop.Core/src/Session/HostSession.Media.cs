@@ -389,5 +389,5 @@ public sealed partial class HostSession
         });
     }
 
-    private static long Micros(TimeSpan t) => t.Ticks / 10;
+    private static long Micros(TimeSpan t) => t.Ticks / TimeSpan.TicksPerMicrosecond;
 }
