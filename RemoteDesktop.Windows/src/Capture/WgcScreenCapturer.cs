@@ -5,7 +5,7 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using WinRT;
-using WgcWpf = Windows.Graphics.Capture.Direct3D11CaptureFramePool;
+using WgcFramePool = Windows.Graphics.Capture.Direct3D11CaptureFramePool;
 using WgcItem = Windows.Graphics.Capture.GraphicsCaptureItem;
 using WgcSession = Windows.Graphics.Capture.GraphicsCaptureSession;
 using DxPixelFormat = Windows.Graphics.DirectX.DirectXPixelFormat;
@@ -73,7 +73,7 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
     private readonly ID3D11DeviceContext _context;
     private readonly DxDevice _winrtDevice;
     private WgcItem _item;
-    private WgcWpf _framePool;
+    private WgcFramePool _framePool;
     private WgcSession? _session;
     private ID3D11Texture2D? _stagingA;
     private ID3D11Texture2D? _stagingB;
@@ -178,7 +178,7 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
         // without a dispatcher.
         // Two buffers in a free-threaded pool: FrameArrived fires on a worker thread and only sets
         // the event, while frames are pulled under _gate.
-        var framePool = WgcWpf.CreateFreeThreaded(_winrtDevice, DxPixelFormat.B8G8R8A8UIntNormalized, 2, item.Size);
+        var framePool = WgcFramePool.CreateFreeThreaded(_winrtDevice, DxPixelFormat.B8G8R8A8UIntNormalized, 2, item.Size);
         framePool.FrameArrived += (_, _) => _frameArrived.Set();
         var session = framePool.CreateCaptureSession(item);
         // Failure to set the property is ignored so capture still starts, with the cursor
@@ -263,11 +263,11 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
                 {
                     if (frame is not null)
                     {
-                        var cs = Stopwatch.GetTimestamp();
+                        var copyStart = Stopwatch.GetTimestamp();
                         // The first frame after a start or a flush has no earlier one to return:
                         // it stays pending while the wait goes on, as any newest frame does.
                         try { if (CopyFrameToBgra(frame) is { } copied) return copied; }
-                        finally { LastCopyMicros += Micros(cs); }
+                        finally { LastCopyMicros += Micros(copyStart); }
                     }
                 }
 
@@ -279,9 +279,9 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
                 if (remaining <= 0)
                     return FlushPending();
 
-                long ws = Stopwatch.GetTimestamp();
+                long waitStart = Stopwatch.GetTimestamp();
                 bool signaled = _frameArrived.Wait(remaining);
-                LastWaitMicros += Micros(ws);
+                LastWaitMicros += Micros(waitStart);
                 if (!signaled)
                     return FlushPending();
             }
@@ -327,9 +327,9 @@ public sealed partial class WgcScreenCapturer : IScreenCapturer
             return null;
         // Cleared before mapping so the same frame is never returned twice.
         _hasReady = false;
-        var cs = Stopwatch.GetTimestamp();
+        var copyStart = Stopwatch.GetTimestamp();
         try { return MapStagingToBgra(_readyIsA ? _stagingA! : _stagingB!, _readyW, _readyH); }
-        finally { LastCopyMicros += Micros(cs); }
+        finally { LastCopyMicros += Micros(copyStart); }
     }
 
     private unsafe CapturedFrame MapStagingToBgra(ID3D11Texture2D staging, int w, int h)
