@@ -42,7 +42,7 @@ internal static partial class ProcessLoopbackActivator
     /// </summary>
     public static async Task<AudioClient> ActivateExcludingTreeAsync(int processId, CancellationToken token)
     {
-        var p = new ActivationParams
+        var activationParams = new ActivationParams
         {
             ActivationType = ActivationTypeProcessLoopback,
             TargetProcessId = (uint)processId,
@@ -56,7 +56,7 @@ internal static partial class ProcessLoopbackActivator
         nint pvPtr = Marshal.AllocHGlobal(Marshal.SizeOf<PropVariantBlob>());
         try
         {
-            Marshal.StructureToPtr(p, paramsPtr, false);
+            Marshal.StructureToPtr(activationParams, paramsPtr, false);
             Marshal.StructureToPtr(new PropVariantBlob
             {
                 vt = VT_BLOB,

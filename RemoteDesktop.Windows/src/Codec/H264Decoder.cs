@@ -284,12 +284,12 @@ public sealed class H264Decoder : IVideoDecoder, IDisposable
   {
     // The chroma plane starts after the padded luma plane, not after h rows, which is why
     // codedHeight is needed here.
-    int ch = stride * codedHeight;            // UV plane offset (decoder may pad height)
+    int uvOffset = stride * codedHeight;      // UV plane offset (decoder may pad height)
     for (int y = 0; y < h; y++)
       for (int x = 0; x < w; x++)
       {
         int Y = nv12[y * stride + x] - 16;
-        int uvRow = ch + (y / 2) * stride;
+        int uvRow = uvOffset + (y / 2) * stride;
         // In NV12, U and V are interleaved and each pair is shared by a 2×2 pixel block. Clearing
         // bit 0 of x selects the U byte of that pair.
         int U = nv12[uvRow + (x & ~1)] - 128;
