@@ -59,26 +59,24 @@ public sealed class OpusAudioPlayer : IAudioPlayer
     {
         // Overflow beyond 200 ms discards incoming samples instead of throwing, and ReadFully
         // returns silence on underrun so the device keeps playing.
-        var provider = new BufferedWaveProvider(
+        return new BufferedWaveProvider(
             new WaveFormat(OpusFrameCodec.SampleRate, 16, OpusFrameCodec.Channels))
         {
             BufferDuration = TimeSpan.FromMilliseconds(200),
             DiscardOnBufferOverflow = true,
             ReadFully = true
         };
-        return provider;
     }
 
     internal static BufferedWaveProvider CreateVoiceBuffer()
     {
-        var provider = new BufferedWaveProvider(
+        return new BufferedWaveProvider(
             new WaveFormat(OpusFrameCodec.SampleRate, 16, 1))
         {
             BufferDuration = TimeSpan.FromMilliseconds(160),
             DiscardOnBufferOverflow = true,
             ReadFully = true
         };
-        return provider;
     }
 
     public void Enqueue(AudioPacket packet)

@@ -406,7 +406,7 @@ public sealed class DxgiDuplicationCapturer : IScreenCapturer
             dirtyBytes = 0;
 
         // The count comes from the bytes actually written, not from the buffer length.
-        int moveCount = (int)((uint)moveBytes / (uint)rectSize);
+        int moveCount = (int)(moveBytes / (uint)rectSize);
         var moves = new ScreenMove[moveCount];
         for (int i = 0; i < moveCount; i++)
         {

@@ -59,10 +59,10 @@ public sealed class H264Decoder : IVideoDecoder, IDisposable
       nint arr; uint count;
       // Sorted synchronous decoder MFTs, hardware ones (0x4) included. Prefer the GPU path;
       // fall back to software decoders if no hardware one is registered.
-      MediaFactory.MFTEnumEx(MFT_CATEGORY_VIDEO_DECODER, (uint)(0x40 | 0x4 | 1), info, null, out arr, out count);
+      MediaFactory.MFTEnumEx(MFT_CATEGORY_VIDEO_DECODER, 0x40 | 0x4 | 1, info, null, out arr, out count);
       if (count == 0)
       {
-        MediaFactory.MFTEnumEx(MFT_CATEGORY_VIDEO_DECODER, (uint)(0x40 | 1), info, null, out arr, out count);
+        MediaFactory.MFTEnumEx(MFT_CATEGORY_VIDEO_DECODER, 0x40 | 1, info, null, out arr, out count);
         if (count == 0) return null;
       }
       // The first entry is taken because the enumeration is sorted.

@@ -26,7 +26,7 @@ public static class RestartUi
             // Declined and every other state end here. An unrecognised reason gets the generic
             // line.
             default:
-                var why = reason switch
+                return reason switch
                 {
                     "not-allowed" => "Karşı bilgisayarda uzaktan yeniden başlatma izni kapalı.",
                     "unsupported" => "Karşı bilgisayar bu yeniden başlatma türünü desteklemiyor.",
@@ -35,7 +35,6 @@ public static class RestartUi
                     "failed" => "Karşı bilgisayar yeniden başlatılamadı (yetki yok ya da Windows reddetti).",
                     _ => "Yeniden başlatma yapılamadı.",
                 };
-                return why;
         }
     }
 }
