@@ -26,7 +26,7 @@ public static class InjectedInputCheck
 
     /// <summary>True when the most recently read input message carries the app's own extra-info marker.</summary>
     public static bool LastMessageWasInjectedByRallazo() =>
-        GetMessageExtraInfo() == 0x555A4552;
+        GetMessageExtraInfo() == SendInputInjector.ExtraInfoMarker;
 
     /// <remarks>Checks both sources against the current tick count.</remarks>
     public static bool RemoteInputWithin(TimeSpan window) => RemoteInputWithin(window, Environment.TickCount64);
