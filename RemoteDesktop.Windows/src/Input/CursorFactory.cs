@@ -64,7 +64,7 @@ public static class CursorFactory
             if (mask == IntPtr.Zero) return null;
 
             // The whole BGRA array is copied, so its length must not exceed width * height * 4.
-            // colorBits points into the DIB section's own memory and is filled top-down, matching
+            // bits points into the DIB section's own memory and is filled top-down, matching
             // the header.
             Marshal.Copy(shape.Bgra, 0, bits, shape.Bgra.Length);
 

@@ -17,7 +17,7 @@ internal static class DpapiFile
     /// <param name="security">
     /// Dosya oluşturulurken takılacak DACL. <c>null</c> ise klasörden devralınan varsayılan ACL kullanılır.
     /// </param>
-    public static void Write < T > (string path, T value,
+    public static void Write<T>(string path, T value,
 		DataProtectionScope scope = DataProtectionScope.CurrentUser,
 		FileSecurity? security = null)
     {
