@@ -13,40 +13,39 @@ namespace RemoteDesktop.App;
 /// </summary>
 public partial class HostKeyMismatchDialog : Window
 {
-    private readonly HostKeyMismatch _m;
+    private readonly HostKeyMismatch _mismatch;
     private readonly KnownHostStore _store;
 
-    private HostKeyMismatchDialog(HostKeyMismatch m, KnownHostStore store, string displayTarget)
+    private HostKeyMismatchDialog(HostKeyMismatch mismatch, KnownHostStore store, string displayTarget)
     {
         InitializeComponent();
-        _m = m;
+        _mismatch = mismatch;
         _store = store;
 
         TargetText.Text = displayTarget;
-        BodyText.Text = HostKeyDialogLogic.Body(m.Kind);
+        BodyText.Text = HostKeyDialogLogic.Body(mismatch.Kind);
 
         // Only a Mismatch shows the codes and the trust button. Any other kind shows just the body
         // text and offers no way to trust.
-        bool changed = m.Kind == PinCheck.HostKeyMismatch;
+        bool changed = mismatch.Kind == PinCheck.HostKeyMismatch;
         ChangedPanel.Visibility = changed ? Visibility.Visible : Visibility.Collapsed;
         TrustButton.Visibility = changed ? Visibility.Visible : Visibility.Collapsed;
         if (changed)
         {
-            (string pinned, string presented) = HostKeyDialogLogic.Codes(m.PinnedKey, m.PresentedKey);
+            (string pinned, string presented) = HostKeyDialogLogic.Codes(mismatch.PinnedKey, mismatch.PresentedKey);
             OldCodeText.Text = pinned;
             NewCodeText.Text = presented;
-            Sec01Text.Text = "Kodu yalnız karşı bilgisayarın Ayarlar ekranından, tanıdığınız " +
-                "birinin okumasıyla alın. Sizi arayan birinin söylediği koda güvenmeyin.";
+            CodeSourceWarningText.Text = HostKeyDialogLogic.CodeSourceWarning;
         }
     }
 
     private void TypedCode_Changed(object sender, TextChangedEventArgs e)
     {
         // This runs on every keystroke, so the button follows the typed text exactly.
-        bool canTrust = HostKeyDialogLogic.TrustEnabled(_m.Kind, TypedCodeBox.Text, _m.PresentedKey);
+        bool canTrust = HostKeyDialogLogic.TrustEnabled(_mismatch.Kind, TypedCodeBox.Text, _mismatch.PresentedKey);
         TrustButton.IsEnabled = canTrust;
-        bool mismatch = HostKeyDialogLogic.ShowMismatchHint(_m.Kind, TypedCodeBox.Text, _m.PresentedKey);
-        HintText.Text = mismatch ? "Kodlar uyuşmuyor; bağlanmayın." : "";
+        bool mismatch = HostKeyDialogLogic.ShowMismatchHint(_mismatch.Kind, TypedCodeBox.Text, _mismatch.PresentedKey);
+        HintText.Text = mismatch ? HostKeyDialogLogic.MismatchHint : "";
         HintText.Visibility = mismatch ? Visibility.Visible : Visibility.Collapsed;
         // Editing hides the physical-input warning, so it only reflects the latest click.
         PhysicalOnlyText.Visibility = Visibility.Collapsed;
@@ -66,15 +65,15 @@ public partial class HostKeyMismatchDialog : Window
         }
         // The check is repeated at click time instead of relying on the button state, and a null
         // presented key is never stored.
-        if (!HostKeyDialogLogic.TrustEnabled(_m.Kind, TypedCodeBox.Text, _m.PresentedKey) ||
-            _m.PresentedKey is null)
+        if (!HostKeyDialogLogic.TrustEnabled(_mismatch.Kind, TypedCodeBox.Text, _mismatch.PresentedKey) ||
+            _mismatch.PresentedKey is null)
         {
             return;
         }
         // Trust is recorded under TargetDeviceId, never under the display text.
-        _store.Trust(_m.TargetDeviceId, _m.PresentedKey, DateTime.UtcNow);
+        _store.Trust(_mismatch.TargetDeviceId, _mismatch.PresentedKey, DateTime.UtcNow);
         AppDialog.Info(this, "Güvenlik kaydı güncellendi",
-            "Güvenlik kaydı güncellendi. Şimdi isterseniz yeniden bağlanabilirsiniz.");
+            HostKeyDialogLogic.TrustedInfo);
         Close();
     }
 
@@ -84,9 +83,9 @@ public partial class HostKeyMismatchDialog : Window
     /// <paramref name="displayTarget"/> yalnız gösterim içindir; güven kaydı
     /// uyuşmazlığın TargetDeviceId değeriyle yapılır.
     /// </summary>
-    public static void Show(Window owner, HostKeyMismatch m, KnownHostStore store, string displayTarget)
+    public static void Show(Window owner, HostKeyMismatch mismatch, KnownHostStore store, string displayTarget)
     {
-        var window = new HostKeyMismatchDialog(m, store, displayTarget);
+        var window = new HostKeyMismatchDialog(mismatch, store, displayTarget);
         // The owner is set only if it is visible. The dialog is modeless.
         if (owner is not null && owner.IsVisible)
         {

@@ -8,7 +8,7 @@ namespace RemoteDesktop.App.Services;
 /// </summary>
 public static class HostKeyDialogLogic
 {
-    public const string Sec01Warning =
+    public const string CodeSourceWarning =
         "Kodu yalnız karşı bilgisayarın Ayarlar ekranından, tanıdığınız birinin okumasıyla alın. Sizi arayan birinin söylediği koda güvenmeyin.";
     public const string ChangedText =
         "Karşı bilgisayarın güvenlik kodu değişti. Bu, Rallazo'nın yeniden kurulduğu anlamına gelebilir; ama bağlantıya biri araya giriyor da olabilir. Güvenliğiniz için bağlanılmadı.";
