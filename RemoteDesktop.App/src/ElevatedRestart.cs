@@ -26,14 +26,14 @@ internal static class ElevatedRestart
         // --wait-pid. It is created before the handoff and the launch so that it already exists
         // when the elevated process tries to open and set it.
         EventWaitHandle? ready = null;
-        var hired = new ElevateHandoff();
+        var handoff = new ElevateHandoff();
         try
         {
             ready = new EventWaitHandle(false, EventResetMode.ManualReset,
                 ElevatedStartup.ReadyEventName(Environment.ProcessId));
             // The password is written before the launch so that the elevated process can take it
             // on startup.
-            hired.Write(sessionPassword);
+            handoff.Write(sessionPassword);
 
             var psi = new System.Diagnostics.ProcessStartInfo
             {
@@ -62,7 +62,7 @@ internal static class ElevatedRestart
         // Every failure path ends here, so the handoff is always deleted unless the relaunch
         // started.
         ready?.Dispose();
-        hired.Delete();
+        handoff.Delete();
         return null;
     }
 

@@ -152,7 +152,7 @@ public partial class MainWindow : Window
                 }
                 return false;
             }
-            finally { (staged as IDisposable)?.Dispose(); }
+            finally { staged?.Dispose(); }
         }
         catch (OperationCanceledException) { return false; }
         catch (System.Exception) { return false; }
@@ -1605,8 +1605,8 @@ public partial class MainWindow : Window
                     _restartWatches[deviceId] = new RestartWatch(DateTime.UtcNow);
                 break;
             default:
-                if (_restartWatches.Remove(deviceId, out var keep))
-                    keep.Disarm();
+                if (_restartWatches.Remove(deviceId, out var removed))
+                    removed.Disarm();
                 break;
         }
     }
@@ -2122,7 +2122,7 @@ public partial class MainWindow : Window
 
     private static string DescribeRepair(IReadOnlyList<RemoteDesktop.Windows.Agent.RepairReason> reasons,
         RemoteDesktop.Windows.Agent.ServiceExeStatus exe, string? serviceVersion, string? guiVersion,
-        string? proxyLine = null)
+        string? extraLines = null)
     {
         var lines = reasons.Select(r => r switch
         {
@@ -2141,7 +2141,7 @@ public partial class MainWindow : Window
                 => "Servis erişim listesi eski.",
             _ => "",
         });
-        if (proxyLine != null) lines = lines.Append(proxyLine);
+        if (extraLines != null) lines = lines.Append(extraLines);
         return "Kilitliyken erişimin güncellenmesi gerekiyor:\n• "
              + string.Join("\n• ", lines)
              + "\nGüncellemek için yönetici onayı gerekir.";

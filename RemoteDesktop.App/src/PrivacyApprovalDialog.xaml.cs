@@ -45,8 +45,8 @@ public partial class PrivacyApprovalDialog : Window
         // A click counts only if no injected or remote input is seen; otherwise the warning shows
         // and the dialog stays open.
         var wasInjected = InjectedInputCheck.LastMessageWasInjectedByRallazo();
-        var remoteBounds = InjectedInputCheck.RemoteInputWithin(InjectedInputCheck.DefaultWindow);
-        if (!PrivacyUi.PhysicalInputOnly(wasInjected, remoteBounds))
+        var remoteInput = InjectedInputCheck.RemoteInputWithin(InjectedInputCheck.DefaultWindow);
+        if (!PrivacyUi.PhysicalInputOnly(wasInjected, remoteInput))
         {
             PhysicalOnlyText.Visibility = Visibility.Visible;
             return;

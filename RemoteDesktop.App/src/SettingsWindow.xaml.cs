@@ -208,9 +208,9 @@ public partial class SettingsWindow : Window
     {
         // Bu ayar yalnız bilgisayarın başındaki fiziksel girdiyle AÇILABİLİR; uzak oturumdaki
         // (enjekte) tıklamayla açılmaz. Engelle: kutucuğu geri al.
-        bool last = InjectedInputCheck.LastMessageWasInjectedByRallazo();
-        bool within = InjectedInputCheck.RemoteInputWithin(InjectedInputCheck.DefaultWindow);
-        if (AllowPrivacyCheck.IsChecked == true && !PrivacyUi.PhysicalInputOnly(last, within))
+        bool injected = InjectedInputCheck.LastMessageWasInjectedByRallazo();
+        bool remoteInput = InjectedInputCheck.RemoteInputWithin(InjectedInputCheck.DefaultWindow);
+        if (AllowPrivacyCheck.IsChecked == true && !PrivacyUi.PhysicalInputOnly(injected, remoteInput))
         {
             AllowPrivacyCheck.IsChecked = false;
             AllowPrivacyError.Text = "Bu ayar yalnız bilgisayarın başından değiştirilebilir.";
@@ -222,9 +222,9 @@ public partial class SettingsWindow : Window
 
     private void AllowRestart_Click(object sender, RoutedEventArgs e)
     {
-        bool last = InjectedInputCheck.LastMessageWasInjectedByRallazo();
-        bool within = InjectedInputCheck.RemoteInputWithin(InjectedInputCheck.DefaultWindow);
-        if (AllowRestartCheck.IsChecked == true && !PrivacyUi.PhysicalInputOnly(last, within))
+        bool injected = InjectedInputCheck.LastMessageWasInjectedByRallazo();
+        bool remoteInput = InjectedInputCheck.RemoteInputWithin(InjectedInputCheck.DefaultWindow);
+        if (AllowRestartCheck.IsChecked == true && !PrivacyUi.PhysicalInputOnly(injected, remoteInput))
         {
             AllowRestartCheck.IsChecked = false;
             AllowRestartError.Text = "Bu ayar yalnız bilgisayarın başından değiştirilebilir.";
@@ -240,14 +240,14 @@ public partial class SettingsWindow : Window
     {
         // İki izin yeni açılıyorsa Kaydet de fiziksel girdiyi denetler; bayrak uzaktan
         // açılamaz.
-        bool last = InjectedInputCheck.LastMessageWasInjectedByRallazo();
-        bool within = InjectedInputCheck.RemoteInputWithin(InjectedInputCheck.DefaultWindow);
+        bool injected = InjectedInputCheck.LastMessageWasInjectedByRallazo();
+        bool remoteInput = InjectedInputCheck.RemoteInputWithin(InjectedInputCheck.DefaultWindow);
         bool wantPrivacy = AllowPrivacyCheck.IsChecked == true;
         // Only turning a permission on needs physical input; keeping it on or turning it off
         // passes. These checks run before any other validation, so a blocked permission stops the
         // whole save.
         if (wantPrivacy && !_settings.AllowPrivacyMode
-            && !PrivacyUi.PhysicalInputOnly(last, within))
+            && !PrivacyUi.PhysicalInputOnly(injected, remoteInput))
         {
             AllowPrivacyCheck.IsChecked = false;
             AllowPrivacyError.Text = "Bu ayar yalnız bilgisayarın başından değiştirilebilir.";
@@ -257,7 +257,7 @@ public partial class SettingsWindow : Window
         }
         bool wantRestart = AllowRestartCheck.IsChecked == true;
         if (wantRestart && !_settings.AllowRemoteRestart
-            && !PrivacyUi.PhysicalInputOnly(last, within))
+            && !PrivacyUi.PhysicalInputOnly(injected, remoteInput))
         {
             AllowRestartCheck.IsChecked = false;
             AllowRestartError.Text = "Bu ayar yalnız bilgisayarın başından değiştirilebilir.";

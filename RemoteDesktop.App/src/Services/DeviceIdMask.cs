@@ -6,10 +6,10 @@ public static class DeviceIdMask
 {
     public static string Format(string id)
     {
-        string cekirdek = new string((id ?? "").Where(char.IsAsciiDigit).ToArray());
+        string digits = new string((id ?? "").Where(char.IsAsciiDigit).ToArray());
         // Only non-digits are dropped. Exactly nine digits show the first and last three, e.g.
         // "123-456-789" gives "123 *** 789". Anything else gives "***".
-        return cekirdek.Length != 9 ? "***" : $"{cekirdek[..3]} *** {cekirdek[6..]}";
+        return digits.Length != 9 ? "***" : $"{digits[..3]} *** {digits[6..]}";
     }
 
     public static string RecipientSummary(IReadOnlyList<string> ids)

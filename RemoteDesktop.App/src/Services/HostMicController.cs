@@ -160,7 +160,7 @@ public sealed class HostMicController : IDisposable
         }
         catch { reason = "failed"; }
 
-        var unattended = new List<IHostMicTarget>();
+        var eligible = new List<IHostMicTarget>();
         var committed = false;
         lock (_lock)
         {
@@ -174,7 +174,7 @@ public sealed class HostMicController : IDisposable
                 committed = true;
                 foreach (var t in _targets.Where(t => t.CanReceiveHostMic))
                 {
-                    unattended.Add(t);
+                    eligible.Add(t);
                     _recipients.Add(t);
                 }
             }
@@ -207,7 +207,7 @@ public sealed class HostMicController : IDisposable
 
         // Sinks are switched on and OpenChanged is raised after the lock is released. A peer that
         // throws does not stop the others.
-        foreach (var t in unattended) { try { t.SetHostMicSink(true); } catch { /* peer gone */ } }
+        foreach (var t in eligible) { try { t.SetHostMicSink(true); } catch { /* peer gone */ } }
         OpenChanged?.Invoke(true, "");
         return true;
     }
