@@ -1402,11 +1402,11 @@ public partial class MainWindow : Window
             managed.Session.LocalVersion = RemoteDesktop.App.Services.AppVersion.Current;
             managed.Session.RemoteVersionReceived += remote => Dispatcher.Invoke(() =>
                 view.SetRemoteVersion(remote, RemoteDesktop.App.Services.AppVersion.Current));
-            managed.Session.Authenticated += () => view.SetOverlay("Bağlandı — " + managed.Session.ActiveTransport, hide: true);
+            managed.Session.Authenticated += () => view.SetOverlay("Bağlandı — " + managed.Session.ActiveTransport, spinner: true);
             managed.Session.Diag += tag => WriteClientDiag("[" + targetId + "] " + tag);
             managed.Session.SessionExpired += () => Dispatcher.Invoke<System.Threading.Tasks.Task>(async () =>
             {
-                view.SetOverlay("Oturum süresi doldu.", hide: false);
+                view.SetOverlay("Oturum süresi doldu.", spinner: false);
                 if (AppDialog.Confirm(this, "Oturum süresi doldu", FormatId(targetId) + " ile bir saatlik oturum sona erdi.\n\nYeniden bağlanmak ister misiniz?",
                     "Yeniden bağlan", destructive: false, cancelText: "Vazgeç"))
                     await ConnectToAsync(targetId, password);
@@ -1417,7 +1417,7 @@ public partial class MainWindow : Window
             {
                 Dispatcher.Invoke(() =>
                 {
-                    view.SetOverlay(DescribeFailure(result), hide: false);
+                    view.SetOverlay(DescribeFailure(result), spinner: false);
                     // Host-key results skip the generic warning; the overlay still shows the text.
                     if (result is not (AuthResult.HostKeyChanged or AuthResult.HostKeyMissing))
                         AppDialog.Warn(this, "Bağlanılamadı", DescribeFailure(result));
@@ -1656,7 +1656,7 @@ public partial class MainWindow : Window
                     case RestartWaitStep.TimedOut:
                         _restartWatches.Remove(deviceId);
                         ViewForSession(sessionId)?.SetOverlay(
-                            "Karşı bilgisayar 5 dakikada geri gelmedi. Çevrimiçi olunca adres defterinden bağlanın.", hide: false);
+                            "Karşı bilgisayar 5 dakikada geri gelmedi. Çevrimiçi olunca adres defterinden bağlanın.", spinner: false);
                         return true;
                     case RestartWaitStep.Wait:
                         await Task.Delay(RestartPolicy.PresencePollInterval);
@@ -1757,11 +1757,11 @@ public partial class MainWindow : Window
                     ? prior : (0, DateTime.UtcNow);
                 if (call.BeginTurn(ref turn, DateTime.UtcNow) != ReconnectStep.Proceed)
                 {
-                    ViewForSession(sessionId)?.SetOverlay("Bağlantı koptu — elle yeniden bağlanın.", hide: false);
+                    ViewForSession(sessionId)?.SetOverlay("Bağlantı koptu — elle yeniden bağlanın.", spinner: false);
                     return;
                 }
                 _autoReconnectAttempts[id] = turn;
-                ViewForSession(sessionId)?.SetOverlay(status, hide: true);
+                ViewForSession(sessionId)?.SetOverlay(status, spinner: true);
                 TimeSpan pause;
                 try
                 {
@@ -1785,7 +1785,7 @@ public partial class MainWindow : Window
                     if (step == ReconnectStep.GiveUp)
                     {
                         ViewForSession(sessionId)?.SetOverlay(
-                            "Kilit ekranı hizmeti yanıt vermedi — elle yeniden bağlanın.", hide: false);
+                            "Kilit ekranı hizmeti yanıt vermedi — elle yeniden bağlanın.", spinner: false);
                         return;
                     }
                     pause = delay;

@@ -1027,8 +1027,8 @@ public partial class RemoteView : UserControl
     public event Action? CancelRequested;
 
     /// <param name="text">Görüntülenecek metin; boşsa katman kapatılır.</param>
-    /// <param name="hide">Dönen gösterge — bağlanma sırasında açık; ilk kare katmanı kapatır.</param>
-    public void SetOverlay(string? text, bool hide = true)
+    /// <param name="spinner">Dönen gösterge — bağlanma sırasında açık; ilk kare katmanı kapatır.</param>
+    public void SetOverlay(string? text, bool spinner = true)
         => Dispatcher.Invoke(() =>
         {
             // A null or empty text hides the overlay. The title and the cancel button are always
@@ -1036,7 +1036,7 @@ public partial class RemoteView : UserControl
             var show = !string.IsNullOrEmpty(text);
             OverlayText.Text = text ?? string.Empty;
             OverlayTitle.Visibility = Visibility.Collapsed;
-            Spinner.Visibility = hide ? Visibility.Visible : Visibility.Collapsed;
+            Spinner.Visibility = spinner ? Visibility.Visible : Visibility.Collapsed;
             OverlayCancel.Visibility = Visibility.Collapsed;
             OverlayLayer.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
             // Katman kapanınca klavye yeniden ekrana verilir
