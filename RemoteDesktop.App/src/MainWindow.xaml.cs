@@ -186,7 +186,7 @@ public partial class MainWindow : Window
     {
         foreach (var message in RemoteDesktop.App.Services.StorageNotices.Pending(_hostKeyStore.Unreadable, _knownHostPersistence.QuarantinedPath != null, _hostKeyNoticeShown, _knownHostsNoticeShown))
         {
-            if (message == "Bu bilgisayarın güvenlik kodu dosyası okunamadı ve kenara alındı. Rallazo'yı yeniden başlatınca yeni bir kod üretilecek; bu bilgisayara daha önce bağlanan kişiler 'güvenlik kodu değişti' uyarısı görecek ve kodu bu ekrandan doğrulamaları gerekecek.")
+            if (message == StorageNotices.HostKeyUnreadable)
                 _hostKeyNoticeShown = true;
             else
                 _knownHostsNoticeShown = true;
@@ -750,7 +750,7 @@ public partial class MainWindow : Window
             // The UI is touched only when the ownership state changes.
             if (on == _privacyOnUi) return;
             _privacyOnUi = on;
-            PrivacyHostBannerText.Text = "Gizlilik modu açık: ekranınız uzaktan karartıldı. Çıkmak için Ctrl+Alt+Del'e basın.";
+            PrivacyHostBannerText.Text = PrivacyUi.HostBannerText;
             PrivacyHostBanner.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
             UpdateTrayActivity();
         };
@@ -996,10 +996,10 @@ public partial class MainWindow : Window
         if (_voiceNote != null && DateTime.UtcNow < _voiceNoteUntil) note = _voiceNote;
         else if (open && _hostMic.Echo == RemoteDesktop.Core.Capture.EchoCancellationState.Unavailable && !_echoNoticeShown)
         {
-            note = "Yankı olabilir. Kulaklık kullanın.";
+            note = MicEchoNotice.Text;
             _echoNoticeShown = true;
             _voiceNote = note;
-            _voiceNoteUntil = DateTime.UtcNow.AddSeconds(8);
+            _voiceNoteUntil = DateTime.UtcNow.AddSeconds(MicEchoNotice.Seconds);
         }
         else if (open && _hostMic.Echo == RemoteDesktop.Core.Capture.EchoCancellationState.Unavailable
                  && _voiceNote != null && DateTime.UtcNow < _voiceNoteUntil) note = _voiceNote;
@@ -1867,8 +1867,8 @@ public partial class MainWindow : Window
         AuthResult.LockedOut => "Çok fazla hatalı deneme — bir süre bekleyin.",
         AuthResult.VersionTooOld => "Karşı bilgisayardaki Rallazo eski bir sürüm ve kimliğini kanıtlayamıyor. Güvenliğiniz için bağlanılmadı. Karşı bilgisayardaki Rallazo'yı güncelleyin. Güncel olduğundan eminseniz bağlantıya biri araya giriyor olabilir.",
         AuthResult.HostProofFailed => "Karşı bilgisayar şifreyi bildiğini kanıtlayamadı; bağlantıya biri araya girmiş olabilir. Güvenliğiniz için bağlanılmadı.",
-        AuthResult.HostKeyChanged => "Karşı bilgisayarın güvenlik kodu değişti. Bu, Rallazo'nın yeniden kurulduğu anlamına gelebilir; ama bağlantıya biri araya giriyor da olabilir. Güvenliğiniz için bağlanılmadı.",
-        AuthResult.HostKeyMissing => "Karşı bilgisayar güvenlik kodunu göstermedi. Daha önce gösteriyordu. Karşı bilgisayardaki Rallazo eski bir sürüme dönmüş ya da bağlantıya biri araya giriyor olabilir. Güvenliğiniz için bağlanılmadı.",
+        AuthResult.HostKeyChanged => HostKeyDialogLogic.ChangedText,
+        AuthResult.HostKeyMissing => HostKeyDialogLogic.MissingText,
         AuthResult.IdentityStoreUnavailable => "Güvenlik kayıtları şu anda okunamıyor; bir süre sonra yeniden deneyin.",
         AuthResult.SameMachine => "Bu bilgisayarın kendisine bağlanılamaz.",
         _ => "Bağlantı kurulamadı."

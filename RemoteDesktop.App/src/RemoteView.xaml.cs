@@ -528,8 +528,8 @@ public partial class RemoteView : UserControl
             case PrivacyUi.ButtonMode.Disabled:
                 PrivacyButton.Visibility = Visibility.Visible;
                 PrivacyButton.IsEnabled = false;
-                PrivacyButton.ToolTip = "Kilit ekranında kullanılamaz";
-                AutomationProperties.SetHelpText(PrivacyButton, "Kilit ekranında kullanılamaz");
+                PrivacyButton.ToolTip = PrivacyUi.AgentTooltip;
+                AutomationProperties.SetHelpText(PrivacyButton, PrivacyUi.AgentTooltip);
                 break;
             default:
                 PrivacyButton.Visibility = Visibility.Visible;
@@ -701,7 +701,7 @@ public partial class RemoteView : UserControl
                 // The flag is set after ShowAudioNotice because that call clears it. Hide acts
                 // only while the strip still shows the echo notice.
                 _echoNoticeShown = true;
-                ShowAudioNotice("Yankı olabilir. Kulaklık kullanın.", 8);
+                ShowAudioNotice(MicEchoNotice.Text, MicEchoNotice.Seconds);
                 _echoNoticeActive = true;
                 break;
             case MicEchoNotice.Action.Hide:

@@ -213,7 +213,7 @@ public partial class SettingsWindow : Window
         if (AllowPrivacyCheck.IsChecked == true && !PrivacyUi.PhysicalInputOnly(injected, remoteInput))
         {
             AllowPrivacyCheck.IsChecked = false;
-            AllowPrivacyError.Text = "Bu ayar yalnız bilgisayarın başından değiştirilebilir.";
+            AllowPrivacyError.Text = PrivacyUi.PhysicalOnlyMessage;
             AllowPrivacyError.Visibility = Visibility.Visible;
             return;
         }
@@ -227,7 +227,7 @@ public partial class SettingsWindow : Window
         if (AllowRestartCheck.IsChecked == true && !PrivacyUi.PhysicalInputOnly(injected, remoteInput))
         {
             AllowRestartCheck.IsChecked = false;
-            AllowRestartError.Text = "Bu ayar yalnız bilgisayarın başından değiştirilebilir.";
+            AllowRestartError.Text = PrivacyUi.PhysicalOnlyMessage;
             AllowRestartError.Visibility = Visibility.Visible;
             return;
         }
@@ -250,7 +250,7 @@ public partial class SettingsWindow : Window
             && !PrivacyUi.PhysicalInputOnly(injected, remoteInput))
         {
             AllowPrivacyCheck.IsChecked = false;
-            AllowPrivacyError.Text = "Bu ayar yalnız bilgisayarın başından değiştirilebilir.";
+            AllowPrivacyError.Text = PrivacyUi.PhysicalOnlyMessage;
             AllowPrivacyError.Visibility = Visibility.Visible;
             GoTo(NavPrivacy);
             return;
@@ -260,7 +260,7 @@ public partial class SettingsWindow : Window
             && !PrivacyUi.PhysicalInputOnly(injected, remoteInput))
         {
             AllowRestartCheck.IsChecked = false;
-            AllowRestartError.Text = "Bu ayar yalnız bilgisayarın başından değiştirilebilir.";
+            AllowRestartError.Text = PrivacyUi.PhysicalOnlyMessage;
             AllowRestartError.Visibility = Visibility.Visible;
             GoTo(NavLock);
             return;

@@ -33,7 +33,7 @@ public static class SecretClipboard
             var payload = new DataObject();
             payload.SetText(text);
             // WindowsClipboard only checks whether this format is present, not what it holds.
-            payload.SetData("ExcludeClipboardContentFromMonitorProcessing", new MemoryStream([1, 0, 0, 0]));
+            payload.SetData(ClipboardSyncGate.ExcludeFormat, new MemoryStream([1, 0, 0, 0]));
             payload.SetData("CanIncludeInClipboardHistory", new MemoryStream([0, 0, 0, 0]));
             payload.SetData("CanUploadToCloudClipboard", new MemoryStream([0, 0, 0, 0]));
             // With copy: true the data stays on the clipboard after the process exits.

@@ -151,7 +151,7 @@ public sealed class WindowsClipboard : IClipboard, IDisposable
             return Application.Current?.Dispatcher.Invoke(() =>
             {
                 // Only the format's presence is checked, not its content.
-                var excluded = Clipboard.ContainsData("ExcludeClipboardContentFromMonitorProcessing");
+                var excluded = Clipboard.ContainsData(ClipboardSyncGate.ExcludeFormat);
                 return (Clipboard.ContainsText() ? Clipboard.GetText() : null, excluded);
             }) ?? (null, false);
         }
