@@ -140,7 +140,7 @@ internal sealed class SelfUpdater(
             // Rearming recorded it in FailedUpdateVersion.
             if (_applyFailedVersion == m.Version)
             {
-                log("guncelleme: bu surum bu oturumda uygulanamadi (D2/D3), yeniden indirilmiyor");
+                log("guncelleme: bu surum bu oturumda uygulanamadi, yeniden indirilmiyor");
                 return new UpdateCheckResult(UpdateCheckKind.Nothing);
             }
 
